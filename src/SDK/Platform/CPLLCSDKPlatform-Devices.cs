@@ -1,0 +1,61 @@
+/*
+ * Builds a replacement extension for the same device when a native option changes. A shade paired
+ * to a tri-state device is rebuilt directly with the current useNativeShades choice and the
+ * device's position support. Otherwise the old extension's remake factory is used when it has one.
+ * Failing that, reflection finds a constructor taking something this platform can be assigned to,
+ * something the device is an instance of, and a bool, and calls it with the debugging state. It
+ * returns null when nothing fits or construction throws; ReplaceNative then keeps the old
+ * extension.
+ */
+using System;
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Platform.Interfaces;
+
+namespace SOLNOTEC.SDK.Platform
+{
+	public partial class CPLLCSDKPlatform : Crestron.DeviceDrivers.SDK.EntityModel.ReflectedAttributeDriverEntity
+	{
+		protected virtual SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension pairAgain(
+			SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension	old,
+			SOLNOTEC.BaseClass.SOLNOTECBaseDevice						device
+		)
+		{
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(pairAgain)} called for {device?.ID}");
+			try
+			{
+				if (old is CPLLCSDKPairedShade && device is SOLNOTECTriStateDevice t)
+				{
+					return new CPLLCSDKPairedShade(this, t, this.IsDebugging(), this.useNativeShades, t.hasPosition);
+				}
+				//	first we check if this thing has the remake method...
+				if (old is CPLLCSDKPlatformExtension ba && ba.remake != null)
+				{
+					return ba.remake(this.IsDebugging());
+				}
+				//	then we fall back on reflection
+				var c = old.GetType().GetConstructors();
+				foreach (var x in c)
+				{
+					var v = x.GetParameters();
+					if (v.Length == 3 &&
+						v[0].ParameterType.IsAssignableFrom(this.GetType()) &&
+						v[1].ParameterType.IsInstanceOfType(device) &&
+						v[2].ParameterType == typeof(bool))
+					{
+						return (SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension)x.Invoke(new object[]
+						{
+							this,
+							device,
+							this.IsDebugging()
+						});
+					}
+				}
+			}
+			catch (Exception e)
+			{
+				this.onException("pairAgain in CPLLCSDKPlatform", e);
+			}
+			return null;
+		}
+	}
+}
