@@ -104,7 +104,7 @@ namespace SOLNOTEC.License
 				// The Control Subsystem Version label is tried before OS Version. Group 1 holds
 				// the full three-part version and groups 2 and 3 hold its major and minor parts,
 				// so "1.2.99" yields 1 and 2.
-				match			= Regex.Match(text ?? String.Empty, Regex.Escape(pattern) + @"((\d+)\.(\d+)\.\d+)");
+				match			= Regex.Match(text ?? String.Empty, pattern + @"((\d+)\.(\d+)\.\d+)");
 				if (match.Success)
 				{
 					break;
