@@ -189,7 +189,7 @@ namespace SOLNOTEC.BaseClass
 
 		public override String ToString()
 		{
-			return id + (" (" + name);
+			return id + " (" + name + ")";
 		}
 	}
 }

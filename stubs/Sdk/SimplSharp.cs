@@ -30,12 +30,13 @@ namespace Crestron.SimplSharp
     {
         public enum ETHERNET_PARAMETER_TO_GET { GET_MAC_ADDRESS }
 
-        // The MAC address of this machine's adapter number `adapter` (loopback left out), dotted as on a controller.
+        // The MAC address of this machine's adapter number `adapter` (loopback left out, adapters that
+        // are up first), dotted as on a controller.
         public static string GetEthernetParameter(ETHERNET_PARAMETER_TO_GET parameter, short adapter)
         {
             var nics = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.GetPhysicalAddress().GetAddressBytes().Length == 6)
-                .OrderBy(n => n.Name).ToList();
+                .OrderBy(n => n.OperationalStatus != OperationalStatus.Up).ThenBy(n => n.Name).ToList();
             if (adapter < 0 || adapter >= nics.Count) return "";
             return string.Join(".", nics[adapter].GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("x2")));
         }
