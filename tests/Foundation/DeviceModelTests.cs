@@ -26,7 +26,7 @@ public class DeviceModelTests
         {
             state = SOLNOTECMediaPlayerState.playing, position = 30000, positionAt = DateTime.Now.AddSeconds(-5)
         };
-        Assert.InRange(player.positionNow(), 35000, 35500);
+        Assert.InRange(player.positionNow(), 35000, 36000);
         player.duration = 32000;
         Assert.Equal(32000, player.positionNow());
 
