@@ -151,7 +151,7 @@ namespace SOLNOTEC.Devices
             // than to whatever the field later holds.
             SOLNOTECTcp tcp = Transport;
             //
-            Mqtt.LinkTransport(delegate (byte[] data) { return tcp.Send(data); },
+            Mqtt.LinkTransport(delegate (byte[] data) { return tcp.TxSend(data); },
                 delegate () { tcp.UnLink(); });
             // The connection starts last, once every callback is in place.
             Transport.Link(Address, MqttPort, false);
@@ -308,7 +308,7 @@ namespace SOLNOTEC.Devices
             if (generation != Generation || ForbidReconnect || tcp == null || client == null) return;//#
             // The client is bound again to the same transport before connecting, so its sends and
             // closes go to the reopened link.
-            client.LinkTransport(delegate (byte[] data) { return tcp.Send(data); },
+            client.LinkTransport(delegate (byte[] data) { return tcp.TxSend(data); },
                 delegate () { tcp.UnLink(); });//#
             tcp.Link(Address, MqttPort, false);//#
         }

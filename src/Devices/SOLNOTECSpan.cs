@@ -34,6 +34,12 @@ namespace SOLNOTEC.Devices
         /// is also built from it.
         /// </summary>
         public const string cRoot = "ebus/5/";             //-0: The MQTT root topic
+        public const string cTpgCircuit = "Circuit Relay";          //-0: The circuit relay model
+        public const string cSpanSensor = "Power Sensor";           //-0: The measurement sensor model
+        public const string cSpanCircuitSensor = "Relay Sensor";    //-0: The model of a binary sensor of the cKindCircuit kind
+        public const string cSpanBinarySensor = "Binary Sensor";    //-0: The model of any other binary sensor
+        public const string cKindCircuit = "relay-grandload-onoff"; //-0: The binary sensor kind of the panel's main relay
+        public const string binaryStatus = "doorstate-closeOptimiz";//-0: The binary sensor kind of the door, a plain open/closed status
 
         #region Common Variables
         /// <summary>
@@ -140,6 +146,15 @@ namespace SOLNOTEC.Devices
             get { lock (SpanLock) return BinarySensorMap.Values.ToList(); }//-0: The binary sensor list
         }
         #endregion
+        #endregion
+        #region Private Methods
+        //
+        // isMeterRecord - TRUE for the entity other than a circuit that holds the consumed energy total
+        //
+        private static bool isMeterRecord(JsonSettingsCache e)
+        {
+            return e.GetTitle() != "circuit/power-status" && e.GetNumber(StringTable.oc(1434055841)).HasValue;
+        }
         #endregion
         #region Public Methods
         //

@@ -6,6 +6,7 @@
 namespace SOLNOTEC.Devices
 {
 	using SOLNOTEC.BaseClass;
+	using static SOLNOTEC.Devices.SOLNOTECSpan;
 
 	/// <summary>
 	/// SPAN binary sensor: laundry room door, closet door.

@@ -8,6 +8,7 @@ namespace SOLNOTEC.Devices
 	using System;
 
 	using SOLNOTEC.BaseClass;
+	using static SOLNOTEC.Devices.SOLNOTECSpan;
 
 	/// <summary>
 	/// SPAN circuit.

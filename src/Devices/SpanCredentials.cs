@@ -1,6 +1,6 @@
 /*
- * Holds the panel serial, password and MQTT port, and parses them from one pipe-separated string.
- * The port defaults to 8883 and is replaced only by a positive integer in the third field.
+ * Holds the panel serial, password and MQTT port, and parses them back from the string ToString
+ * writes. The port defaults to 8883 and is replaced only by a positive integer.
  */
 namespace SOLNOTEC.Devices
 {
@@ -38,21 +38,23 @@ namespace SOLNOTEC.Devices
 			{
 				return null;
 			}
-			// The expected layout is serial|password|port, with the port optional. "ABC|secret"
-			// gives port 8883, "ABC|secret|1883" gives 1883, and "ABC|secret|0" keeps 8883.
-			string[]						fields		= text.Split('|');
-			if (fields.Length < 2)
+			// The expected layout is the one ToString writes, with the port optional.
+			// "serial=ABC password=secret" gives port 8883, "serial=ABC password=secret mqttPort=1883"
+			// gives 1883, and "serial=ABC password=secret mqttPort=0" keeps 8883.
+			int								at			= text.IndexOf(" password=");
+			int								end			= text.LastIndexOf(" mqttPort=");
+			if (!text.StartsWith("serial=") || at < 0)
 			{
 				return null;
 			}
 			int								port;
-			SpanCredentials					credentials	= new SpanCredentials(){ Serial = fields[0], Password = fields[1] };
-			if (fields.Length > 2 && Int32.TryParse(fields[2], out port) && port > 0)
+			SpanCredentials					credentials	= new SpanCredentials(){ Serial = text.Substring(7, at - 7), Password = end > at ? text.Substring(at + 10, end - at - 10) : text.Substring(at + 10) };
+			if (end > at && Int32.TryParse(text.Substring(end + 10), out port) && port > 0)
 			{
 				credentials.MqttPort		= port;
 			}
-			// When the serial or password field is empty, as in "|secret", null is returned rather
-			// than a partly filled object.
+			// When the serial or password field is empty, as in "serial= password=secret", null is
+			// returned rather than a partly filled object.
 			return credentials.isValid ? credentials : null;
 		}
 	}

@@ -12,6 +12,7 @@ namespace SOLNOTEC.Devices
 	using System.Diagnostics;
 
 	using SOLNOTEC.BaseClass;
+	using static SOLNOTEC.Devices.SOLNOTECSpan;
 
 	/// <summary>
 	/// SPAN sensor: house meter, EV charger, temperature.
