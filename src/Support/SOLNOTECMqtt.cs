@@ -181,11 +181,11 @@ namespace SOLNOTEC.Support
 		//
 		public void Close()
 		{
-			onConsole?.Invoke("[SOLNOTECMqtt] Close");
 			Action closing;
 			lock (locker)
 			{
 				if (closed) return;
+				onConsole?.Invoke("[SOLNOTECMqtt] Close");
 				closed = true;
 				reset();
 				closing = close;
