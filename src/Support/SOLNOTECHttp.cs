@@ -58,8 +58,8 @@ namespace SOLNOTEC.Support
 		//
 		public string getString(string path, int attempts)
 		{
-			string body = null;
-			for (int i = 0; i < Math.Max(1, attempts) && !Answered; i++)
+			string body = send(HttpMethod.Get, path, null, null, null);
+			for (int i = 1; i < attempts && !Answered; i++)
 			{
 				body = send(HttpMethod.Get, path, null, null, null);
 			}

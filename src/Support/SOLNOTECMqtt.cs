@@ -228,6 +228,7 @@ namespace SOLNOTEC.Support
 						lock (locker)
 						{
 							ready = true;
+							pingTimer?.Dispose();
 							if (keepAlive > 0) pingTimer = new SOLNOTECTimer(ping, keepAlive, true, false) { onException = onException };
 						}
 						raise(onReady);
