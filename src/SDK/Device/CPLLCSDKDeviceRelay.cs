@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Device
         /// Created only in click-eating mode, together with extText, so code that touches it
         /// assumes extText is also present.
         /// </summary>
-        private DeviceStatusBinder satusAndFeedback;
+        private BatterySyncHandler satusAndFeedback;
         private CPLLCSDKUIXButton closeButton;
         private CPLLCSDKUIXButton openButton;
 
@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.Device
                 if (eatClicks())
                 {
                     extText = new CPLLCSDKExtensionUITextList(ownerExtension, "DeviceClick", 120, 2);
-                    satusAndFeedback = new DeviceStatusBinder(ownerExtension, mDevice);
+                    satusAndFeedback = new BatterySyncHandler(ownerExtension, mDevice);
                 }
             }
             catch (Exception e)
