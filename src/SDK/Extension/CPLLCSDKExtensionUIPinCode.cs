@@ -59,6 +59,7 @@ namespace SOLNOTEC.SDK.Extension
                 relock?.Dispose();
                 relock = null;
             }
+            publish(PropertyKey, hasPinCode);
         }
 
         public override void establishProperties()

@@ -46,11 +46,10 @@ namespace SOLNOTEC.SDK.Extension
             set { setValue(value); }
         }
 
-        /// <summary>The device's state; the device is not commanded.</summary>
+        /// <summary>The device's state; the device is not commanded, and updateUI shows it.</summary>
         public void setValue(bool state)
         {
             value = state;
-            updateUI();
         }
 
         /// <summary>The feedback text of the state: the configured feedback, else the button's text.</summary>
