@@ -10,6 +10,8 @@ public class RelayTests
         public readonly List<string> Commands = new List<string>();
         public override void setClose() { Commands.Add("close"); }
         public override void setOpen() { Commands.Add("open"); }
+        public int Polls;
+        public override void pollingUpdate() { Interlocked.Increment(ref Polls); }
     }
 
     static (FrameworkDriver driver, CPLLCSDKDeviceRelay entity, Relay relay) Build(Action<CPLLCSDKDeviceSettings> more = null, Action<Relay> device = null)
@@ -85,6 +87,8 @@ public class RelayTests
         var page = driver.Prop<string>("UIUserInterface");
 
         Assert.True(driver.Run("EnableDisableSet", "enabled", false));
+        // the page and its captions change in one batch
+        Assert.Subset(driver.PublishedProperties.Last().Select(p => p.Key).ToHashSet(), new HashSet<string> { "UIUserInterface", "CapType", "CapDisplay", "CapSplitDisplay" });
         Assert.Equal("Disabled", driver.Prop<string>("CapType"));
         Assert.Equal("Device Disabled", driver.Prop<string>("CapDisplay"));
         Assert.DoesNotContain("toggle", driver.Prop<string>("UIUserInterface"));
@@ -170,5 +174,20 @@ public class RelayTests
         entity.update();
         Assert.True(driver.Prop<bool>("EntityIsLicensed"));
         Assert.Equal("Closed", driver.Prop<string>("CapDisplay"));
+    }
+
+    [Fact]
+    public void PollingRunsFromInitialisationUntilDisposed()
+    {
+        var (driver, entity, relay) = Build(s => s.promptPolling = true, r => { r.hasPolling = true; r.pollingSeconds = 1; r.pollingMin = 1; r.pollingMax = 60; });
+        driver.Configure((CPLLCIO.cPolling, true), (CPLLCIO.cPollingSeconds, 1));
+        var until = DateTime.UtcNow.AddSeconds(4);
+        while (Volatile.Read(ref relay.Polls) == 0 && DateTime.UtcNow < until) Thread.Sleep(50);
+        Assert.True(relay.Polls > 0);
+
+        entity.Dispose();
+        int polls = Volatile.Read(ref relay.Polls);
+        Thread.Sleep(1500);
+        Assert.Equal(polls, Volatile.Read(ref relay.Polls));
     }
 }
