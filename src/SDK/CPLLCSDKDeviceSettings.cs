@@ -77,23 +77,21 @@ namespace SOLNOTEC.SDK
         public string uiAutoMinutes = string.Empty;
         public string uiAutoSeconds = string.Empty;
 
-        // the temperature scale item's choice: Platform, Fahrenheit or Celsius
+        // the temperature scale: the scale item's choice (Platform, Fahrenheit or Celsius) or the platform's scale
         public string tempScale = string.Empty;
-        // the platform's own scale, used when the choice is Platform (or nothing)
-        public bool platformCelsius;
 
         // names of the events a device can report
         public List<string> deviceEvents = new List<string>();
 
         /// <summary>
-        /// Whether temperatures show in Celsius: the chosen scale, or the platform's when the
-        /// choice is Platform; with no choice made, the sensor's own scale.
+        /// Whether temperatures show in Celsius: the scale when it names one, else the scale the
+        /// sensor measures in.
         /// </summary>
         public bool isCelsius(bool sensorIsCelsius)
         {
             if (tempScale == CPLLCSDKDeviceCore.pUnitTemperatureCelsius) return true;
             if (tempScale == CPLLCSDKDeviceCore.pUnitTemperatureFahrenheit) return false;
-            return string.IsNullOrEmpty(tempScale) ? sensorIsCelsius : platformCelsius;
+            return sensorIsCelsius;
         }
     }
 }
