@@ -384,5 +384,21 @@ internal static partial class BerCodec
         public static Func<string, ulong> ParseArc;
         public static Func<byte[], IEnumerable<byte>> ByteSequenceSelector;
         public static readonly DelegateCache Instance = new DelegateCache();
+
+        // A v2 trap or inform names itself in its snmpTrapOID.0 binding.
+        public bool my(SOLNOTECSnmpValue value)
+        {
+            return NormalizeOid(value.Oid) == "1.3.6.1.6.3.1.1.4.1.0";
+        }
+
+        public ulong my(string arc)
+        {
+            return ulong.Parse(arc, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public IEnumerable<byte> my(byte[] bytes)
+        {
+            return bytes;
+        }
     }
 }

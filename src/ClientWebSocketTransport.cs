@@ -28,6 +28,8 @@ internal sealed class ClientWebSocketTransport : IBTSpanWstspTransport, IDisposa
     {
     }
 
+    void IBTSpanWstspTransport.SendPing(int timeoutSeconds) { this.Ping(timeoutSeconds); }
+
     public void Connect(Uri uri, Dictionary<string, string> headers, string subProtocol, int timeoutSeconds, CancellationToken ct)
     {
         this.log?.Invoke(string.Format(StringTable.Get(1433930952), uri, subProtocol));

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using SOLNOTEC.Support;
@@ -312,5 +313,11 @@ internal sealed partial class WebSocketTcpClient : IBTSpanWstspTransport, IDispo
     {
         public static RemoteCertificateValidationCallback RemoteCertificateCallback;
         public static readonly CertificateCallbackHolder instance = new CertificateCallbackHolder();
+
+        // The server's certificate must chain to a trusted root and name the host.
+        public bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+        {
+            return errors == SslPolicyErrors.None;
+        }
     }
 }

@@ -444,6 +444,52 @@ namespace SOLNOTEC.Support
 				// Close errors are swallowed so that Browse's cleanup loop reaches every listener.
 				try { socket.Close(); } catch {}
 			}
+
+			/// <summary>
+			/// A socket bound to an ephemeral port on the address, sending its multicast there and
+			/// hearing the replies sent back to it; null when the address cannot be used.
+			/// </summary>
+			public static SocketListener Create(IPAddress local,MdnsBrowser p)
+			{
+				Socket s = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
+				try
+				{
+					s.Bind(new IPEndPoint(local,0));
+					if(!local.Equals(IPAddress.Any)) s.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.MulticastInterface,BitConverter.ToInt32(local.GetAddressBytes(),0));
+					s.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.MulticastTimeToLive,255);
+					return new SocketListener(s,local,p);
+				}
+				catch(Exception e)
+				{
+					s.Close();
+					p.onException?.Invoke(string.Format("SOLNOTECMdns.SocketListener({0})",local),e);
+					return null;
+				}
+			}
+
+			public void Send(byte[] packet,IPEndPoint group)
+			{
+				try { socket.SendTo(packet,group); }
+				catch(Exception e) { sd.onConsole?.Invoke(string.Format("SOLNOTECMdns.Send({0}) {1}",local,e.Message)); }
+			}
+
+			private void Receive()
+			{
+				byte[] buffer = new byte[9000];
+				while(alive)
+				{
+					try
+					{
+						EndPoint from = new IPEndPoint(IPAddress.Any,0);
+						int n = socket.ReceiveFrom(buffer,ref from);
+						sd.RxUdp((IPEndPoint)from,buffer.Take(n).ToArray());
+					}
+					catch(Exception e)
+					{
+						if(!alive || e is ObjectDisposedException) return;
+					}
+				}
+			}
 		}
 	}
 

@@ -414,12 +414,38 @@ namespace SOLNOTEC.Support
         {
             public SOLNOTECSignalR Owner;
             public WebSocketClient Socket;
+
+            public void OnOpened()
+            {
+                Owner.StartSession(Socket);
+            }
+
+            public void OnMessage(string message)
+            {
+                Owner.HandleMessage(Socket, message);
+            }
+
+            // The socket has no reason to give; it is released as after any other end.
+            public void OnClosed()
+            {
+                Owner.Abort(Socket, "socket closed");
+            }
+
+            public void OnError(string error)
+            {
+                Owner.HandleError(Socket, error);
+            }
         }
 
         private sealed partial class TimerContext
         {
             public SOLNOTECSignalR Owner;
             public WebSocketClient Socket;
+
+            public void OnElapsed()
+            {
+                Owner.CheckSilence(Socket);
+            }
         }
     }
 }

@@ -45,11 +45,24 @@ namespace SOLNOTEC.Support
         {
             public static System.Func<SOLNOTECSnmpValue, bool> ValueFilter;
             public static readonly TrapFilterCache Instance = new TrapFilterCache();
+
+            // The v2 header bindings, sysUpTime.0 and snmpTrapOID.0, are left out: TrapOid holds
+            // the latter.
+            public bool KeepValue(SOLNOTECSnmpValue value)
+            {
+                string oid = BerCodec.NormalizeOid(value.Oid);
+                return oid != "1.3.6.1.2.1.1.3.0" && oid != "1.3.6.1.6.3.1.1.4.1.0";
+            }
         }
 
         private sealed partial class OidMatchState
         {
             public string Oid;
+
+            public bool Matches(SOLNOTECSnmpValue value)
+            {
+                return BerCodec.NormalizeOid(value.Oid) == Oid;
+            }
         }
     }
 }

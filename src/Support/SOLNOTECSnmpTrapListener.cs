@@ -219,11 +219,21 @@ namespace SOLNOTEC.Support
         {
             public SOLNOTECUdp udp;
             public int port;
+
+            public void OnData(IPEndPoint sender, byte[] data)
+            {
+                Dispatch(udp, port, sender, data);
+            }
         }
 
         private sealed partial class DispatchState
         {
             public int port;
+
+            public bool Matches(SOLNOTECSnmpTrapListener listener)
+            {
+                return listener.listenPort == port;
+            }
         }
     }
 }

@@ -315,7 +315,7 @@ namespace SOLNOTEC.Support
         void _wsScheduleTimer(WebSocketClient ws)
         {
             // the heartbeat timeout: (re)started on any server heartbeat - if it fires first the server went silent: close (-> onClosed)
-            var timer = new SOLNOTECTimer((t) => this._wsShutdown(ws, "no response from server at the heartbeat (no pong in time)"), this._heartbeatTimeout, false, false);
+            var timer = new SOLNOTECTimer(() => this._wsShutdown(ws, "no response from server at the heartbeat (no pong in time)"), this._heartbeatTimeout, false, false);
             timer.onException = this.onException;
             SOLNOTECTimer old;
             lock (this._sync)            // install it unless this connection has since gone away
@@ -337,7 +337,7 @@ namespace SOLNOTEC.Support
             // the ping timer: pings the server every secs until disposed or replaced
             if (this.onConsole != null) this.onConsole("SocketIO heartbeat trigger elapsedSecs = " + secs);
 
-            var timer = new SOLNOTECTimer((t) => this._wsPing(ws), secs, true, false);
+            var timer = new SOLNOTECTimer(() => this._wsPing(ws), secs, true, false);
             timer.onException = this.onException;
             SOLNOTECTimer old;
             lock (this._sync)            // install it unless this connection has since gone away

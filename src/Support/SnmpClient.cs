@@ -213,6 +213,16 @@ namespace SOLNOTEC.Support
             public static Func<string, string> OidSelector;
             public static Func<string, bool> NonEmptyPredicate;
             public static readonly DelegateCache Instance = new DelegateCache();
+
+            public string SelectOid(string oid)
+            {
+                return BerCodec.NormalizeOid(oid);
+            }
+
+            public bool IsNotEmpty(string oid)
+            {
+                return !string.IsNullOrEmpty(oid);
+            }
         }
 
         private sealed partial class RequestState
@@ -222,6 +232,34 @@ namespace SOLNOTEC.Support
             public int RequestId;
             public SnmpMessage Response;
             public ManualResetEvent Done;
+
+            public void OnConsole(string message)
+            {
+                Owner.onConsole?.Invoke(message);
+            }
+
+            public void OnException(string message, Exception ex)
+            {
+                Owner.onException?.Invoke(message, ex);
+            }
+
+            // Only the response to this request, from the agent it was sent to, ends the wait.
+            public void OnData(IPEndPoint sender, byte[] data)
+            {
+                SnmpMessage message = BerCodec.DecodeMessage(data, Owner.onConsole);
+                if (message == null || message.PduTag != 0xA2 || message.RequestId != RequestId || !sender.Address.Equals(Address))
+                {
+                    return;
+                }
+                Response = message;
+                try
+                {
+                    Done.Set();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }
         }
     }
 }
