@@ -80,7 +80,7 @@ static class Peer
 
     /// <summary>
     /// A network namespace with loopback up and multicast routed to it, or, with veth, a veth
-    /// pair 10.213.0.1 (vma) / 10.213.0.2 (vmb) inside it. Dispose deletes it.
+    /// pair 10.213.0.1 (vma) / 10.213.0.2 (vmb) inside it, the default route and multicast on vma. Dispose deletes it.
     /// </summary>
     public sealed class Netns : IDisposable
     {
@@ -101,6 +101,7 @@ static class Peer
             Must("ip", $"-n {Name} link set vma up");
             Must("ip", $"-n {Name} link set vmb up");
             Must("ip", $"-n {Name} route add 224.0.0.0/4 dev vma");
+            Must("ip", $"-n {Name} route add default dev vma");
         }
         static void Must(string f, string a)
         {
@@ -128,7 +129,7 @@ static class Peer
             if (error != null) throw new Exception("inside netns", error);
             return result;
         }
-        public Daemon Start(string file, string args) => new Daemon("ip", $"netns exec {Name} {file} {args}");
+        public Daemon Start(string shell) => new Daemon("ip", $"netns exec {Name} sh -c \"{shell}\"");
         public void Dispose() => Run("ip", $"netns delete {Name}");
     }
 }
