@@ -322,6 +322,11 @@ namespace SOLNOTEC.Support
           continue;
         }
 
+        // Closing the socket in Stop ends a blocked Receive with an empty datagram from 0.0.0.0,
+        // which is not data.
+        if (!running)
+          break;
+
         if (traceRx)
           onConsole?.Invoke($"RX len={data.Length} from {from}");
 
