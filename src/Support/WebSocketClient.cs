@@ -64,9 +64,10 @@ namespace SOLNOTEC.Support
 		{
 			disposed = true;
 			IBTSpanWstspTransport t = transport;
-			try { cancel.Cancel(); } catch (ObjectDisposedException) { }
+			// The close frame goes out before the pending receive is cancelled, which aborts the socket.
+			t?.CloseGracefully();
+			cancel.Cancel();
 			if (t == null) return;
-			t.CloseGracefully();
 			t.Abort();
 			t.Dispose();
 		}
