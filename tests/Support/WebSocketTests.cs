@@ -78,7 +78,7 @@ public class WebSocketTests
     [Fact]
     public void WebSocketTcpClientSendsTheUpgradeRequestWithHeadersAndSubprotocol()
     {
-        // The request's fixed texts are hidden (WebSocketTcpClient.cs:233-245), so no server can
+        // The request's fixed texts are hidden (WebSocketTcpClient.cs:90-102), so no server can
         // accept it; this covers the connect and what the request carries from the caller.
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
