@@ -64,6 +64,10 @@ public class TcpTests
     static readonly string caFile = Path.Combine(Peer.TempDir(), "ca.pem");
     static readonly X509Certificate2 serverCert = MakeServerCert();
 
+    // The trust store is read once a process, at the first chain built, so it is set before any test runs.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void TrustTestAuthority() => _ = serverCert;
+
     // A throwaway certificate authority, trusted for this process through SSL_CERT_FILE (set in the
     // native environment, where OpenSSL reads it), and a server certificate it signs for 127.0.0.1.
     static X509Certificate2 MakeServerCert()
