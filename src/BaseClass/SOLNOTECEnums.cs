@@ -20,3 +20,8 @@ namespace SOLNOTEC.BaseClass
 
 	public enum SOLNOTECSensorKind { none, contactClosure, occupancy, water }
 }
+namespace SOLNOTEC.BaseClass
+{
+	/// <summary>How a sensor's state is reported as a level: not at all, or 0 to 100 percent in steps of 1.</summary>
+	public enum SensorUnits { none, percent1 }
+}

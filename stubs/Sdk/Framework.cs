@@ -27,6 +27,8 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         public DriverEntityValue(bool value) { this.value = value; }
         public DriverEntityValue(long value) { this.value = value; }
         public DriverEntityValue(double value) { this.value = value; }
+        // A value the SDK itself builds, such as a dictionary of entries.
+        internal DriverEntityValue(object value, bool entries) { this.value = value; }
 
         /// <summary>True when the value is held as T; an integer also reads as a number.</summary>
         public bool TryGetValue<T>(out T result)
@@ -36,6 +38,9 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
             result = default;
             return false;
         }
+
+        public long? NullableIntegerValue { get { return value is long l ? l : (long?)null; } }
+        public bool? NullableBooleanValue { get { return value is bool b ? b : (bool?)null; } }
 
         public override string ToString()
         {
@@ -75,6 +80,13 @@ namespace Crestron.DeviceDrivers.SDK
     /// <summary>The host's resources for a driver.</summary>
     public class DriverImplementationResources
     {
+        public DriverLogger InitLogger { get; set; }
+    }
+
+    /// <summary>The host's logger of a driver; DebugEnabled is the installer's debug switch.</summary>
+    public class DriverLogger : IComponentLogger
+    {
+        public bool DebugEnabled { get; set; }
     }
 }
 
@@ -193,10 +205,19 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         private readonly ApplyConfigurationItemValuesFunc apply;
 
-        public DelegateDataDrivenConfigurationController(DataDrivenConfigurationControllerArgs args, ApplyConfigurationItemValuesFunc apply, Delegate setTransport = null, Delegate unsetTransport = null) : base(args)
+        private readonly Action<Action<string, string>> setTransport;
+        private readonly Action unsetTransport;
+
+        public DelegateDataDrivenConfigurationController(DataDrivenConfigurationControllerArgs args, ApplyConfigurationItemValuesFunc apply, Action<Action<string, string>> setTransport = null, Action unsetTransport = null) : base(args)
         {
             this.apply = apply;
+            this.setTransport = setTransport;
+            this.unsetTransport = unsetTransport;
         }
+
+        /// <summary>The host connects its transport: send(channelId, data) carries what the driver sends.</summary>
+        public void ConnectTransport(Action<string, string> send) { setTransport?.Invoke(send); }
+        public void DisconnectTransport() { unsetTransport?.Invoke(); }
 
         public override ConfigurationItemErrors ApplyValues(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
@@ -291,6 +312,14 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             lock (RaisedEvents) RaisedEvents.Add(eventId);
             EventRaised?.Invoke(eventId);
         }
+
+        /// <summary>How many times the entity told the host to read its definition again.</summary>
+        public int DefinitionChanges { get; private set; }
+
+        public void RaiseDefinitionChangedEvent()
+        {
+            DefinitionChanges++;
+        }
     }
 
     public abstract class ReflectedAttributeDriverEntity : BaseDriverEntity
@@ -298,6 +327,21 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         protected ReflectedAttributeDriverEntity(string controllerId) { ControllerId = controllerId; }
 
         public string ControllerId { get; }
+
+        /// <summary>Each batch of child controllers the host was told to add and remove, in order.</summary>
+        public List<KeyValuePair<List<ConfigurableDriverEntity>, List<string>>> SubControllerUpdates { get; } = new List<KeyValuePair<List<ConfigurableDriverEntity>, List<string>>>();
+
+        protected void UpdateSubControllers(IEnumerable<ConfigurableDriverEntity> toAdd, IEnumerable<string> toRemove)
+        {
+            var update = new KeyValuePair<List<ConfigurableDriverEntity>, List<string>>(new List<ConfigurableDriverEntity>(toAdd ?? new ConfigurableDriverEntity[0]), new List<string>(toRemove ?? new string[0]));
+            lock (SubControllerUpdates) SubControllerUpdates.Add(update);
+        }
+
+        /// <summary>A value holding a copy of the entries, as the host reads a dictionary property.</summary>
+        protected DriverEntityValue CreateValueForEntries<T>(IDictionary<string, T> entries)
+        {
+            return new DriverEntityValue(new Dictionary<string, T>(entries ?? new Dictionary<string, T>()), true);
+        }
 
         public virtual void Dispose() { }
     }

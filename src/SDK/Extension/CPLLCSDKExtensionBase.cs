@@ -54,6 +54,11 @@ namespace SOLNOTEC.SDK.Extension
         public bool _hasError;
 
         public Action<string> onConsole { get; set; }
+        /// <summary>The console handed to the parts the extension links, whatever its testing state.</summary>
+        public Action<string> toConsole { get { return onConsole; } }
+
+        /// <summary>The entity the host sees of this extension; a wrapper sets itself.</summary>
+        public ReflectedAttributeDriverEntity Entity { get; set; }
 
         public virtual void onException(string area, Exception ex)
         {
@@ -148,6 +153,62 @@ namespace SOLNOTEC.SDK.Extension
             {
                 Properties[key] = new SOLNOTECProperty<string>(this, key) { Value = string.Empty };
             }
+        }
+
+        /// <summary>Withdraws the page properties, for an extension the host shows natively.</summary>
+        public void removePropertiesUI()
+        {
+            foreach (var key in new[] { CPLLCSDKDeviceCore.stUIBody, "UIDisplay", CPLLCSDKDeviceCore.stDeviceStatusMessages,
+                CPLLCSDKDeviceButtonList.PROPERTY_UI_ICON, CPLLCSDKDeviceButtonList.PROPERTY_UI_LABEL, CPLLCSDKDeviceButtonList.PROPERTY_UI_TITLE,
+                CPLLCSDKDeviceButtonList.PROPERTY_UI_PANEL, CPLLCSDKDeviceButtonList.PROPERTY_UI_VISIBILITY })
+            {
+                Properties.Remove(key);
+            }
+        }
+
+        /// <summary>Publishes the current value of every property again, in one batch.</summary>
+        public void resendProperties()
+        {
+            using (PropertyChangeTracker.StartBatchedUpdate())
+            {
+                foreach (var property in new List<SOLNOTECPropertyBase>(Properties.Values))
+                {
+                    publishProperty(property.Key, SOLNOTECEntityConvert.toValue(property.Current, null));
+                }
+            }
+        }
+
+        /// <summary>Tells the host again that the extension is there: its licensed state, when it shows one.</summary>
+        public void resendOnline()
+        {
+            if (Properties.TryGetValue(CPLLCSDKDeviceSensorCore.pLicensed, out var licensed))
+            {
+                publishProperty(licensed.Key, SOLNOTECEntityConvert.toValue(licensed.Current, null));
+            }
+        }
+
+        /// <summary>Ends a configuration pass: the host gets the whole surface the pass built.</summary>
+        public void onEnd()
+        {
+            resendProperties();
+        }
+
+        /// <summary>Called when the device's state changed; a wrapper refreshes its backend.</summary>
+        public virtual void onUpdate() { }
+
+        /// <summary>Called when the extension's UI is to be built from scratch; a wrapper initialises its backend.</summary>
+        public virtual void onInitialize() { }
+
+        /// <summary>The licence was lost: the surface refreshes, and the backends refuse while unlicensed.</summary>
+        public virtual void onLicenseExpired()
+        {
+            onUpdate();
+        }
+
+        /// <summary>The licence holds: the surface refreshes with the device's state.</summary>
+        public virtual void onIsLicensed()
+        {
+            onUpdate();
         }
 
         internal void publishProperty(string key, DriverEntityValue? value)

@@ -153,7 +153,7 @@ namespace SOLNOTEC.SDK.Platform
         /// other kind. For example, occupancy gives textOn "Occupied" and textOff "Vacant", and
         /// water gives "Wet" and "Dry".
         /// </summary>
-        private static void getDefaultTexts(SOLNOTECSensorKind sensorKind, out string textOn, out string textOff)
+        internal static void getDefaultTexts(SOLNOTECSensorKind sensorKind, out string textOn, out string textOff)
         {
             switch (sensorKind)
             {

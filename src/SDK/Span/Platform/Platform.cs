@@ -46,6 +46,19 @@ namespace SOLNOTEC.SDK.Span.Platform
 		/// </summary>
 		private volatile int _try;
 
+		/// <summary>The panel link's passphrase item.</summary>
+		public const string regURL = "span-link";
+		/// <summary>Saved: the panel's credentials.</summary>
+		public const string tag = "span-token";
+		/// <summary>Saved: the address the credentials were obtained at.</summary>
+		public const string address = "span-address";
+		/// <summary>The address and port items that CPLLCIO.establishIP creates.</summary>
+		public const string ipAddress = CPLLCIO.cErrAddress;
+		public const string port = "ip-port";
+		/// <summary>Steps of other panel drivers that this one does not define.</summary>
+		public const string advanced = "advanced-configuration";
+		public const string count = "count-configuration";
+
 		/// <summary>
 		/// Constructor
 		/// </summary>
