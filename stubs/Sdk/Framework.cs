@@ -322,7 +322,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
     }
 
-    public abstract class ReflectedAttributeDriverEntity : BaseDriverEntity
+    public abstract class ReflectedAttributeDriverEntity : BaseDriverEntity, IDisposable
     {
         protected ReflectedAttributeDriverEntity(string controllerId) { ControllerId = controllerId; }
 
