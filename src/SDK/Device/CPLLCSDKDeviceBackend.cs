@@ -74,11 +74,14 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>The backend's own configuration items.</summary>
         protected virtual void addItems() { }
 
-        /// <summary>The licensed property, then the device's state.</summary>
+        /// <summary>The licensed property, then the device's state while licensed.</summary>
         public virtual void establishProperties()
         {
             establish(CPLLCSDKDeviceSensorCore.pLicensed, owner.isLicensed && device.isAvailable);
-            showState();
+            if (owner.isLicensed)
+            {
+                showState();
+            }
         }
 
         /// <summary>The device's commands as the entity's actions.</summary>

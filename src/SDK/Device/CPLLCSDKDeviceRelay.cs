@@ -22,7 +22,7 @@ namespace SOLNOTEC.SDK.Device
     /// Owns the extension objects and the custom-event list for a single relay device. It also
     /// shares the owner's Settings object and writes to it, for example to hasPin.
     /// </summary>
-    public class CPLLCSDKDeviceRelay : ICPLLCDevice, ICPLLCDeviceExtension
+    public class CPLLCSDKDeviceRelay : ICPLLCDevice, ICPLLCDeviceExtension, ICPLLCDevicePage
     {
         /// <summary>
         /// Returns the stored delegate only while the owner is in testing mode, or when there is no
@@ -91,6 +91,13 @@ namespace SOLNOTEC.SDK.Device
             {
                 onException?.Invoke("CPLLCSDKDeviceRelay: " + mDevice.Name + ": Content", e);
             }
+        }
+
+        /// <summary>Where the page's log lines and exceptions go, as a wrapper hands them over.</summary>
+        public void setOutput(Action<string> console, Action<string, Exception> exception)
+        {
+            onConsole = console;
+            onException = exception;
         }
 
         internal SOLNOTECRelayDevice GetDevice()

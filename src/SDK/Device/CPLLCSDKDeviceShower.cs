@@ -1,8 +1,9 @@
 /*
  * Presents a shower as a page: its mode, whether it runs, the water and target temperatures in the
  * scale the settings name (else the shower's own), the active preset and, with a timer, the time
- * left; starting (with a preset), stopping and the target temperature as actions. Started and
- * stopped events are told when the settings ask for events. Nothing changes while unlicensed.
+ * left; starting (with a preset), stopping and the target temperature as actions, held while a PIN
+ * lock is in force. Started and stopped events are told when the settings ask for events. Nothing
+ * changes while unlicensed.
  */
 using System;
 using SOLNOTEC.BaseClass;
@@ -27,11 +28,21 @@ namespace SOLNOTEC.SDK.Device
         public const string ceStopped = "ceShowerStopped";
 
         private readonly SOLNOTECShowerDevice shower;
+        private readonly CPLLCSDKExtensionUIPinCode extPin;
         private SOLNOTECChangeEvent runEvent;
 
         public CPLLCSDKDeviceShower(ICPLLCOwner owner, SOLNOTECShowerDevice device) : base(owner, device)
         {
             shower = device;
+            extPin = new CPLLCSDKExtensionUIPinCode(owner, device, owner.Settings, 20);
+        }
+
+        /// <summary>A command runs only while no PIN lock is in force; using the shower holds the lock open.</summary>
+        private bool unlocked()
+        {
+            if (extPin.hasPinCode) return false;
+            extPin.timerExtend();
+            return true;
         }
 
         private bool celsius { get { return Settings.isCelsius(!shower.useFahrenheit); } }
@@ -53,37 +64,54 @@ namespace SOLNOTEC.SDK.Device
         public void RetrieveAttributes()
         {
             log("RetrieveAttributes");
-            Settings.hasPin = Settings.promptPin && owner.nd.getString(CPLLCIO.cPin_Code) != string.Empty;
+            extPin.retrieveAttributes();
+            Settings.hasPin = extPin.hasPinCode;
         }
 
         protected override void addItems()
         {
-            if (Settings.promptPin)
-            {
-                owner.nd.addString(CPLLCIO.cPin_Code, "PIN Code", "A code asked before the shower is used", string.Empty, false);
-            }
+            extPin.establishAttributes();
         }
 
         public override void establishProperties()
         {
             owner.Base.establishPropertiesUI();
             owner.Base.establishPropertiesMain();
+            extPin.establishProperties();
             base.establishProperties();
+        }
+
+        public override void Link()
+        {
+            extPin.onConsole = onConsole;
+            extPin.onException = onException;
+            extPin.onPinLocked = () => Settings.hasPin = extPin.hasPinCode;
+            extPin.onPinUnLocked = () => Settings.hasPin = extPin.hasPinCode;
+            extPin.Link(Settings.isTesting);
+            base.Link();
+        }
+
+        public override void Dispose()
+        {
+            extPin.Dispose();
+            base.Dispose();
         }
 
         public override void establishActions()
         {
             log("Actions");
+            extPin.establishActions();
             if (!Settings.hasActions) { return; }
             SOLNOTECAction.SQ(owner, aOn, parPreset).onExecuted = (args, data) =>
             {
                 int preset = shower.activePreset < 0 ? 0 : shower.activePreset;
                 if (data != null && data.TryGetValue(parPreset, out var value) && value.TryGetValue(out long chosen)) preset = (int)chosen;
-                if (shower.isAvailable) shower.setOn(preset);
+                if (shower.isAvailable && unlocked()) shower.setOn(preset);
             };
-            command(aOff, shower.setOff);
+            command(aOff, () => { if (unlocked()) shower.setOff(); });
             command(aTarget, parTemperature, (double t) =>
             {
+                if (!unlocked()) return;
                 double wanted = own(t);
                 shower.setTargetTemp(Math.Max(shower.targetTemp.min, Math.Min(shower.targetTemp.max, wanted)));
             });
@@ -92,6 +120,7 @@ namespace SOLNOTEC.SDK.Device
         public void establishEvents()
         {
             log("Events");
+            extPin.establishEvents();
             if (Settings.hasEvents && runEvent == null)
             {
                 runEvent = new SOLNOTECChangeEvent(owner, ceStarted, "Started", ceStopped, "Stopped");
@@ -130,7 +159,8 @@ namespace SOLNOTEC.SDK.Device
             {
                 set("CoverType", Settings.coverType);
                 set(CPLLCSDKDeviceCore.stUIBody, CPLLCSDKUIX.uiHeader(Settings.hasHome, Settings.hasRoom, Settings.hasClick, Settings.hasTileOnly, Settings.hasPin)
-                    + CPLLCSDKUIX.uiPageBegin("DeviceError") + CPLLCSDKUIX.uiPageEnd() + CPLLCSDKUIX.uiFooter());
+                    + CPLLCSDKUIX.uiPageBegin("DeviceError") + extPin.createUI(15) + CPLLCSDKUIX.uiPageEnd() + CPLLCSDKUIX.uiFooter());
+                extPin.initializeUI();
             }
             owner.isInitialized = true;
         }

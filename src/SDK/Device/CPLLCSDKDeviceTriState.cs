@@ -99,14 +99,15 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
-        /// <summary>The state in the settings' texts: open, closed, or unknown while the device is unavailable or has not told it.</summary>
+        /// <summary>The state in the settings' texts (Open or Closed where they give none), or unknown while the device is unavailable or has not told it.</summary>
         protected string stateText()
         {
             if (!shade.isAvailable || shade.state == SOLNOTECMoveState.cUnknown)
             {
                 return "Unknown";
             }
-            return shade.state == SOLNOTECMoveState.cOpen ? Settings.textOpen : Settings.textClose;
+            string text = shade.state == SOLNOTECMoveState.cOpen ? Settings.textOpen : Settings.textClose;
+            return string.IsNullOrEmpty(text) ? shade.state == SOLNOTECMoveState.cOpen ? "Open" : "Closed" : text;
         }
 
         protected override void showState()
