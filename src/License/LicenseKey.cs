@@ -25,6 +25,8 @@ namespace SOLNOTEC.License
 		public LicenseKey(Assembly assembly, int seconds)
 		{
 			polling							= new SOLNOTECPolling();
+			// Its own, not the platform being built: only this key's Dispose ends the re-check.
+			polling.scope					= this;
 			polling.lowPriority				= true;
 			polling.onTimedout				= check;
 			polling.onException				= (where, ex) => SOLNOTECLicenseFiles.onException?.Invoke(where, ex);

@@ -38,6 +38,7 @@ class TestPlatform : CPLLCSDKPlatform
     }
 
     public void EndBatch() => onEnd();
+    public IPlatformExtension Paired(SOLNOTECBaseDevice device) => pairedDevice(device);
     public void Updated(SOLNOTECBaseDevice device) => onUpdate(device);
     public bool SerialStep(Apply action, string step) => isSerialStep(action, step);
     public bool SetChannel() => setSerialChannel();

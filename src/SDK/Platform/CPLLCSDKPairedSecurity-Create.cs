@@ -1,7 +1,8 @@
 /*
  * Builds a paired security device: the wrapper's fields, then the native model when native is
  * chosen and a model factory is given, else the page the page factory makes, with its
- * configuration.
+ * configuration. When the installer switches native security, the platform rebuilds it through
+ * remake.
  */
 using System;
 using SOLNOTEC.SDK.Definitions;
@@ -17,6 +18,8 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
             disposeWrapper = () => { (getModel() as IDisposable)?.Dispose(); (getPage() as IDisposable)?.Dispose(); };
+            // Rebuilt with the platform's native choice of the time.
+            remake = debugging => new CPLLCSDKPairedSecurity(owner, device, native, page, debugging);
             _module = "Paired.Security";
             isTesting = testing;
             Settings.isTesting = testing;

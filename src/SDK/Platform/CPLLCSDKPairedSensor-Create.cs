@@ -3,7 +3,8 @@
  * kind's own where none are given; on is shown with the close text, off with the open text, as the
  * readings page shows them). With native chosen it is configured as a native sensor; otherwise the
  * readings page is built with its attributes and properties, and the caller's display texts and
- * extra attributes are handed on.
+ * extra attributes are handed on. When the installer switches native sensors, the platform
+ * rebuilds it through remake.
  */
 using System;
 using System.Collections.Generic;
@@ -23,6 +24,8 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
             disposeWrapper = () => getReadings()?.Dispose();
+            // Rebuilt as it was asked for, with the platform's native choice of the time.
+            remake = debugging => new CPLLCSDKPairedSensor(owner, device, debugging, kind, textOn, textOff, type, iconOn, iconOff, display, addAttributes);
             _module = "Paired.Sensor";
             isTesting = testing;
             Settings.isTesting = testing;
