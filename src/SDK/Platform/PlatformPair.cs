@@ -54,9 +54,9 @@ namespace SOLNOTEC.SDK.Platform
         )
         {
             // The domain is appended unchanged. For example, "Switch" gives
-            // SOLNOTEC.SDK.Loads.CPLLCSDKPairedSwitch, so the spelling and case must match the
+            // SOLNOTEC.SDK.Platform.CPLLCSDKPairedSwitch, so the spelling and case must match the
             // class name exactly.
-            string refString = "SOLNOTEC.SDK.Loads.CPLLCSDKPaired"+ domain;
+            string refString = "SOLNOTEC.SDK.Platform.CPLLCSDKPaired"+ domain;
             // Without an assembly name, Type.GetType only searches the calling assembly and
             // mscorlib, which is why the assembly scan below is the fallback.
             Type objectType = Type.GetType(refString);
