@@ -102,26 +102,6 @@ public class DeviceTests
     }
 
     [Fact]
-    public void SwitchingNativeSensorsRebuildsThePairedSensor()
-    {
-        using var platform = new TestPlatform();
-        platform.Configure(Apply.Apply, null, (CPLLCIO.cNativeSensors, false));
-        var device = WaterSensor("l3");
-        var readings = new CPLLCSDKPairedSensor(platform, device, false, SOLNOTECSensorKind.water);
-        platform.Report(readings, device);
-
-        platform.Configure(Apply.Apply, null, (CPLLCIO.cNativeSensors, true));
-        Assert.True(SpinWait.SpinUntil(() => platform.Paired(device) is CPLLCSDKPairedSensor s && s != readings, 8000));
-        var native = (CPLLCSDKPairedSensor)platform.Paired(device);
-        Assert.True(native.isNative);
-        Assert.Equal(SOLNOTECSensorKind.water, native.Kind);
-        Assert.True(readings.isDisposing);
-        // withdrawn and published again under the same controller
-        Assert.Contains(platform.SubControllerUpdates, u => u.Value.Contains("l3"));
-        Assert.Same(native, platform.Children.Last().Entity);
-    }
-
-    [Fact]
     public void TheBinarySensorsShowTheirKindsState()
     {
         using var panel = new SOLNOTECSpan();

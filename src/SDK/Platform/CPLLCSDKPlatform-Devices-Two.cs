@@ -480,7 +480,7 @@ namespace SOLNOTEC.SDK.Platform
 						pairedExtension		= r(this.IsDebugging());
 					}
 					pairedBaseDevice		= d;
-					u						= DeviceUxCategory.Outlet;
+					u						= pairedExtension.UxCategory;
 				}
 				// The old extension is disposed before the new one is paired, and replacing is
 				// true because UnpairDevice reserved the ID.
