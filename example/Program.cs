@@ -78,6 +78,7 @@ public static class Example
 	private static string Entries(DriverEntityValue? value)
 	{
 		if (value == null || !value.Value.TryGetValue(out IDictionary entries)) return " = " + value;
+		if (entries.Count == 0) return " (no devices)";
 		return string.Concat(entries.Keys.Cast<object>().Select(k => "\n  " + k + ": " + string.Join(", ",
 			entries[k].GetType().GetProperties().Select(p => p.Name + "=" + p.GetValue(entries[k])))));
 	}
