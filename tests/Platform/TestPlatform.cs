@@ -51,7 +51,7 @@ class TestPlatform : CPLLCSDKPlatform
     }
 
     public ConfigurationItemErrors Configure(Apply action, string step, params (string id, object value)[] values)
-        => ConfigurationController.ApplyValues(action, step, values.ToDictionary(v => v.id, v => Value(v.value)));
+        => ConfigurationController.ApplyValues(action, step, values.ToDictionary(v => v.id, v => FrameworkDriver.Value(v.value)));
 
     /// <summary>The child entities the host was told to add, in order.</summary>
     public List<ConfigurableDriverEntity> Children => SubControllerUpdates.SelectMany(u => u.Key).ToList();
@@ -63,29 +63,19 @@ class TestPlatform : CPLLCSDKPlatform
         return devices;
     }
 
-    public static DriverEntityValue? Value(object value) => value switch
-    {
-        null => null,
-        string s => new DriverEntityValue(s),
-        bool b => new DriverEntityValue(b),
-        int i => new DriverEntityValue((long)i),
-        long l => new DriverEntityValue(l),
-        double d => new DriverEntityValue(d),
-        _ => throw new ArgumentException("value"),
-    };
 }
 
 static class ChildHost
 {
     /// <summary>The host applies a child's configuration, as it does for each child it is handed.</summary>
     public static ConfigurationItemErrors Configure(this ConfigurableDriverEntity child, params (string id, object value)[] values)
-        => child.ConfigurationController.ApplyValues(Apply.Apply, null, values.ToDictionary(v => v.id, v => TestPlatform.Value(v.value)));
+        => child.ConfigurationController.ApplyValues(Apply.Apply, null, values.ToDictionary(v => v.id, v => FrameworkDriver.Value(v.value)));
 
     /// <summary>The host runs a child's action, with one parameter when given.</summary>
     public static bool Run(this CPLLCSDKPlatformExtension child, string action, string parameter = null, object value = null)
     {
         var data = new Dictionary<string, DriverEntityValue>();
-        if (parameter != null) data[parameter] = TestPlatform.Value(value).Value;
+        if (parameter != null) data[parameter] = FrameworkDriver.Value(value).Value;
         return child.Actions[action].Execute(null, data);
     }
 

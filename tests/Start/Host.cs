@@ -34,7 +34,7 @@ static class Host
         => (SOLNOTECSpan)typeof(SpanPlatform).GetField("_span", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(root.Entity);
 
     public static ConfigurationItemErrors Apply(this ConfigurableDriverEntity root, Apply action, string step, params (string id, object value)[] values)
-        => root.ConfigurationController.ApplyValues(action, step, values.ToDictionary(v => v.id, v => TestPlatform.Value(v.value)));
+        => root.ConfigurationController.ApplyValues(action, step, values.ToDictionary(v => v.id, v => FrameworkDriver.Value(v.value)));
 
     /// <summary>One batch of devices, as the panel client announces them.</summary>
     public static void Announce(this ConfigurableDriverEntity root, params SOLNOTECBaseDevice[] devices)
