@@ -2,7 +2,7 @@
  * Decides whether the driver is licensed on this controller. A licence entry (a file name in the
  * licence folders, see SOLNOTECLicenseFiles) licenses the driver when its SKU is the driver's
  * licence ID, the site SKU or a bundle's SKU, and its key is the machine-bound key of that SKU
- * (SOLNOTECLicenseKey.getKey with this controller's MAC), or when it is a free entry for the ID.
+ * (SOLNOTECLicenseKey.getKey with this controller's MAC).
  * An entered access code that is the machine-bound key of the ID licenses it too, and is kept as
  * an entry. Nothing else does: without a valid entry the driver is unlicensed. The decision is
  * made again every `seconds` and on every applied key, and onLicensed is raised on each change.
@@ -65,10 +65,6 @@ namespace SOLNOTEC.License
 			if (!entry.isEntry)
 			{
 				return false;
-			}
-			if (entry.sku == id && SOLNOTECLicenseFiles.isFree(entry))
-			{
-				return true;
 			}
 			bool							forID				= entry.sku == id || entry.sku == SOLNOTECLicensePaths.cSiteSku || SOLNOTECLicenseFiles.bundleOfSku(entry.sku) != String.Empty;
 			return forID && entry.key != String.Empty && entry.key == machineKey(entry.sku);

@@ -104,7 +104,7 @@ namespace SOLNOTEC.Support
                 string u = (url ?? string.Empty).Replace("wss://", "https://").Replace("ws://", "http://").TrimEnd('/');
                 if (!u.Contains("/socket.io")) u += "/socket.io";
                 // v4: EIO=4&transport=websocket, v3: EIO=3&transport=websocket
-                u += "/" + (u.Contains("?") ? "&" : "?") + "EIO=" + (this.engineIO == 3 ? 3 : 4) + "&transport=websocket";
+                u += (u.Contains("?") ? "&" : "/?") + "EIO=" + (this.engineIO == 3 ? 3 : 4) + "&transport=websocket";
 
                 // Every per-connection value is reset, so a relink starts with no readiness and no
                 // pending acks, and uses the default 45 s heartbeat until a handshake arrives.

@@ -91,9 +91,11 @@ namespace SOLNOTEC.Support
         {
             // Multiline makes ^ and $ work per line, so the first line that starts with the name
             // and a colon matches; "ST" does not match "STATUS:", because the colon must follow at
-            // once. The '.' stops at \n but takes the \r of CRLF, which the Trim below removes.
+            // once. The space after the colon is spaces and tabs only, so an empty value ("EXT:")
+            // gives "", not the next line. The '.' stops at \n but takes the \r of CRLF, which the
+            // Trim below removes.
             // Example: "USN: uuid:abc::upnp:rootdevice\r" gives uuid:abc::upnp:rootdevice.
-            var m = Regex.Match(this.Reply, @".*^" + Regex.Escape(name) + @":\s*(.*?)\n?$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            var m = Regex.Match(this.Reply, @".*^" + Regex.Escape(name) + @":[ \t]*(.*?)\n?$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             if (!m.Success) return string.Empty;
             return m.Groups[1].Value.Trim();
         }

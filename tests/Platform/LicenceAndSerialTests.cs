@@ -46,6 +46,29 @@ public class LicenceAndSerialTests
     }
 
     [Fact]
+    public void AFreeEntryForTheDriversIdLicensesNothing()
+    {
+        using var platform = new TestPlatform();
+        var license = platform.GetLicense();
+        int raised = 0;
+        var told = license.onLicensed;
+        license.onLicensed = () => { raised++; told(); };
+        string free = SOLNOTECLicenseFiles.freeName(platform.GetLicenseId());
+        SOLNOTECLicenseFiles.writeFlag(SOLNOTECLicensePaths.cRoot, free);
+        try
+        {
+            // every apply decides the licence again
+            Assert.Null(platform.Configure(Apply.Apply, null));
+            Assert.False(license.isLicensed);
+            Assert.Equal(0, raised);
+        }
+        finally
+        {
+            SOLNOTECLicenseFiles.delete(SOLNOTECLicensePaths.cRoot, free);
+        }
+    }
+
+    [Fact]
     public void TheSerialStepSetsTheChannelAndCarriesDataBothWays()
     {
         using var platform = new TestPlatform(serial: true);

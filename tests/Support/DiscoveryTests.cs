@@ -29,7 +29,7 @@ public class DiscoveryTests
                         var text = Encoding.ASCII.GetString(r.Buffer);
                         if (!text.StartsWith("M-SEARCH") || !text.Contains("ST: urn:test:device:panel:1")) continue;
                         Interlocked.Increment(ref searches);
-                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=60\r\nST: urn:test:device:panel:1\r\nUSN: uuid:panel-1::urn:test:device:panel:1\r\nLOCATION: http://127.0.0.1:8080/desc.xml\r\nSERVER: Linux/6 UPnP/1.1 Panel/1\r\n\r\n");
+                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=60\r\nST: urn:test:device:panel:1\r\nUSN: uuid:panel-1::urn:test:device:panel:1\r\nEXT:\r\nLOCATION: http://127.0.0.1:8080/desc.xml\r\nSERVER: Linux/6 UPnP/1.1 Panel/1\r\n\r\n");
                         await responder.SendAsync(reply, r.RemoteEndPoint);
                     }
                 }
@@ -49,6 +49,7 @@ public class DiscoveryTests
         Assert.Equal("http://127.0.0.1:8080/desc.xml", device.Location);
         Assert.Equal("Linux/6 UPnP/1.1 Panel/1", device.Server);
         Assert.Equal("max-age=60", device.Header("cache-control"));
+        Assert.Equal("", device.Header("EXT"));
     }
 
     [Fact]

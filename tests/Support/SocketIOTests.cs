@@ -50,4 +50,19 @@ public class SocketIOTests
         Assert.False(io.Emit("echo", "late"));
         lock (events) Assert.Single(events, e => e.StartsWith("closed"));
     }
+
+    [Fact]
+    public void AQueryInTheUrlArrivesUnchanged()
+    {
+        int port = Peer.FreePort();
+        using var server = new Peer.Daemon("node", $"server.js {port}", Path.Combine(Peer.Root, "tests", "Support", "socketio"));
+        Assert.True(server.WaitFor("listening"), server.Log);
+        JArray welcome = null;
+        using var io = new SOLNOTECSocketIO();
+        io.onEvent = (name, args) => { if (name == "welcome") welcome = args; };
+        io.Link($"ws://127.0.0.1:{port}/socket.io/?room=5", "tok123");
+        io.Open();
+        Assert.True(Peer.Until(() => welcome != null), server.Log);
+        Assert.Equal("5", (string)welcome[0]["room"]);
+    }
 }
