@@ -89,7 +89,7 @@ internal sealed class BatterySyncHandler
                 return;
             }
             this.changeEvent = new SOLNOTECChangeEvent(this.owner, StringTable.Get(1434040385), StringTable.Get(1434040426), StringTable.Get(1434040414), StringTable.Get(1434040440));
-            this.changeEvent.onConsole = this.onConsole;
+            this.changeEvent.onConsole = this.GetConsole();
             this.changeEvent.onException = this.ExceptionSink;
         } catch (Exception ex) {
             this.ExceptionSink?.Invoke(StringTable.Get(1434040325) + this.relay?.Name + StringTable.Get(1434039048), ex);

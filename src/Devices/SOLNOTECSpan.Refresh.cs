@@ -32,7 +32,7 @@ namespace SOLNOTEC.Devices
         {
             SpanSensor sensor = device as SpanSensor;
             // Devices that are not sensors always pass; for a sensor, TrySend decides, and a
-            // sensor held back is found later by onRefresh through HasPending.
+            // sensor held back is found later by onRefresh through TryFlushPending.
             return sensor == null || sensor.TrySend();
         }
         //
@@ -55,7 +55,8 @@ namespace SOLNOTEC.Devices
                     // Copied under SpanLock, so the updates run without holding it.
                     sensors = SensorMap.Values.ToList();//#
                 }
-                foreach (SpanSensor s in sensors.Where(x => x.HasPending()))//#
+                // TryFlushPending passes a held update once its interval is over and marks it sent.
+                foreach (SpanSensor s in sensors.Where(x => x.TryFlushPending()))//#
                 {
                     onUpdate?.Invoke(s);//#
                 }

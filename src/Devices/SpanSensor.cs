@@ -96,8 +96,9 @@ namespace SOLNOTEC.Devices
 			{
 				double							value		= Math.Round(amperage.Value, 1);
 				// Starting from 1.0 A, a reading of 1.1 A is ignored and 1.2 A is stored. Any move
-				// from or to 0.0 A is stored regardless of size.
-				if (!powerMeter.amperageReported || ((value == 0.0) != (powerMeter.amperage == 0.0)) || Math.Abs(value - powerMeter.amperage) >= 0.2)
+				// from or to 0.0 A is stored regardless of size. The step is rounded as the values are,
+				// since 1.2 - 1.0 comes to just under 0.2 in binary floating point.
+				if (!powerMeter.amperageReported || ((value == 0.0) != (powerMeter.amperage == 0.0)) || Math.Round(Math.Abs(value - powerMeter.amperage), 1) >= 0.2)
 				{
 					notify				= true;
 					powerMeter.amperage	= value;

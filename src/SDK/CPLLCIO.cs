@@ -533,6 +533,8 @@ namespace SOLNOTEC.SDK
             ConfigurationItemDefinition passWord = this.addString(cErrToken, "Pass Word", "Pass Word", password, pword);
             if (userName != null) userName.Required = loginRequired;
             if (passWord != null) passWord.Required = loginRequired;
+            // The password shows masked, as a secret.
+            if (passWord != null) passWord.Masked = true;
             // Registers the username and token fields as targets of the combined login error kind,
             // so a login error is shown on both.
             this.errorsOn($"{cErrLogin}-or-{cErrToken}", "username", cErrToken);
@@ -763,8 +765,8 @@ namespace SOLNOTEC.SDK
         public void addPollingSeconds(int seconds, int min, int max, string? secondsHelp = null, string? secondsId = null)
         {
             onConsole?.Invoke($"*** SOLNOTECPortableObject.addPollingSeconds {seconds} {min} {max} {secondsId}");
-            // Kept as a fallback: getPollingSeconds returns this value whenever the configured
-            // seconds come to zero or less.
+            // Kept as a fallback: getPollingSeconds returns this value while polling is enabled
+            // and no seconds item is declared under the id it reads.
             devicePollingSeconds = seconds;
             this.addNumber(secondsId ?? CPLLCIO.cPollingSeconds, $"Polling Seconds", secondsHelp ?? $"Polling interval in seconds: 0=Off", seconds, min, max, false);
         }
@@ -774,9 +776,9 @@ namespace SOLNOTEC.SDK
             // value decides.
             var enabled = (!attrs.ContainsKey(cPolling)) || this.getBool(CPLLCIO.cPolling);
             var seconds = (enabled) ? (int)this.getLong(secondsId ?? CPLLCIO.cPollingSeconds) : 0;
-            // For example, with polling disabled and devicePollingSeconds 30, seconds is first 0
-            // and then 30. The fallback therefore also applies when polling is switched off.
-            if (seconds <= 0 && devicePollingSeconds > 0) seconds = devicePollingSeconds; // stored setting 
+            // For example, with polling disabled, or the seconds item set to 0, the result is 0
+            // (off) whatever devicePollingSeconds holds.
+            if (enabled && seconds <= 0 && devicePollingSeconds > 0 && !attrs.ContainsKey(secondsId ?? CPLLCIO.cPollingSeconds)) seconds = devicePollingSeconds; // stored setting 
             onConsole?.Invoke($"*** getPollingSeconds {enabled}={seconds}");
             // Negative configured seconds with no fallback come back as 0.
             return Math.Max(0, seconds);
@@ -1048,6 +1050,8 @@ namespace SOLNOTEC.SDK
             if (!attrs.ContainsKey(key))
             {
                 this.addData<T>(key, value);
+                // addData registers the attribute without a value, so the default is assigned here.
+                ((SOLNOTECAttribute<T>)attrs[key]).Value = value;
             }
         }
 
@@ -1445,7 +1449,7 @@ namespace SOLNOTEC.SDK
         {
             // The persistent flag also sets Required, so a serial item is required exactly when it
             // is persistent.
-            attrs[id] = new SOLNOTECAttribute<long>(id);
+            attrs[id] = new SOLNOTECAttribute<long>(id) { Value = value, Changed = false };
             var item = new ConfigurationItemDefinition
             {
                 Id = id,
@@ -1466,7 +1470,7 @@ namespace SOLNOTEC.SDK
         ConfigurationItemDefinition addSerial(string id, string title, string value, string usage, bool persistent, bool readOnly, string[] choices)
         {
             // The string overload keeps the value text unchanged and uses the text value type.
-            attrs[id] = new SOLNOTECAttribute<string>(id);
+            attrs[id] = new SOLNOTECAttribute<string>(id) { Value = value ?? string.Empty, Changed = false };
             var item = new ConfigurationItemDefinition
             {
                 Id = id,

@@ -65,6 +65,14 @@ public class ButtonListTests
         Assert.Equal(new[] { 1, 1 }, device.Pressed);
 
         Assert.Throws<ArgumentException>(() => new CPLLCSDKDeviceButtonList(driver, device, " "));
+        // a part that fails to build fails the construction; no half-built list comes back
+        Assert.Throws<InvalidOperationException>(() => new NoList(driver, device));
+    }
+
+    class NoList : CPLLCSDKDeviceButtonList
+    {
+        public NoList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device) : base(owner, device, "scene") { }
+        protected override SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number) => throw new InvalidOperationException("no list");
     }
 
     [Fact]

@@ -170,6 +170,8 @@ public class ConfigurationTests
         Assert.Equal(new[] { "ipaddress", "username", "token", "User Name", "Pass Word" }, errors.Keys);
         Assert.Equal(errors["username"], errors["Pass Word"]);
         Assert.NotEqual(errors["ipaddress"], errors["username"]);
+        // the login's password shows masked
+        Assert.True(io.Args.Definition.Items.Single(i => i.Id == "token").Masked);
 
         // the first message for a key wins; without targets the kind is the key
         var other = new Dictionary<string, string> { ["ipaddress"] = "mine" };

@@ -55,6 +55,11 @@ public class RelayTests
         Assert.Equal(2, relay.Commands.Count);
         Assert.Contains("ToggleOn", driver.RaisedEvents);
         Assert.Contains("toggle", driver.Prop<string>("UIUserInterface"));
+
+        // an unavailable relay is not commanded
+        relay.isAvailable = false;
+        driver.Run("Toggle", "state", false);
+        Assert.Equal(2, relay.Commands.Count);
     }
 
     [Fact]
@@ -94,6 +99,9 @@ public class RelayTests
         Assert.DoesNotContain("toggle", driver.Prop<string>("UIUserInterface"));
         Assert.False(entity.deviceEvent("Gate #2"));
         Assert.Contains("EnableDisableDisabled", driver.RaisedEvents);
+        // the host's action no longer reaches the relay
+        driver.Run("Toggle", "state", true);
+        Assert.Empty(relay.Commands);
         // the switch is kept as a saved value
         Assert.Contains(driver.ConfigurationController.SentValues.SelectMany(b => b), v => v.Key == "EnableDisable.enabled" && v.Value.ToString() == "False");
 
@@ -101,6 +109,8 @@ public class RelayTests
         Assert.Equal(string.Empty, driver.Prop<string>("CapType"));
         Assert.Equal(page, driver.Prop<string>("UIUserInterface"));
         Assert.True(entity.deviceEvent("Gate #2"));
+        driver.Run("Toggle", "state", true);
+        Assert.Equal(new[] { "close" }, relay.Commands);
     }
 
     [Fact]

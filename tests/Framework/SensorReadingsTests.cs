@@ -95,6 +95,30 @@ public class SensorReadingsTests
     }
 
     [Fact]
+    public void EachThresholdRuleRaisesEventsOfItsOwn()
+    {
+        var sensor = new Sensor { hasTemperature = true, isCelsius = true, temperature = 25, hasHumidity = true, humidity = 40,
+            powerMeter = new SOLNOTECPowerMeter { hasPower = true, power = 100 }, airQuality = new SOLNOTECAirQuality { hasCarbonDioxide = true, carbonDioxide = 900 } };
+        var (driver, entity) = Build(sensor, SOLNOTECSensorKind.contactClosure);
+        driver.Configure((CPLLCSDKDeviceCore.stUnitsTemperature, CPLLCSDKDeviceCore.pUnitTemperatureCelsius), (CPLLCSDKDeviceSensorReadings.stTemperature, "20"),
+            (CPLLCSDKDeviceSensorReadings.stHumidity, "50"), ("stSensorPower", "50"), (CPLLCSDKDeviceSensorCore.stCo2Index, "1000"));
+        // the state event keeps its own labels
+        Assert.Equal("Door Open", driver.Events[CPLLCSDKDeviceSensorReadings.ceStateOff].DisplayName);
+        // 25 °C above 20, 40 % below 50, 100 W above 50, 900 ppm not above 1000
+        Assert.Subset(driver.RaisedEvents.ToHashSet(), new HashSet<string> { CPLLCSDKDeviceSensorReadings.ceStateOff,
+            CPLLCSDKDeviceSensorReadings.ioTemperatureHigh, CPLLCSDKDeviceSensorReadings.ceTemperatureBelow, CPLLCSDKDeviceSensorReadings.ceHumidityAbove,
+            CPLLCSDKDeviceSensorReadings.ioHumidityLow, CPLLCSDKDeviceSensorReadings.ioPowerRunning, CPLLCSDKDeviceSensorReadings.ceCo2Above });
+
+        sensor.airQuality.carbonDioxide = 1200;
+        entity.update();
+        Assert.Equal(CPLLCSDKDeviceSensorReadings.ioCo2High, driver.RaisedEvents.Last());
+        // below 20: the above rule turns off and the below rule on
+        sensor.temperature = 15;
+        entity.update();
+        Assert.Equal(new[] { CPLLCSDKDeviceSensorReadings.ceTemperatureAbove, CPLLCSDKDeviceSensorReadings.ioTemperatureLow }, driver.RaisedEvents.TakeLast(2));
+    }
+
+    [Fact]
     public void BatteryPercentageAndLowBattery()
     {
         var sensor = new Sensor { hasBatteryLevel = true };

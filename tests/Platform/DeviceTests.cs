@@ -83,13 +83,16 @@ public class DeviceTests
     {
         using var platform = new TestPlatform();
         var device = WaterSensor("l2");
-        var sensor = new CPLLCSDKPairedSensor(platform, device, false, SOLNOTECSensorKind.water);
+        // the driver's own text for the wet state, shown on an item it adds
+        var sensor = new CPLLCSDKPairedSensor(platform, device, false, SOLNOTECSensorKind.water,
+            display: new[] { KeyValuePair.Create("Wet", "Leak") }, addAttributes: s => s.nd.addDisplay("paired.on.text", "Wet", "Wet text", ""));
         CPLLCSDKPairedSensor applied = null;
         sensor.onApplied = s => applied = s;
         platform.Report(sensor, device);
         Assert.False(sensor.isNative);
         Assert.Null(platform.Children.Single().Configure());
         Assert.Same(sensor, applied);
+        Assert.Equal("Leak", sensor.ConfigurationController.SentValues.SelectMany(b => b).Last(v => v.Key == "paired.on.text").Value.ToString());
 
         sensor.onLicenseStateChanged(true);
         device.isOn = true;
@@ -171,5 +174,16 @@ public class DeviceTests
         Assert.False(native.Properties.ContainsKey(CPLLCSDKDeviceSensorCore.pState));
         native.onLicenseStateChanged(true);
         Assert.True(native.Prop<bool>(CPLLCSDKDeviceSensorCore.pState));
+
+        // native chosen, but the factory makes no model for this device: its page serves it
+        var third = new TestRelay("a3");
+        var fallback = new CPLLCSDKPairedSecurity(platform, third, o => null, page, false, true);
+        platform.Report(fallback, third);
+        Assert.False(fallback.isNative);
+        Assert.Null(platform.Children.Last().Configure());
+        fallback.onLicenseStateChanged(true);
+        Assert.True(fallback.Run("Toggle", "state", true));
+        // (the page factory here builds its relay on the first device)
+        Assert.Equal(new[] { "close", "close" }, armed.Commands);
     }
 }

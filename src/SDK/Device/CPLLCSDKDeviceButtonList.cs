@@ -22,8 +22,9 @@ namespace SOLNOTEC.SDK.Device
     public partial class CPLLCSDKDeviceButtonList : ICPLLCDevice, ICPLLCDeviceExtension, IDisposable
     {
         /// <summary>
-        /// Throws only for a blank item, before anything is built; any later failure while building
-        /// the parts is caught and reported through onException instead of escaping.
+        /// Throws for a blank item, before anything is built. A later failure while building the
+        /// parts is reported through onException, which no caller can have set yet, and thrown
+        /// again, so no half-built list is returned.
         /// </summary>
         public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10)
         {
@@ -55,6 +56,7 @@ namespace SOLNOTEC.SDK.Device
             catch (Exception e)
             {
                 onException?.Invoke(METHOD_CONSTRUCTOR + device_.Name + DEVICE_FAILED_BUTTON_LIST, e);
+                throw;
             }
         }
 
@@ -636,6 +638,11 @@ namespace SOLNOTEC.SDK.Device
             if (String.IsNullOrEmpty(label))
             {
                 label = label_;
+            }
+            // While the switch is off, the label and title keep the disabled text.
+            if (enableDisable_?.State == false)
+            {
+                label = SAVE_UI_DISABLED;
             }
 
             onConsole?.Invoke(METHOD_CONSTRUCTOR + device_.Name + METHOD_UI_ICON + icon + METHOD_UI_LABEL + label);

@@ -682,13 +682,14 @@ namespace SOLNOTEC.SDK.Device
         }
 
         /// <summary>
-        /// Drives the relay only when Settings.isDevice is true. A toggle value of true sends
-        /// setClose and false sends setOpen, so "on" means closed.
+        /// Drives the relay only when Settings.isDevice is true and, as for deviceEvent, the owner
+        /// is licensed and enabled, the switch is not off and the device is available. A toggle
+        /// value of true sends setClose and false sends setOpen, so "on" means closed.
         /// </summary>
         private void extToggle_valueChanged(bool b)
         {
             onConsole?.Invoke(string.Format("{0}{1}: State: {2}: hasDevice {3}", "CPLLCSDKDeviceRelay: ", mDevice.Name, b, Settings.isDevice));
-            if (!Settings.isDevice) { return; }
+            if (!Settings.isDevice || !ownerExtension.isLicensed || !ownerExtension.isEnabled || extEnableDisable?.State == false || !mDevice.isAvailable) { return; }
             if (b)
             {
                 mDevice.setClose();

@@ -25,14 +25,22 @@ namespace SOLNOTEC.SDK.Device
     {
         /// <summary>
         /// The st keys name the threshold string attributes. The io and ce names serve as
-        /// change-event names and labels in the descriptor table and in establishEvents, where
-        /// ceStateOn and ceStateOff also name the on/off state event.
+        /// change-event names and labels in the descriptor table, each rule with names of its own,
+        /// and ceStateOn and ceStateOff name the on/off state event in establishEvents.
         /// </summary>
         public const string stTemperature = "stSensorTemperature";                   // string  -  instance.d
         public const string stHumidity = "stSensorHumidity";                         // string  -  instance.d
         public const string stState = "stSensorState";                               // string  -  instance.d
         public const string ceStateOn = "ceSensorStateOn";                           // changeevent
         public const string ceStateOff = "ceSensorStateOff";                         // changeevent
+        public const string ioTemperatureHigh = "temperatureHigh";                   // bool  -  input.d
+        public const string ioTemperatureLow = "temperatureLow";                     // bool  -  input.d
+        public const string ceTemperatureAbove = "ceSensorTemperatureAbove";         // changeevent
+        public const string ceTemperatureBelow = "ceSensorTemperatureBelow";         // changeevent
+        public const string ioHumidityHigh = "humidityHigh";                         // bool  -  input.d
+        public const string ioHumidityLow = "humidityLow";                           // bool  -  input.d
+        public const string ceHumidityAbove = "ceSensorHumidityAbove";               // changeevent
+        public const string ceHumidityBelow = "ceSensorHumidityBelow";               // changeevent
         public const string ioPowerRunning = "powerRunning";                         // bool  -  input.d
         public const string cePowerAbove = "ceSensorPowerAboveRunning";              // changeevent
         public const string cePowerBelow = "ceSensorPowerBelowRunning";              // changeevent
@@ -532,10 +540,10 @@ namespace SOLNOTEC.SDK.Device
                 HasValue = HasTemperature,
                 IsReported = TemperatureReported,
                 ReadValue = TemperatureReading,
-                OnEventName = ioPowerRunning,
-                OnEventLabel = cePowerAbove,
-                OffEventName = cePowerAbove,
-                OffEventLabel = cePowerBelow
+                OnEventName = ioTemperatureHigh,
+                OnEventLabel = ceTemperatureAbove,
+                OffEventName = ceTemperatureAbove,
+                OffEventLabel = ceTemperatureBelow
             },
             new ReadingDescriptor()
             {
@@ -546,10 +554,10 @@ namespace SOLNOTEC.SDK.Device
                 IsReported = TemperatureBelowReported,
                 ReadValue = TemperatureBelowReading,
                 Inverted = true,
-                OffEventLabel = cePowerBelow,
-                OnEventLabel = cePowerAbove,
-                OffEventName = cePowerAbove,
-                OnEventName = ioPowerRunning
+                OffEventLabel = ceTemperatureAbove,
+                OnEventLabel = ceTemperatureBelow,
+                OffEventName = ceTemperatureBelow,
+                OnEventName = ioTemperatureLow
             },
             new ReadingDescriptor()
             {
@@ -559,10 +567,10 @@ namespace SOLNOTEC.SDK.Device
                 HasValue = HasHumidity,
                 IsReported = HumidityReported,
                 ReadValue = HumidityReading,
-                OnEventName = ioCo2High,
-                OnEventLabel = ceCo2Above,
-                OffEventName = ceCo2Above,
-                OffEventLabel = ceCo2Below
+                OnEventName = ioHumidityHigh,
+                OnEventLabel = ceHumidityAbove,
+                OffEventName = ceHumidityAbove,
+                OffEventLabel = ceHumidityBelow
             },
             new ReadingDescriptor()
             {
@@ -573,20 +581,20 @@ namespace SOLNOTEC.SDK.Device
                 IsReported = HumidityBelowReported,
                 ReadValue = HumidityBelowReading,
                 Inverted = true,
-                OffEventLabel = ceCo2Below,
-                OnEventLabel = ceCo2Above,
-                OffEventName = ceCo2Above,
-                OnEventName = ioCo2High
+                OffEventLabel = ceHumidityAbove,
+                OnEventLabel = ceHumidityBelow,
+                OffEventName = ceHumidityBelow,
+                OnEventName = ioHumidityLow
             },
             new ReadingDescriptor()
             {
                 ValueKey = "stSensorPower",
                 TitleKey = "rsSensorPowerAbove",
                 HintKey = "Power Above",
-                OnEventName = "none",
-                OnEventLabel = ceStateOff,
-                OffEventName = ceStateOff,
-                OffEventLabel = ceStateOn,
+                OnEventName = ioPowerRunning,
+                OnEventLabel = cePowerAbove,
+                OffEventName = cePowerAbove,
+                OffEventLabel = cePowerBelow,
                 HasValue = HasPower,
                 IsReported = PowerReported,
                 ReadValue = PowerReading
@@ -599,10 +607,10 @@ namespace SOLNOTEC.SDK.Device
                 HasValue = HasCo2,
                 IsReported = Co2Reported,
                 ReadValue = Co2Reading,
-                OnEventName = ioRadonHigh,
-                OnEventLabel = ceRadonAbove,
-                OffEventName = ceRadonAbove,
-                OffEventLabel = ceRadonBelow
+                OnEventName = ioCo2High,
+                OnEventLabel = ceCo2Above,
+                OffEventName = ceCo2Above,
+                OffEventLabel = ceCo2Below
             },
             new ReadingDescriptor()
             {
@@ -612,10 +620,10 @@ namespace SOLNOTEC.SDK.Device
                 HasValue = HasRadon,
                 IsReported = RadonReported,
                 ReadValue = RadonReading,
-                OnEventName = "generalWarn",
-                OnEventLabel = ceStateOff,
-                OffEventName = ceStateOff,
-                OffEventLabel = ceStateOn
+                OnEventName = ioRadonHigh,
+                OnEventLabel = ceRadonAbove,
+                OffEventName = ceRadonAbove,
+                OffEventLabel = ceRadonBelow
             },
             new ReadingDescriptor()
             {

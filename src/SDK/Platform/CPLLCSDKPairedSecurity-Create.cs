@@ -1,7 +1,7 @@
 /*
  * Builds a paired security device: the wrapper's fields, then the native model when native is
- * chosen and a model factory is given, else the page the page factory makes, with its
- * configuration. When the installer switches native security, the platform rebuilds it through
+ * chosen and a model factory is given that makes one, else the page the page factory makes, with
+ * its configuration. When the installer switches native security, the platform rebuilds it through
  * remake.
  */
 using System;
@@ -27,7 +27,7 @@ namespace SOLNOTEC.SDK.Platform
             if (useNative && native != null)
             {
                 configure(native);
-                return;
+                if (isNative) return;
             }
             Settings.isDevice = true;
             Settings.coverType = "Security System";

@@ -122,7 +122,8 @@ namespace SOLNOTEC.SDK.Platform
             Settings.promptPolling = getDevice().hasPolling;
             removePropertiesUI();
             setModel(native.Invoke(this));
-            getModel().establishAttributes(new Crestron.DeviceDrivers.SDK.EntityModel.DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(ApplyConfigurationItems));
+            // A factory that makes no model leaves the page to the constructor.
+            getModel()?.establishAttributes(new Crestron.DeviceDrivers.SDK.EntityModel.DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(ApplyConfigurationItems));
         }
 
         public override void updateDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice device)

@@ -48,13 +48,13 @@ namespace SOLNOTEC.SDK.Platform
             new string[]
             {
                 "paired.on.text",
-                "Dry",
+                "Wet",
                 string.Empty
             },
             new string[]
             {
                 "paired.off.text",
-                "Wet",
+                "Dry",
                 string.Empty
             }
         };
@@ -389,7 +389,8 @@ namespace SOLNOTEC.SDK.Platform
         /// Looks the entry up by its default label, so title must be "Open", "Closed", "Dry" or
         /// "Wet"; any other title does nothing. A null text is stored as empty. The text is always
         /// stored, but it is pushed live only on the readings path, and only when nd is set. For
-        /// example, setDisplay("Wet", "Leak") stores "Leak" under paired.off.text.
+        /// example, setDisplay("Wet", "Leak") stores "Leak" under paired.on.text, as wet is the water
+        /// kind's on state.
         /// </summary>
         public void setDisplay(string title, string text)
         {

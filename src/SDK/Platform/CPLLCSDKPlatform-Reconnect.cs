@@ -69,7 +69,11 @@ namespace SOLNOTEC.SDK.Platform
 			{
 				lock (this.linkLock)
 				{
-					this.linkThread = null;
+					// Cleared only if this thread still owns the marker, as in RunQueuedLink.
+					if (this.linkThread == Thread.CurrentThread)
+					{
+						this.linkThread = null;
+					}
 				}
 			}
 		}

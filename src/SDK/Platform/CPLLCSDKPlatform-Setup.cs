@@ -103,7 +103,7 @@ namespace SOLNOTEC.SDK.Platform
 			}
 			this.GetLicense().applyKey(subsetPropertyListed, subsetPropertyChanged, this.GetKeyValue());
 
-			return null;
+			return this.handleApplyConfigurationItemsReturn();
 		}
 
 		/// <summary>
