@@ -59,11 +59,6 @@ namespace SOLNOTEC.Devices
 		private void							setPanel				(SOLNOTECSpan value)		{ panel = value; }
 		public string							Circuit					{ get { return circuit; } }
 		internal void							SetCircuit				(string value)		{ circuit = value; }
-		internal bool							HasPending				()
-		{
-			return need;
-		}
-
 		internal bool							ApplyPower				(double? power, double? energy, double? amperage)
 		{
 			onConsole?.Invoke($"{ID}.assign({power}, {energy}, {amperage}).");

@@ -535,9 +535,8 @@ namespace SOLNOTEC.SDK.Device
                 onConsole?.Invoke(string.Format("{0}{1}: ceDevice.isOn {2}", "CPLLCSDKDeviceRelay: ", mDevice.Name, mDevice.isOn));
                 extToggle?.setValue(mDevice.isOn);
                 updateUI();
-                // The battery state is active only when the device is available, licensed,
-                // enabled, and not switched off; a missing switch counts as on.
-                satusAndFeedback?.SyncBatteryState(mDevice.isAvailable && ownerExtension.isLicensed && ownerExtension.isEnabled && (extEnableDisable?.State ?? true));
+                // The battery state is active only while the entity is active.
+                satusAndFeedback?.SyncBatteryState(isActive());
             }
             catch (Exception e)
             {
@@ -682,14 +681,22 @@ namespace SOLNOTEC.SDK.Device
         }
 
         /// <summary>
-        /// Drives the relay only when Settings.isDevice is true and, as for deviceEvent, the owner
-        /// is licensed and enabled, the switch is not off and the device is available. A toggle
+        /// True when the device is available, the owner licensed and enabled, and the switch not
+        /// off; a missing switch counts as on.
+        /// </summary>
+        private bool isActive()
+        {
+            return mDevice.isAvailable && ownerExtension.isLicensed && ownerExtension.isEnabled && (extEnableDisable?.State ?? true);
+        }
+
+        /// <summary>
+        /// Drives the relay only when Settings.isDevice is true and the entity is active. A toggle
         /// value of true sends setClose and false sends setOpen, so "on" means closed.
         /// </summary>
         private void extToggle_valueChanged(bool b)
         {
             onConsole?.Invoke(string.Format("{0}{1}: State: {2}: hasDevice {3}", "CPLLCSDKDeviceRelay: ", mDevice.Name, b, Settings.isDevice));
-            if (!Settings.isDevice || !ownerExtension.isLicensed || !ownerExtension.isEnabled || extEnableDisable?.State == false || !mDevice.isAvailable) { return; }
+            if (!Settings.isDevice || !isActive()) { return; }
             if (b)
             {
                 mDevice.setClose();
