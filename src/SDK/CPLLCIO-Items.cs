@@ -27,7 +27,7 @@ namespace SOLNOTEC.SDK
         public const string cTileOnly = "tileOnly";
 
         // movement
-        public const string cAuto5 = "auto";
+        public const string cAuto = "auto";
         public const string cOpenTransition = "openTransition";
         public const string cCloseTransition = "closeTransition";
         public const string cTransition = "transition";

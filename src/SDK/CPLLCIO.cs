@@ -29,10 +29,6 @@ using SOLNOTEC.Support;
 namespace SOLNOTEC.SDK
 {
 
-    // Set of macros for Setup - rarely used
-    using crestronkeys = keys;
-    using crestronsecrets = secrets;
-
     public partial class CPLLCIO
     {
         // Set the action to print console message that will have driver name and class as well - if wanted
@@ -526,11 +522,11 @@ namespace SOLNOTEC.SDK
             this.establishIP(ipAddress, ipPort);
             // When login is not required, the usage text is empty and both fields are optional,
             // but both fields are still added.
-            var user = (loginRequired) ? "User Name" : "";
-            var pword = (loginRequired) ? "Password" : "";
+            var userUsage = (loginRequired) ? "User Name" : "";
+            var passwordUsage = (loginRequired) ? "Password" : "";
 
-            ConfigurationItemDefinition userName = this.addString(cErrLogin, "User Name", "User Name", username, user);
-            ConfigurationItemDefinition passWord = this.addString(cErrToken, "Pass Word", "Pass Word", password, pword);
+            ConfigurationItemDefinition userName = this.addString(cErrLogin, "User Name", "User Name", username, userUsage);
+            ConfigurationItemDefinition passWord = this.addString(cErrToken, "Pass Word", "Pass Word", password, passwordUsage);
             if (userName != null) userName.Required = loginRequired;
             if (passWord != null) passWord.Required = loginRequired;
             // The password shows masked, as a secret.
@@ -577,10 +573,10 @@ namespace SOLNOTEC.SDK
             isLMCalled = true;
 
             // set up for the device portal - but only once!
-            this.addURL(crestronkeys.SOLNOTEC_SOLNOTEC_DEVICE, "SOLNOTEC Device", crestronkeys.SOLNOTEC_SOLNOTEC_DEVICE, URL, "Open SOLNOTEC Device Portal");
+            this.addURL(keys.SOLNOTEC_SOLNOTEC_DEVICE, "SOLNOTEC Device", keys.SOLNOTEC_SOLNOTEC_DEVICE, URL, "Open SOLNOTEC Device Portal");
             // Uses the required/secret overload: not required, not secret, with an empty value.
             // The id also serves as the title.
-            this.addString(crestronsecrets.ACCESS_CODE, crestronsecrets.ACCESS_CODE, "Security Code for Controller", "", false);
+            this.addString(secrets.ACCESS_CODE, secrets.ACCESS_CODE, "Security Code for Controller", "", false);
         }
 
         /// <summary>
@@ -634,12 +630,12 @@ namespace SOLNOTEC.SDK
         /// <summary>
         /// During the click - shows some feedback on the device that is sticky
         /// </summary>
-        /// <param name="click"></param>
+        /// <param name="feedback"></param>
 
-        public void addFeedback(bool click = false)
+        public void addFeedback(bool feedback = false)
         {
             // screen data,
-            this.addBoolean(CPLLCIO.cFeedBack, $"Feedback", $"Show Feedback value from Device", click, true);
+            this.addBoolean(CPLLCIO.cFeedBack, $"Feedback", $"Show Feedback value from Device", feedback, true);
         }
 
         public void addAuto(string text, bool auto = false)
@@ -647,7 +643,7 @@ namespace SOLNOTEC.SDK
             // The title keeps text as given, while the description lower-cases it. For example,
             // "Close" gives "Auto-Close" and "Auto close Movement". A hidden saved auto-close
             // value of 5 is added as well.
-            this.addBoolean(CPLLCIO.cAuto5, $"Auto-{text}", $"Auto {text.ToLower()} Movement", auto, true);
+            this.addBoolean(CPLLCIO.cAuto, $"Auto-{text}", $"Auto {text.ToLower()} Movement", auto, true);
             this.addSaveAutoClose();
         }
 
