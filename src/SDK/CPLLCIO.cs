@@ -533,7 +533,7 @@ namespace SOLNOTEC.SDK
             if (passWord != null) passWord.Masked = true;
             // Registers the username and token fields as targets of the combined login error kind,
             // so a login error is shown on both.
-            this.errorsOn($"{cErrLogin}-or-{cErrToken}", "username", cErrToken);
+            this.errorsOn($"{cErrLogin}-or-{cErrToken}", cErrLogin, cErrToken);
         }
         /// <summary>
         /// Only the Device item is persistent and required. The other serial items are read-only,
@@ -799,7 +799,7 @@ namespace SOLNOTEC.SDK
             help = help ?? ((platform) ? "Temperature Scale inherited from Platform Temp Scale.  Can be changed by Room UI." : "Temperature Scale selection was changed to specific from Platorm Temp Scale");
             // The default is always the first choice, "Platform", whatever the platform flag says;
             // the flag only picks the help text.
-            this.addList(CPLLCIO.cTempScale, $"Temperature Scale", help, "Platform", new string[] { "Platform", "Fahrenheit", "Celcius" }, false);
+            this.addList(CPLLCIO.cTempScale, $"Temperature Scale", help, "Platform", new string[] { "Platform", CPLLCSDKDeviceCore.pUnitTemperatureFahrenheit, CPLLCSDKDeviceCore.pUnitTemperatureCelsius }, false);
         }
 
         public void addAsLight(bool value = false)
@@ -1268,7 +1268,7 @@ namespace SOLNOTEC.SDK
                 // schedule remains.
                 liveTimer?.Dispose();
                 // The timer calls rebuildLive, which sends only once a controller is set.
-                liveTimer = new SOLNOTECTimer(new SOLNOTECTimer.onElapsed(rebuildLive), 1d, false, false);
+                liveTimer = new SOLNOTECTimer(rebuildLive, 1d, false, false);
             }
         }
 
