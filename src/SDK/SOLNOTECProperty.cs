@@ -164,11 +164,11 @@ namespace SOLNOTEC.SDK
         /// <summary>A new button action of the owner under that key, in place of any earlier one.</summary>
         public static SOLNOTECAction UI(ICPLLCOwner owner, string key)
         {
-            return SQ(owner, key, null);
+            return WithParameter(owner, key, null);
         }
 
         /// <summary>A new action of the owner under that key, with the named parameter, in place of any earlier one.</summary>
-        public static SOLNOTECAction SQ(ICPLLCOwner owner, string key, string parameter)
+        public static SOLNOTECAction WithParameter(ICPLLCOwner owner, string key, string parameter)
         {
             var action = new SOLNOTECAction(owner, key, parameter);
             owner.Actions[key] = action;

@@ -180,7 +180,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>An action whose integer parameter the command takes.</summary>
         protected void command(string key, string parameter, Action<long> run)
         {
-            SOLNOTECAction.SQ(owner, key, parameter).onExecuted = (args, data) =>
+            SOLNOTECAction.WithParameter(owner, key, parameter).onExecuted = (args, data) =>
             {
                 if (data != null && data.TryGetValue(parameter, out var value) && value.TryGetValue(out long level))
                 {
@@ -192,7 +192,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>An action whose number parameter the command takes.</summary>
         protected void command(string key, string parameter, Action<double> run)
         {
-            SOLNOTECAction.SQ(owner, key, parameter).onExecuted = (args, data) =>
+            SOLNOTECAction.WithParameter(owner, key, parameter).onExecuted = (args, data) =>
             {
                 if (data != null && data.TryGetValue(parameter, out var value) && value.TryGetValue(out double number))
                 {

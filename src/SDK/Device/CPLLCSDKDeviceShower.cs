@@ -102,7 +102,7 @@ namespace SOLNOTEC.SDK.Device
             log("Actions");
             extPin.establishActions();
             if (!Settings.hasActions) { return; }
-            SOLNOTECAction.SQ(owner, aOn, parPreset).onExecuted = (args, data) =>
+            SOLNOTECAction.WithParameter(owner, aOn, parPreset).onExecuted = (args, data) =>
             {
                 int preset = shower.activePreset < 0 ? 0 : shower.activePreset;
                 if (data != null && data.TryGetValue(parPreset, out var value) && value.TryGetValue(out long chosen)) preset = (int)chosen;

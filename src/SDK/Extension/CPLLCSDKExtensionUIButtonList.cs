@@ -97,7 +97,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>The press action takes the row's index.</summary>
         public override void establishActions()
         {
-            SOLNOTECAction.SQ(owner, ActionKey, "index").onExecuted = (args, data) =>
+            SOLNOTECAction.WithParameter(owner, ActionKey, "index").onExecuted = (args, data) =>
             {
                 if (argument(data, "index", out long index)) press((int)index);
             };

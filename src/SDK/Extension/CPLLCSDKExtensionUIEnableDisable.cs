@@ -45,7 +45,7 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>The action sets the state it is given, or turns the switch over.</summary>
         public override void establishActions()
         {
-            SOLNOTECAction.SQ(owner, ActionKey, "enabled").onExecuted = (args, data) =>
+            SOLNOTECAction.WithParameter(owner, ActionKey, "enabled").onExecuted = (args, data) =>
             {
                 setState(argument(data, "enabled", out bool value) ? value : !state);
             };

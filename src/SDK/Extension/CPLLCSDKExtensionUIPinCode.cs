@@ -69,7 +69,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishActions()
         {
-            SOLNOTECAction.SQ(owner, ActionKey, "code").onExecuted = (args, data) =>
+            SOLNOTECAction.WithParameter(owner, ActionKey, "code").onExecuted = (args, data) =>
             {
                 enter(argument(data, "code", out string value) ? value : args);
             };

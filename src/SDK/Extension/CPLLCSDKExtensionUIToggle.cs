@@ -100,7 +100,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             SOLNOTECAction.Remove(owner, ActionKey);
             if (!settings.hasActions) return;
-            SOLNOTECAction.SQ(owner, ActionKey, "state").onExecuted = (args, data) =>
+            SOLNOTECAction.WithParameter(owner, ActionKey, "state").onExecuted = (args, data) =>
             {
                 press(argument(data, "state", out bool state) ? state : !value);
             };

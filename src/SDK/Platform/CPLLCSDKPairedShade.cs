@@ -256,7 +256,7 @@ namespace SOLNOTEC.SDK.Platform
                 // missing key or null value throws, and that is caught and reported under
                 // FAVORITE_RECALL. Nothing happens unless the favourite delegate is set and
                 // returns a SOLNOTECShade.
-                SOLNOTECAction.SQ(this, "shade.favorite.set", "FAVORITE_RECALL").onExecuted = delegate(string id, IDictionary<string, DriverEntityValue> d)
+                SOLNOTECAction.WithParameter(this, "shade.favorite.set", "FAVORITE_RECALL").onExecuted = delegate(string id, IDictionary<string, DriverEntityValue> d)
                 {
                     try
                     {
@@ -283,7 +283,7 @@ namespace SOLNOTEC.SDK.Platform
             }
             if (coverDevice.hasSaveFavorite)
             {
-                SOLNOTECAction.SQ(this, "shade.favorite.save", "FAVORITE_SAVE/DELETE").onExecuted = delegate (string id, IDictionary<string, DriverEntityValue> d)
+                SOLNOTECAction.WithParameter(this, "shade.favorite.save", "FAVORITE_SAVE/DELETE").onExecuted = delegate (string id, IDictionary<string, DriverEntityValue> d)
                 {
                     try
                     {
