@@ -24,7 +24,7 @@ namespace SOLNOTEC.License
 		private string					version					= "[unknown version]";
 		private bool					atStart					= false;
 		private SOLNOTECFileFlag			flagSKU					= null;
-		private SOLNOTECFileFlag			flagDeveloper			= null;
+		private SOLNOTECFileFlag			flagAll					= null;
 		private SOLNOTECPolling			polling					= null;
 		private bool					flagAlsoOn				= false;
 		private bool					disposed				= false;
@@ -61,7 +61,7 @@ namespace SOLNOTEC.License
 			disposed			= true;
 			polling?.Dispose		();
 			flagSKU?.Dispose		();
-			flagDeveloper?.Dispose	();
+			flagAll?.Dispose		();
 			Logger?.Stop			();
 			return;
 		}
@@ -82,8 +82,8 @@ namespace SOLNOTEC.License
 				CrestronConsole.PrintLine(driver + ": " + driverVersion + " debugging");
 			}
 			flagSKU					= new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, dllName);
-			flagDeveloper			= new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cAll);
-			foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { flagSKU, flagDeveloper })
+			flagAll					= new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cAll);
+			foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { flagSKU, flagAll })
 			{
 				flag.onException			= flagException;
 				flag.onChanged				= flagChanged;
@@ -146,7 +146,7 @@ namespace SOLNOTEC.License
 			{
 				// atStart keeps debugging on permanently. Otherwise any one source is enough; for
 				// example, the all-drivers flag file alone turns it on.
-				on							= atStart || flagAlsoOn || (flagSKU?.isSet ?? false) || (flagDeveloper?.isSet ?? false);
+				on							= atStart || flagAlsoOn || (flagSKU?.isSet ?? false) || (flagAll?.isSet ?? false);
 				if (on == isOn)
 				{
 					return;
