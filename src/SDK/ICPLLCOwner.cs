@@ -1,6 +1,6 @@
 /*
  * The owner that every device entity works through: the shared settings, the entity's
- * properties, events and actions, the extension's configuration (nd, opened by beginExtension and
+ * properties, events and actions, the extension's configuration (io, opened by beginExtension and
  * closed by endExtension with the apply callback), polling, and the licence, enabled and
  * initialisation state. CPLLCSDKExtensionBase implements it.
  */
@@ -24,7 +24,7 @@ namespace SOLNOTEC.SDK
         IDictionary<string, SOLNOTECAction> Actions { get; }
 
         CPLLCSDKExtensionBase Base { get; }
-        CPLLCIO nd { get; }
+        CPLLCIO io { get; }
 
         void beginExtension(bool newStep = true, bool polling = false);
         void endExtension(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func);

@@ -66,7 +66,7 @@ public class RelayTests
     public void ThePinLockHoldsTheToggleUntilTheCodeIsEntered()
     {
         var (driver, entity, relay) = Build(s => s.promptPin = true);
-        Assert.Contains(CPLLCIO.cPin_Code, driver.nd.Args.Definition.Items.Select(i => i.Id));
+        Assert.Contains(CPLLCIO.cPin_Code, driver.io.Args.Definition.Items.Select(i => i.Id));
         driver.Configure((CPLLCIO.cPin_Code, "1234"));
         Assert.True(driver.Settings.hasPin);
         Assert.True(driver.Prop<bool>("PinLocked"));

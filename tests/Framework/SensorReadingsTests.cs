@@ -35,7 +35,7 @@ public class SensorReadingsTests
     {
         var sensor = new Sensor { hasTemperature = true, temperature = 68, isCelsius = false, hasHumidity = true, humidity = 45, hasPressure = true, pressure = 101.3, pressureUnits = "kPa", lastSeen = DateTime.Now };
         var (driver, entity) = Build(sensor, SOLNOTECSensorKind.contactClosure);
-        Assert.Contains(CPLLCSDKDeviceCore.stUnitsTemperature, driver.nd.Args.Definition.Items.Select(i => i.Id));
+        Assert.Contains(CPLLCSDKDeviceCore.stUnitsTemperature, driver.io.Args.Definition.Items.Select(i => i.Id));
         Assert.Null(driver.Configure((CPLLCSDKDeviceCore.stUnitsTemperature, CPLLCSDKDeviceCore.pUnitTemperatureCelsius)));
 
         Assert.Equal(20.0, driver.Prop<double>(CPLLCSDKDeviceSensorCore.pTemperature));

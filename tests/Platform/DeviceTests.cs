@@ -85,7 +85,7 @@ public class DeviceTests
         var device = WaterSensor("l2");
         // the driver's own text for the wet state, shown on an item it adds
         var sensor = new CPLLCSDKPairedSensor(platform, device, false, SOLNOTECSensorKind.water,
-            display: new[] { KeyValuePair.Create("Wet", "Leak") }, addAttributes: s => s.nd.addDisplay("paired.on.text", "Wet", "Wet text", ""));
+            display: new[] { KeyValuePair.Create("Wet", "Leak") }, addAttributes: s => s.io.addDisplay("paired.on.text", "Wet", "Wet text", ""));
         CPLLCSDKPairedSensor applied = null;
         sensor.onApplied = s => applied = s;
         platform.Report(sensor, device);

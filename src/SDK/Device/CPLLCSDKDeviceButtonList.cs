@@ -347,8 +347,8 @@ namespace SOLNOTEC.SDK.Device
                 pinCode_.establishAttributes();
                 // The saved icon defaults to settings_.iconClose and the saved label to an empty
                 // string; RetrieveAttributes reads both back by the same keys.
-                owner_.nd.addString(SAVE_UI_ICON, ATTRIBUTE_ICON_LABEL_UI_ICON, ATTRIBUTE_ICON_DESCRIPTION_UI_ICON, settings_.iconClose, false, false);
-                owner_.nd.addString(SAVE_UI_LABEL, ATTRIBUTE_UI_LABEL_LABEL_UI_ICON, ATTRIBUTE_UI_LABEL_DESCRIPTION_UI_ICON, String.Empty, false, false);
+                owner_.io.addString(SAVE_UI_ICON, ATTRIBUTE_ICON_LABEL_UI_ICON, ATTRIBUTE_ICON_DESCRIPTION_UI_ICON, settings_.iconClose, false, false);
+                owner_.io.addString(SAVE_UI_LABEL, ATTRIBUTE_UI_LABEL_LABEL_UI_ICON, ATTRIBUTE_UI_LABEL_DESCRIPTION_UI_ICON, String.Empty, false, false);
                 _list.establishAttributes();
                 enableDisable_?.establishAttributes();
                 addAttributes?.Invoke();
@@ -374,8 +374,8 @@ namespace SOLNOTEC.SDK.Device
 
             screen_?.retrieveAttributes();
 
-            icon_ = owner_.nd.getString(SAVE_UI_ICON);
-            label_ = owner_.nd.getString(SAVE_UI_LABEL);
+            icon_ = owner_.io.getString(SAVE_UI_ICON);
+            label_ = owner_.io.getString(SAVE_UI_LABEL);
             // An empty saved icon falls back to iconClose, the same value the attribute was given
             // as its default.
             if (String.IsNullOrEmpty(icon_))

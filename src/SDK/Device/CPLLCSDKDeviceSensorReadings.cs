@@ -374,24 +374,24 @@ namespace SOLNOTEC.SDK.Device
                 // without gets a single icon choice with empty text fields.
                 if(GetSettings().hasUi && GetSettings().promptFields)
                 {
-                    GetOwner().nd.addControlsTitle(GetSettings().uiTitle);
+                    GetOwner().io.addControlsTitle(GetSettings().uiTitle);
 
                     if(HasState())
                     {
-                        GetOwner().nd.addControlsClose(                              // close
+                        GetOwner().io.addControlsClose(                              // close
                             GetSettings().iconClose,
                             GetSettings().textClose,
                             GetSettings().uiClose,
                             GetSettings().uiCloseFeedback);
 
-                        GetOwner().nd.addControlsOpen(                               // open
+                        GetOwner().io.addControlsOpen(                               // open
                             GetSettings().iconOpen,
                             GetSettings().textOpen,
                             GetSettings().uiOpen,
                             GetSettings().uiOpenFeedback);
                     }
                     else
-                        GetOwner().nd.addControlsOpen(                               // open only
+                        GetOwner().io.addControlsOpen(                               // open only
                             GetSettings().iconOpen, 
                             "Sensor Icon",
                             string.Empty,
@@ -402,12 +402,12 @@ namespace SOLNOTEC.SDK.Device
                 // exist, because PressureText and the volume conversions also choose their units
                 // from tempScale.
                 if(GetSensor().hasTemperature || GetSensor().hasPressure || HasWaterMeter())
-                    GetOwner().nd.addTempScale(false);
+                    GetOwner().io.addTempScale(false);
 
                 // One string attribute per descriptor key; above and below entries share the same
                 // ValueKey, so both descriptors point at the same configured value.
                 foreach(ReadingDescriptor sr in GetReadings().Where(b => b.ValueKey != null))
-                    GetOwner().nd.addString(
+                    GetOwner().io.addString(
                         sr.ValueKey,
                         sr.TitleKey,
                         sr.HintKey,
@@ -453,14 +453,14 @@ namespace SOLNOTEC.SDK.Device
 
             // Reads the scale chosen in the attributes; Celsius here also makes IsMetric true, so
             // volumes switch to litres.
-            GetSettings().tempScale = GetOwner().nd.getString(CPLLCSDKDeviceCore.stUnitsTemperature);
+            GetSettings().tempScale = GetOwner().io.getString(CPLLCSDKDeviceCore.stUnitsTemperature);
 
             foreach(ReadingDescriptor r in GetReadings())
             {
                 // A threshold is kept only for readings the sensor supports; e.g. "  21.5 " gives
                 // 21.5, while a blank or "abc" gives null and disables that rule.
                 r.Threshold = r.HasValue()
-                    ? ParseThreshold(GetOwner().nd.getString(r.ValueKey))
+                    ? ParseThreshold(GetOwner().io.getString(r.ValueKey))
                     : null;
 
                 // Events are reset along with their thresholds so that state from the previous
@@ -492,7 +492,7 @@ namespace SOLNOTEC.SDK.Device
 
             // The "cover" attribute, when non-blank, replaces both the UI title and coverType, the
             // prefix used in the state event labels and the state property name.
-            var tl = GetOwner().nd.getString("cover");                               // title
+            var tl = GetOwner().io.getString("cover");                               // title
             if(!string.IsNullOrWhiteSpace(tl))
             {
                 GetSettings().uiTitle = tl;
@@ -518,7 +518,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke("\tCPLLCSDKDeviceSensorReadings->GetAttribute() instance \"" + GetSensor().Name + "\",\tattribute = \"" + a);
 
-            var v = GetOwner().nd.getString(a);                                      // attribute
+            var v = GetOwner().io.getString(a);                                      // attribute
 
             // Blank or whitespace keeps the current value (va); otherwise the trimmed attribute
             // wins, e.g. "  Lamp " becomes "Lamp".

@@ -48,14 +48,14 @@ namespace SOLNOTEC.SDK.Device
         {
             if (Settings.promptStop)
             {
-                owner.nd.addBoolean(CPLLCIO.cStop, "Stop", "Offer the stop control", shade.hasStop, false);
+                owner.io.addBoolean(CPLLCIO.cStop, "Stop", "Offer the stop control", shade.hasStop, false);
             }
         }
 
         public void RetrieveAttributes()
         {
             log("RetrieveAttributes");
-            showStop = shade.hasStop && (!Settings.promptStop || owner.nd.getBool(CPLLCIO.cStop));
+            showStop = shade.hasStop && (!Settings.promptStop || owner.io.getBool(CPLLCIO.cStop));
         }
 
         public override void establishProperties()

@@ -1,7 +1,7 @@
 /*
  * The owner of a device entity: an extension of the driver with its own controller id, settings,
  * properties, events and actions, and its own configuration. A device entity opens the
- * extension's configuration with beginExtension, adds its items to nd, and closes it with
+ * extension's configuration with beginExtension, adds its items to io, and closes it with
  * endExtension and the callback that takes the installer's values; the host then applies values
  * through ConfigurationController. Polling runs the device's pollingUpdate on the configured
  * interval. Property changes and events go to the host through the entity it derives from.
@@ -69,26 +69,26 @@ namespace SOLNOTEC.SDK.Extension
         public IDictionary<string, SOLNOTECEvent> Events { get; } = new Dictionary<string, SOLNOTECEvent>();
         public IDictionary<string, SOLNOTECAction> Actions { get; } = new Dictionary<string, SOLNOTECAction>();
 
-        public CPLLCIO nd { get; private set; }
+        public CPLLCIO io { get; private set; }
         public DataDrivenConfigurationController ConfigurationController { get; private set; }
 
         /// <summary>
-        /// Opens the extension's configuration: nd is made on the first call, and a step is
+        /// Opens the extension's configuration: io is made on the first call, and a step is
         /// opened when asked, or when none is open yet, so every item has a step to go in. The
         /// polling items follow when asked.
         /// </summary>
         public void beginExtension(bool newStep = false, bool withPolling = false)
         {
-            if (nd == null)
+            if (io == null)
             {
-                nd = new CPLLCIO(attributes, DataDrivenConfigurationControllerArgs.FromResources(creationArgs, resources, ControllerId));
-                nd.onConsole = msg => { if (isTesting) onConsole?.Invoke(msg); };
-                nd.onException = onException;
+                io = new CPLLCIO(attributes, DataDrivenConfigurationControllerArgs.FromResources(creationArgs, resources, ControllerId));
+                io.onConsole = msg => { if (isTesting) onConsole?.Invoke(msg); };
+                io.onException = onException;
             }
-            int steps = nd.Args.Definition.Steps.Count;
+            int steps = io.Args.Definition.Steps.Count;
             if (newStep || steps == 0)
             {
-                nd.addStep(steps == 0 ? ControllerId : ControllerId + "-" + (steps + 1));
+                io.addStep(steps == 0 ? ControllerId : ControllerId + "-" + (steps + 1));
             }
             if (withPolling) pollingExtension();
         }
@@ -96,13 +96,13 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>Closes the configuration: the host applies values through a controller that calls func.</summary>
         public void endExtension(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
-            ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, func);
-            nd.ConfigurationController = ConfigurationController;
+            ConfigurationController = new DelegateDataDrivenConfigurationController(io.Args, func);
+            io.ConfigurationController = ConfigurationController;
         }
 
         public void pollingExtension()
         {
-            if (Device != null) nd.addPolling(Device, Device.hasPolling);
+            if (Device != null) io.addPolling(Device, Device.hasPolling);
         }
 
         /// <summary>The scope the extension's polling belongs to.</summary>
@@ -114,7 +114,7 @@ namespace SOLNOTEC.SDK.Extension
             stopPolling();
             var device = Device;
             if (device == null || !device.hasPolling) return;
-            int seconds = nd != null ? nd.getPollingSeconds() : device.pollingSeconds;
+            int seconds = io != null ? io.getPollingSeconds() : device.pollingSeconds;
             if (seconds <= 0) return;
             var next = new SOLNOTECPolling { scope = pollingScope, onException = onException, onTimedout = device.pollingUpdate };
             polling = next;
@@ -228,7 +228,7 @@ namespace SOLNOTEC.SDK.Extension
             initializing = true;
             try
             {
-                nd?.Update(values);
+                io?.Update(values);
             }
             catch (Exception ex)
             {

@@ -29,13 +29,13 @@ namespace SOLNOTEC.SDK.Extension
         public override void establishAttributes()
         {
             if (button.noAttributes) return;
-            owner.nd.addString(TextKey, button.text, "Text of the button", button.text, false, false);
+            owner.io.addString(TextKey, button.text, "Text of the button", button.text, false, false);
         }
 
         public override void retrieveAttributes()
         {
             if (button.noAttributes) return;
-            var text = owner.nd.getString(TextKey);
+            var text = owner.io.getString(TextKey);
             if (!string.IsNullOrWhiteSpace(text)) button.text = text.Trim();
         }
 

@@ -54,15 +54,15 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>An item a row, unless the rows come from the device; the current row is saved.</summary>
         public override void establishAttributes()
         {
-            var nd = owner.nd;
+            var io = owner.io;
             if (!fromDevice)
             {
                 for (int i = 0; i < number; i++)
                 {
-                    nd.addParameters(ItemKey(i), friendlyName(coverType, "Button " + (i + 1)), Parameters, Example, string.Empty, false);
+                    io.addParameters(ItemKey(i), friendlyName(coverType, "Button " + (i + 1)), Parameters, Example, string.Empty, false);
                 }
             }
-            nd.addSaved<long>(SavedKey, -1L);
+            io.addSaved<long>(SavedKey, -1L);
         }
 
         /// <summary>The installer's rows, each with a label; empty items are left out.</summary>
@@ -73,7 +73,7 @@ namespace SOLNOTEC.SDK.Extension
             int count = Math.Max(2, Parameters?.Length ?? 0);
             for (int i = 0; i < number; i++)
             {
-                var row = owner.nd.getParameters(ItemKey(i), count);
+                var row = owner.io.getParameters(ItemKey(i), count);
                 if (row.Length > 0 && row[0].Length > 0) rows.Add(row);
             }
             setItems(rows, null);
@@ -127,7 +127,7 @@ namespace SOLNOTEC.SDK.Extension
                 onButtonPressed?.Invoke(index);
                 if (Repeat > 0) onButtonRepeat?.Invoke(index, Repeat);
                 if (owner.Events.TryGetValue(EventKey(index), out var evt)) evt.Trigger();
-                owner.nd?.storeSaved<long>(SavedKey, index);
+                owner.io?.storeSaved<long>(SavedKey, index);
             }
             catch (Exception ex)
             {
@@ -152,14 +152,14 @@ namespace SOLNOTEC.SDK.Extension
                 row = values[index];
             }
             publish(PropertyKey, (long)index);
-            owner.nd?.storeSaved<long>(SavedKey, index);
+            owner.io?.storeSaved<long>(SavedKey, index);
             onStateChanged?.Invoke(label(row), icon(row));
         }
 
         /// <summary>Presses the saved row again, so the device is back in the state it was left in.</summary>
         public void restore()
         {
-            long saved = owner.nd?.getSaved<long>(SavedKey, -1L) ?? -1L;
+            long saved = owner.io?.getSaved<long>(SavedKey, -1L) ?? -1L;
             if (saved < 0 || saved >= Count) return;
             showCurrent((int)saved);
             press((int)saved);

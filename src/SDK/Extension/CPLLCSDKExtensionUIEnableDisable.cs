@@ -29,12 +29,12 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            owner.nd.addSaved<bool>(SavedKey, true);
+            owner.io.addSaved<bool>(SavedKey, true);
         }
 
         public override void retrieveAttributes()
         {
-            state = owner.nd.getSaved<bool>(SavedKey, true);
+            state = owner.io.getSaved<bool>(SavedKey, true);
         }
 
         public override void establishProperties()
@@ -77,7 +77,7 @@ namespace SOLNOTEC.SDK.Extension
                 if (value == state) return;
                 state = value;
                 onConsole?.Invoke("EnableDisable " + name + " " + value);
-                owner.nd?.storeSaved(SavedKey, value);
+                owner.io?.storeSaved(SavedKey, value);
                 publish(PropertyKey, value);
                 changeEvent?.Update(value);
                 onValueChanged?.Invoke(value);

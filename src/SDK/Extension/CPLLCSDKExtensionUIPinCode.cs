@@ -45,7 +45,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            if (settings.promptPin) owner.nd.addPinCode(false);
+            if (settings.promptPin) owner.io.addPinCode(false);
         }
 
         /// <summary>A new code locks the entity again.</summary>
@@ -53,8 +53,8 @@ namespace SOLNOTEC.SDK.Extension
         {
             lock (gate)
             {
-                code = (owner.nd.getString(CPLLCIO.cPin_Code) ?? string.Empty).Trim();
-                digits = owner.nd.getLong(CPLLCIO.cSecurityMask);
+                code = (owner.io.getString(CPLLCIO.cPin_Code) ?? string.Empty).Trim();
+                digits = owner.io.getLong(CPLLCIO.cSecurityMask);
                 locked = true;
                 relock?.Dispose();
                 relock = null;

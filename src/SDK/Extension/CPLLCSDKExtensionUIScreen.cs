@@ -20,21 +20,21 @@ namespace SOLNOTEC.SDK.Extension
         /// <summary>The items the settings prompt for, then hidden items with the defaults for the rest.</summary>
         public override void establishAttributes()
         {
-            var nd = owner.nd;
-            if (settings.promptScreen) nd.addScreen(settings.defHome, settings.defRoom);
-            if (settings.promptClick) nd.addClick(settings.defClick);
-            if (settings.promptTileOnly) nd.addTileOnly(settings.defTileOnly);
-            if (settings.promptFeedback) nd.addFeedback(settings.defFeedback);
-            nd.addMissingUI(settings.defHome, settings.defRoom, settings.defClick, settings.defFeedback, settings.defTileOnly);
+            var io = owner.io;
+            if (settings.promptScreen) io.addScreen(settings.defHome, settings.defRoom);
+            if (settings.promptClick) io.addClick(settings.defClick);
+            if (settings.promptTileOnly) io.addTileOnly(settings.defTileOnly);
+            if (settings.promptFeedback) io.addFeedback(settings.defFeedback);
+            io.addMissingUI(settings.defHome, settings.defRoom, settings.defClick, settings.defFeedback, settings.defTileOnly);
         }
 
         public override void retrieveAttributes()
         {
-            var nd = owner.nd;
-            settings.hasHome = nd.getBool(CPLLCIO.cHome);
-            settings.hasRoom = nd.getBool(CPLLCIO.cRoom);
-            settings.hasClick = nd.getBool(CPLLCIO.cClick);
-            settings.hasTileOnly = nd.getBool(CPLLCIO.cTileOnly);
+            var io = owner.io;
+            settings.hasHome = io.getBool(CPLLCIO.cHome);
+            settings.hasRoom = io.getBool(CPLLCIO.cRoom);
+            settings.hasClick = io.getBool(CPLLCIO.cClick);
+            settings.hasTileOnly = io.getBool(CPLLCIO.cTileOnly);
             onConsole?.Invoke("Screen " + device?.Name + ": home " + settings.hasHome + " room " + settings.hasRoom + " click " + settings.hasClick + " tile " + settings.hasTileOnly);
         }
     }

@@ -67,21 +67,21 @@ namespace SOLNOTEC.SDK.Extension
         public override void establishAttributes()
         {
             if (!(settings.hasUi && settings.promptFields)) return;
-            owner.nd.addControlsClose(close.icon, close.text, close.uiText, settings.uiCloseFeedback);
-            owner.nd.addControlsOpen(open.icon, open.text, open.uiText, settings.uiOpenFeedback);
+            owner.io.addControlsClose(close.icon, close.text, close.uiText, settings.uiCloseFeedback);
+            owner.io.addControlsOpen(open.icon, open.text, open.uiText, settings.uiOpenFeedback);
         }
 
         /// <summary>The installer's icons, commands and feedback texts, where given.</summary>
         public override void retrieveAttributes()
         {
             if (!(settings.hasUi && settings.promptFields)) return;
-            var nd = owner.nd;
-            close.icon = settings.iconClose = pick(nd.getString(CPLLCIO.cControlsClose), close.icon);
-            close.uiText = settings.uiClose = pick(nd.getString(CPLLCIO.cControlsCloseUI), close.uiText);
-            settings.uiCloseFeedback = pick(nd.getString(CPLLCIO.cControlsCloseFeedback), settings.uiCloseFeedback);
-            open.icon = settings.iconOpen = pick(nd.getString(CPLLCIO.cControlsOpen), open.icon);
-            open.uiText = settings.uiOpen = pick(nd.getString(CPLLCIO.cControlsOpenUI), open.uiText);
-            settings.uiOpenFeedback = pick(nd.getString(CPLLCIO.cControlsOpenFeedback), settings.uiOpenFeedback);
+            var io = owner.io;
+            close.icon = settings.iconClose = pick(io.getString(CPLLCIO.cControlsClose), close.icon);
+            close.uiText = settings.uiClose = pick(io.getString(CPLLCIO.cControlsCloseUI), close.uiText);
+            settings.uiCloseFeedback = pick(io.getString(CPLLCIO.cControlsCloseFeedback), settings.uiCloseFeedback);
+            open.icon = settings.iconOpen = pick(io.getString(CPLLCIO.cControlsOpen), open.icon);
+            open.uiText = settings.uiOpen = pick(io.getString(CPLLCIO.cControlsOpenUI), open.uiText);
+            settings.uiOpenFeedback = pick(io.getString(CPLLCIO.cControlsOpenFeedback), settings.uiOpenFeedback);
         }
 
         private static string pick(string configured, string current)

@@ -39,14 +39,14 @@ namespace SOLNOTEC.SDK.Platform
             Settings.promptPolling = device.Relay.hasPolling;
             removePropertiesUI();
             light = new CPLLCSDKDeviceLight(this, device);
-            light.addAttributes = () => nd.addAsLight(true);
+            light.addAttributes = () => io.addAsLight(true);
             light.establishAttributes(ApplyConfigurationItems);
         }
 
         public SOLNOTECRelayAsLight Light { get { return lightDevice; } }
 
         /// <summary>The installer's "As Light" choice.</summary>
-        public bool asLight { get { return nd.getBool(CPLLCIO.cLight); } }
+        public bool asLight { get { return io.getBool(CPLLCIO.cLight); } }
 
         public override string ToString()
         {

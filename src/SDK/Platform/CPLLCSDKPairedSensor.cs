@@ -388,7 +388,7 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>
         /// Looks the entry up by its default label, so title must be "Open", "Closed", "Dry" or
         /// "Wet"; any other title does nothing. A null text is stored as empty. The text is always
-        /// stored, but it is pushed live only on the readings path, and only when nd is set. For
+        /// stored, but it is pushed live only on the readings path, and only when io is set. For
         /// example, setDisplay("Wet", "Leak") stores "Leak" under paired.on.text, as wet is the water
         /// kind's on state.
         /// </summary>
@@ -403,12 +403,12 @@ namespace SOLNOTEC.SDK.Platform
             array[2] = (text ?? string.Empty);
             if (getNative() == null)
             {
-                nd?.setLive(array[0], array[2]);
+                io?.setLive(array[0], array[2]);
             }
         }
 
         /// <summary>
-        /// Sends every stored text, including empty ones, to its live key. Nothing is sent while nd
+        /// Sends every stored text, including empty ones, to its live key. Nothing is sent while io
         /// is null.
         /// </summary>
         private void resetDisplay()
@@ -416,7 +416,7 @@ namespace SOLNOTEC.SDK.Platform
             onConsole?.Invoke(string.Format("CPLLCSDKPairedSensor => {0} : {1} : Resetting : Count = {2}", "Span.Platform.Extension", getSensor().Name, displayTexts.Count));
             foreach (string[] array in displayTexts)
             {
-                nd?.setLive(array[0], array[2]);
+                io?.setLive(array[0], array[2]);
             }
         }
     }

@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.Platform
             relay = new CPLLCSDKDeviceRelay(Base, relayDevice);
             if (isPlain)
             {
-                relay.addAttributes = () => nd.addAsLight(false);
+                relay.addAttributes = () => io.addAsLight(false);
             }
             relay.establishAttributes(ApplyConfigurationItems);
             relay.establishProperties();
@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Platform
                 onEnd();
                 if (isPlain)
                 {
-                    GetOwner().SetRelayPaired(relayDevice, nd.getBool(CPLLCIO.cLight));
+                    GetOwner().SetRelayPaired(relayDevice, io.getBool(CPLLCIO.cLight));
                 }
             }
             return handleApplyConfigurationItemsReturn();
