@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Platform
                 onEnd();
                 if (isPlain)
                 {
-                    GetOwner().SetRelayPaired(relayDevice, nd.getBool(CPLLCIO.cLight));
+                    GetOwner().SetRelayRemembered(relayDevice, nd.getBool(CPLLCIO.cLight));
                 }
             }
             return handleApplyConfigurationItemsReturn();

@@ -8,17 +8,17 @@ namespace SOLNOTEC.SDK.Platform
 	{
 		private sealed partial class LightPairingContext
 		{
-			public void OnApplied(CPLLCSDKPairedLight b)
+			public void OnApplied(CPLLCSDKPairedLight pairedLight)
 			{
-				this.platform.SetRelayPaired(this.light.Relay, b.asLight);
+				this.platform.SetRelayRemembered(this.light.Relay, pairedLight.asLight);
 			}
 		}
 
 		private sealed partial class DelegateCache
 		{
-			public void OnLightCreated(CPLLCSDKPairedLight b)
+			public void OnLightCreated(CPLLCSDKPairedLight pairedLight)
 			{
-				b.Update();
+				pairedLight.Update();
 			}
 		}
 	}

@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK.Platform
 	public partial class CPLLCSDKPlatform : Crestron.DeviceDrivers.SDK.EntityModel.ReflectedAttributeDriverEntity
 	{
 		/// <summary>
-		/// Restarted on every change in SetRelayPaired, so a burst of changes leads to one
+		/// Restarted on every change in SetRelayRemembered, so a burst of changes leads to one
 		/// ApplyRememberedRelays run after the last one; guarded by the rememberedRelays lock.
 		/// </summary>
 		private SOLNOTECTimer relayTimer;
@@ -245,35 +245,35 @@ namespace SOLNOTEC.SDK.Platform
 		/// Copies the map, changes the copy and swaps it in, so a map already taken by onEnd is
 		/// never mutated; callers hold entitiesLock.
 		/// </summary>
-		private void SetManagedDevice(string b, PlatformManagedDevice d)
+		private void SetManagedDevice(string controllerId, PlatformManagedDevice managed)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(SetManagedDevice)} {b} present:{d != null}");
-			Dictionary<string, PlatformManagedDevice> e = new Dictionary<string, PlatformManagedDevice>(this.ManagedDevices);
-			if (d == null)
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(SetManagedDevice)} {controllerId} present:{managed != null}");
+			Dictionary<string, PlatformManagedDevice> devices = new Dictionary<string, PlatformManagedDevice>(this.ManagedDevices);
+			if (managed == null)
 			{
-				e.Remove(b);
+				devices.Remove(controllerId);
 			}
 			else
 			{
-				e[b] = d;
+				devices[controllerId] = managed;
 			}
-			this.ManagedDevices = e;
+			this.ManagedDevices = devices;
 		}
 
 		/// <summary>
 		/// Accepts null and logs dispose errors instead of throwing, so cleanup paths can keep
 		/// going.
 		/// </summary>
-		private void DisposeExtension(IPlatformExtension b)
+		private void DisposeExtension(IPlatformExtension extension)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(DisposeExtension)} {b}");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(DisposeExtension)} {extension}");
 			try
 			{
-				b?.Dispose();
+				extension?.Dispose();
 			}
-			catch (Exception d)
+			catch (Exception e)
 			{
-				this.onException($"{nameof(CPLLCSDKPlatform)}.{nameof(DisposeExtension)}", d);
+				this.onException($"{nameof(CPLLCSDKPlatform)}.{nameof(DisposeExtension)}", e);
 			}
 		}
 
@@ -297,7 +297,7 @@ namespace SOLNOTEC.SDK.Platform
 		private void LoadRememberedRelays()
 		{
 			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(LoadRememberedRelays)}");
-			bool flag = false;
+			bool anyRemembered = false;
 			lock (this.GetRememberedRelays())
 			{
 				if (this.relaysLoaded)
@@ -307,44 +307,44 @@ namespace SOLNOTEC.SDK.Platform
 				this.relaysLoaded = true;
 				// The saved value holds IDs separated by pipes; entries are trimmed and blanks
 				// dropped, so "a| b||c" gives a, b and c.
-				string[] array = (this.GetSerialIO().getSaved<string>(SDKConfigurationItems.CONFIG_PAIRED_LIGHT_REMEMBER, string.Empty) ?? string.Empty).Split(new char[]
+				string[] ids = (this.GetSerialIO().getSaved<string>(SDKConfigurationItems.CONFIG_PAIRED_LIGHT_REMEMBER, string.Empty) ?? string.Empty).Split(new char[]
 				{
 					'|'
 				});
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < ids.Length; i++)
 				{
-					string text = array[i];
-					if (text.Trim().Length > 0)
+					string id = ids[i];
+					if (id.Trim().Length > 0)
 					{
-						this.GetRememberedRelays().Add(text.Trim());
+						this.GetRememberedRelays().Add(id.Trim());
 					}
 				}
-				flag = (this.GetRememberedRelays().Count > 0);
+				anyRemembered = (this.GetRememberedRelays().Count > 0);
 			}
 			// The swap pass is queued to the thread pool outside the lock, and only when something
 			// was remembered.
-			if (flag)
+			if (anyRemembered)
 			{
 				ThreadPool.QueueUserWorkItem(new WaitCallback(this.OnRememberedRelaysLoaded));
 			}
 		}
 
-		private bool IsRelayRemembered(SOLNOTEC.BaseClass.SOLNOTECRelayDevice b)
+		private bool IsRelayRemembered(SOLNOTEC.BaseClass.SOLNOTECRelayDevice relay)
 		{
 			lock (this.GetRememberedRelays())
 			{
-				return this.GetRememberedRelays().Contains(b.ID ?? string.Empty);
+				return this.GetRememberedRelays().Contains(relay.ID ?? string.Empty);
 			}
 		}
 
-		internal void SetRelayPaired(
-			SOLNOTEC.BaseClass.SOLNOTECRelayDevice	b
-		,	bool								d)
+		internal void SetRelayRemembered(
+			SOLNOTEC.BaseClass.SOLNOTECRelayDevice	relay
+		,	bool								asLight)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(SetRelayPaired)} {b?.ID} ({d})");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(SetRelayRemembered)} {relay?.ID} ({asLight})");
 			// Ignored for a null or blank relay ID, or when the configuration does not declare the
 			// remembering item.
-			if (b == null || string.IsNullOrEmpty(b.ID) || !this.HasPairedKeysSetting())
+			if (relay == null || string.IsNullOrEmpty(relay.ID) || !this.HasPairedKeysSetting())
 			{
 				return;
 			}
@@ -354,7 +354,7 @@ namespace SOLNOTEC.SDK.Platform
 				{
 					// Add or Remove returning false means nothing changed, so nothing is stored
 					// and no timer is started.
-					if (!(d ? this.GetRememberedRelays().Add(b.ID) : this.GetRememberedRelays().Remove(b.ID)))
+					if (!(asLight ? this.GetRememberedRelays().Add(relay.ID) : this.GetRememberedRelays().Remove(relay.ID)))
 					{
 						return;
 					}
@@ -400,9 +400,9 @@ namespace SOLNOTEC.SDK.Platform
 					}
 					foreach (KeyValuePair<string, IPlatformExtension> keyValuePair in current)
 					{
-						SOLNOTECBaseDevice cpllcbaseDevice = (keyValuePair.Value as CPLLCSDKPlatformExtension)?.Device;
-						SOLNOTECRelayAsLight aslight = cpllcbaseDevice as SOLNOTECRelayAsLight;
-						SOLNOTECRelayDevice device = (IsPlainRelay(keyValuePair.Value) ? (cpllcbaseDevice as SOLNOTECRelayDevice) : null);
+						SOLNOTECBaseDevice baseDevice = (keyValuePair.Value as CPLLCSDKPlatformExtension)?.Device;
+						SOLNOTECRelayAsLight aslight = baseDevice as SOLNOTECRelayAsLight;
+						SOLNOTECRelayDevice device = (IsPlainRelay(keyValuePair.Value) ? (baseDevice as SOLNOTECRelayDevice) : null);
 						if (aslight != null && !this.IsRelayRemembered(aslight.Relay))
 						{
 							this.ReplaceRelay(keyValuePair.Key, aslight.Relay, false);
@@ -421,31 +421,31 @@ namespace SOLNOTEC.SDK.Platform
 		}
 
 		/// <summary>
-		/// Swaps one relay's extension: e true turns it into a light, e false restores the
+		/// Swaps one relay's extension: asLight true turns it into a light, false restores the
 		/// remembered outlet factory, or a plain outlet when none was stored.
 		/// </summary>
 		private void ReplaceRelay(
-			string					b,
-			SOLNOTECRelayDevice		d,
-			bool					e)
+			string					key,
+			SOLNOTECRelayDevice		relay,
+			bool					asLight)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceRelay)} {b} {d.Name} {e}");
-			IPlatformExtension null_if_gone;
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceRelay)} {key} {relay.Name} {asLight}");
+			IPlatformExtension previous;
 			lock (this.extensionsLock)
 			{
-				this.GetExtensions().TryGetValue(b, out null_if_gone);
+				this.GetExtensions().TryGetValue(key, out previous);
 			}
 			//  check to see if we're done here
-			if (null_if_gone == null || this.closing) return;
+			if (previous == null || this.closing) return;
 
-			if (e)
+			if (asLight)
 			{
-				this.RememberRemake(d, null_if_gone);
+				this.RememberRemake(relay, previous);
 			}
 
 			// Unpairing reserves the ID and onEnd publishes the removal before the pause, so the
 			// new entity is published as a separate change.
-			this.UnpairDevice(null_if_gone, b);
+			this.UnpairDevice(previous, key);
 			this.onEnd();
 			Thread.Sleep(2000);
 			//  and re-add as either a new light or a new outlet...
@@ -455,38 +455,38 @@ namespace SOLNOTEC.SDK.Platform
 				if (this.closing) return;
 				IPlatformExtension pairedExtension;
 				SOLNOTECBaseDevice pairedBaseDevice;
-				DeviceUxCategory u;
-				if (e)
+				DeviceUxCategory ux;
+				if (asLight)
 				{
-					SOLNOTECRelayAsLight newDevice = new SOLNOTECRelayAsLight(d);
+					SOLNOTECRelayAsLight newDevice = new SOLNOTECRelayAsLight(relay);
 					pairedExtension		= this.CreatePairedLight(newDevice);
 					pairedBaseDevice	= newDevice;
-					u					= DeviceUxCategory.Light;
+					ux					= DeviceUxCategory.Light;
 				}
 				else
 				{
 					//	let's look in our dictionaries...
-					Func<bool, IPlatformExtension> r;
+					Func<bool, IPlatformExtension> remake;
 					lock (this.relayRemakes)
 					{
-						this.relayRemakes.TryGetValue(b, out r);
+						this.relayRemakes.TryGetValue(key, out remake);
 					}
-					if (r == null)
+					if (remake == null)
 					{
-						pairedExtension		= new CPLLCSDKPairedOutlet(this, d, this.IsDebugging());
+						pairedExtension		= new CPLLCSDKPairedOutlet(this, relay, this.IsDebugging());
 					}
 					else
 					{
-						pairedExtension		= r(this.IsDebugging());
+						pairedExtension		= remake(this.IsDebugging());
 					}
-					pairedBaseDevice		= d;
-					u						= pairedExtension.UxCategory;
+					pairedBaseDevice		= relay;
+					ux						= pairedExtension.UxCategory;
 				}
 				// The old extension is disposed before the new one is paired, and replacing is
 				// true because UnpairDevice reserved the ID.
-				this.NotifyPairedAgain(null_if_gone, pairedExtension, pairedBaseDevice);
-				this.DisposeExtension(null_if_gone);
-				this.PairDevice(pairedExtension, pairedBaseDevice, u, true);
+				this.NotifyPairedAgain(previous, pairedExtension, pairedBaseDevice);
+				this.DisposeExtension(previous);
+				this.PairDevice(pairedExtension, pairedBaseDevice, ux, true);
 			}
 			finally
 			{
@@ -494,9 +494,9 @@ namespace SOLNOTEC.SDK.Platform
 				// and the old extension disposed before the final onEnd.
 				lock (this.extensionsLock)
 				{
-					this.replacingDevices.Remove(b);
+					this.replacingDevices.Remove(key);
 				}
-				this.DisposeExtension(null_if_gone);
+				this.DisposeExtension(previous);
 			}
 			this.onEnd();
 		}
@@ -509,21 +509,21 @@ namespace SOLNOTEC.SDK.Platform
 			try
 			{
 				this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(onUpdate)} licensed:{this.GetLicense().isLicensed} device:{device.ID}");
-				IPlatformExtension d;
+				IPlatformExtension paired;
 				lock (this.extensionsLock)
 				{
-					this.GetExtensions().TryGetValue(device.ID, out d);
+					this.GetExtensions().TryGetValue(device.ID, out paired);
 				}
-				if (this.GetLicense().isLicensed && d != null)
+				if (this.GetLicense().isLicensed && paired != null)
 				{
-					d.Update();
+					paired.Update();
 				}
 				//	we also use this to update the HVAC overview, only if we are licensed
 				if (this.GetLicense().isLicensed && device is CPLLCHVACDevice) this.hvacOverview?.update(device);
 			}
 			catch (Exception e)
 			{
-				this.onException($"f24", e);
+				this.onException($"{nameof(CPLLCSDKPlatform)}.{nameof(onUpdate)}", e);
 			}
 		}
 

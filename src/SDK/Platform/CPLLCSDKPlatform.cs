@@ -218,7 +218,7 @@ namespace SOLNOTEC.SDK.Platform
 		private System.Collections.Generic.HashSet<string>  rememberedRelays = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
 		/// <summary>
 		/// Remembering relays works only when the configuration declares this item; otherwise
-		/// SetRelayPaired does nothing.
+		/// SetRelayRemembered does nothing.
 		/// </summary>
 		internal bool  HasPairedKeysSetting() => GetAttributes().ContainsKey(SDKConfigurationItems.CONFIG_PAIRED_LIGHT_REMEMBER);
 		protected CPLLCSDKPairedHVACOverview  hvacOverview => hvacOverviewExtension;
