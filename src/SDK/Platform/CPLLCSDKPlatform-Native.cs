@@ -144,28 +144,28 @@ namespace SOLNOTEC.SDK.Platform
 			}
 		}
 
-		private void ReplaceNative(int b)
+		private void ReplaceNative(int family)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceNative)} with {b}");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceNative)} with {family}");
 			try
 			{
 				lock (this.nativeLock)
 				{
 					// The pending flag is cleared before any other check, so a change arriving
 					// during this pass queues a new one.
-					if (b == 0)
+					if (family == 0)
 					{
 						Interlocked.Exchange(ref this.shadesPending, 0);
 					}
-					else if (b == 1)
+					else if (family == 1)
 					{
 						Interlocked.Exchange(ref this.fansPending, 0);
 					}
-					else if (b == 3)
+					else if (family == 3)
 					{
 						Interlocked.Exchange(ref this.sensorsPending, 0);
 					}
-					else if (b == 4)
+					else if (family == 4)
 					{
 						Interlocked.Exchange(ref this.securityPending, 0);
 					}
@@ -177,122 +177,122 @@ namespace SOLNOTEC.SDK.Platform
 					{
 						return;
 					}
-					var scope = false;
-					switch (b)
+					var wanted = false;
+					switch (family)
 					{
 						case 0:
-							scope = this.useNativeShades;
+							wanted = this.useNativeShades;
 							break;
 						case 1:
-							scope = this.useNativeFans;
+							wanted = this.useNativeFans;
 							break;
 						case 3:
-							scope = this.useNativeSensors;
+							wanted = this.useNativeSensors;
 							break;
 						case 4:
-							scope = this.useNativeSecurity;
+							wanted = this.useNativeSecurity;
 							break;
 						default:
-							scope = this.useNativePower;
+							wanted = this.useNativePower;
 							break;
 					}
-					var scope_2 = false;
-					switch (b)
+					var applied = false;
+					switch (family)
 					{
 						case 0:
-							scope_2 = this.appliedShades;
+							applied = this.appliedShades;
 							break;
 						case 1:
-							scope_2 = this.appliedFans;
+							applied = this.appliedFans;
 							break;
 						case 3:
-							scope_2 = this.appliedSensors;
+							applied = this.appliedSensors;
 							break;
 						case 4:
-							scope_2 = this.appliedSecurity;
+							applied = this.appliedSecurity;
 							break;
 						default:
-							scope_2 = this.appliedPower;
+							applied = this.appliedPower;
 							break;
 					}
 					// Nothing is rebuilt when the wanted state equals the applied state, for
 					// example after an option was turned on and off again before this pass ran.
-					if (scope == scope_2) return;
+					if (wanted == applied) return;
 
 					// The applied state is updated before rebuilding, so extensions whose rebuild
 					// fails are not retried by a later pass.
-					if (b == 0)
+					if (family == 0)
 					{
-						this.appliedShades = scope;
+						this.appliedShades = wanted;
 					}
-					else if (b == 1)
+					else if (family == 1)
 					{
-						this.appliedFans = scope;
+						this.appliedFans = wanted;
 					}
-					else if (b == 3)
+					else if (family == 3)
 					{
-						this.appliedSensors = scope;
+						this.appliedSensors = wanted;
 					}
-					else if (b == 4)
+					else if (family == 4)
 					{
-						this.appliedSecurity = scope;
+						this.appliedSecurity = wanted;
 					}
 					else
 					{
-						this.appliedPower = scope;
+						this.appliedPower = wanted;
 					}
-					var k = new List<PendingPair>();
-					List<KeyValuePair<string, IPlatformExtension>> l;
+					var pending = new List<PendingPair>();
+					List<KeyValuePair<string, IPlatformExtension>> current;
 					lock (this.extensionsLock)
 					{
-						l = this.GetExtensions().ToList();
+						current = this.GetExtensions().ToList();
 					}
-					foreach (KeyValuePair<string, IPlatformExtension> n in l)
+					foreach (KeyValuePair<string, IPlatformExtension> entry in current)
 					{
-						CPLLCSDKPlatformExtension ee = n.Value as CPLLCSDKPlatformExtension;
-						if (ee != null && ee.Device != null)
+						CPLLCSDKPlatformExtension extension = entry.Value as CPLLCSDKPlatformExtension;
+						if (extension != null && extension.Device != null)
 						{
-							bool eg;
-							switch (b)
+							bool matches;
+							switch (family)
 							{
 								case 0:
 									// Shades also cover covers, and power covers relay lists plus
 									// models whose UxCategory is PowerController.
-									eg = ee is CPLLCSDKPairedShade || ee is CPLLCSDKPairedCover;
+									matches = extension is CPLLCSDKPairedShade || extension is CPLLCSDKPairedCover;
 									break;
 								case 1:
-									eg = ee is CPLLCSDKPairedFan;
+									matches = extension is CPLLCSDKPairedFan;
 									break;
 								case 3:
-									eg = ee is CPLLCSDKPairedSensor;
+									matches = extension is CPLLCSDKPairedSensor;
 									break;
 								case 4:
-									eg = ee is CPLLCSDKPairedSecurity;
+									matches = extension is CPLLCSDKPairedSecurity;
 									break;
 								default:
-									eg = ee is CPLLCSDKPairedListRelays ||
-											(ee is CPLLCSDKPairedModel cpllcsdkpairedModel &&
-											cpllcsdkpairedModel.UxCategory == DeviceUxCategory.PowerController);
+									matches = extension is CPLLCSDKPairedListRelays ||
+											(extension is CPLLCSDKPairedModel model &&
+											model.UxCategory == DeviceUxCategory.PowerController);
 									break;
 							}
-							if (eg)
+							if (matches)
 							{
-								IPlatformExtension pairedAgain = this.pairAgain(ee, ee.Device);
-								this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceNative)} {ee.ControllerId}: {(pairedAgain == null ? "recreated incorrectly" : "recreated correctly")}");
+								IPlatformExtension pairedAgain = this.pairAgain(extension, extension.Device);
+								this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceNative)} {extension.ControllerId}: {(pairedAgain == null ? "recreated incorrectly" : "recreated correctly")}");
 								// An extension that pairAgain cannot rebuild is left as it is.
 								if (pairedAgain != null)
 								{
-									k.Add(new PendingPair
+									pending.Add(new PendingPair
 									{
-										key			= n.Key,
-										extension	= ee,
+										key			= entry.Key,
+										extension	= extension,
 										replacement	= pairedAgain
 									});
 								}
 							}
 						}
 					}
-					this.ReplaceAll(k);
+					this.ReplaceAll(pending);
 				}
 			}
 			catch (Exception e)
@@ -304,30 +304,30 @@ namespace SOLNOTEC.SDK.Platform
 		/// <summary>
 		/// Outlets always count as plain relays, and switches only when isPlain is set.
 		/// </summary>
-		private static bool IsPlainRelay(IPlatformExtension b)
+		private static bool IsPlainRelay(IPlatformExtension extension)
 		{
-			if (b is CPLLCSDKPairedOutlet)
+			if (extension is CPLLCSDKPairedOutlet)
 			{
 				return true;
 			}
-			return (b as CPLLCSDKPairedSwitch)?.isPlain ?? false;
+			return (extension as CPLLCSDKPairedSwitch)?.isPlain ?? false;
 		}
 
 		/// <summary>
 		/// Keyed by relay ID; when the extension has no remake, a factory for a plain outlet on the
 		/// same relay is stored.
 		/// </summary>
-		private void RememberRemake(SOLNOTEC.BaseClass.SOLNOTECRelayDevice b, IPlatformExtension d)
+		private void RememberRemake(SOLNOTEC.BaseClass.SOLNOTECRelayDevice relay, IPlatformExtension extension)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(RememberRemake)} {b.ID} for {d}");
-			Func<bool, IPlatformExtension> va = (d as CPLLCSDKPlatformExtension)?.remake;
-			if (va == null)
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(RememberRemake)} {relay.ID} for {extension}");
+			Func<bool, IPlatformExtension> remake = (extension as CPLLCSDKPlatformExtension)?.remake;
+			if (remake == null)
 			{
-				va = debugging => new CPLLCSDKPairedOutlet(this, b, debugging);
+				remake = debugging => new CPLLCSDKPairedOutlet(this, relay, debugging);
 			}
 			lock (this.relayRemakes)
 			{
-				this.relayRemakes[b.ID] = va;
+				this.relayRemakes[relay.ID] = remake;
 			}
 		}
 
@@ -336,18 +336,18 @@ namespace SOLNOTEC.SDK.Platform
 		/// lightCreator; onApplied comes from a per-light context that holds this platform and the
 		/// light.
 		/// </summary>
-		private CPLLCSDKPairedLight CreatePairedLight(SOLNOTECRelayAsLight b)
+		private CPLLCSDKPairedLight CreatePairedLight(SOLNOTECRelayAsLight light)
 		{
-			var cl = new LightPairingContext()
+			var context = new LightPairingContext()
 			{
 				platform	= this,
-				light		= b
+				light		= light
 			};
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(CreatePairedLight)} {cl.light.ID}");
-			return new CPLLCSDKPairedLight(this, cl.light, this.IsDebugging(),
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(CreatePairedLight)} {context.light.ID}");
+			return new CPLLCSDKPairedLight(this, context.light, this.IsDebugging(),
 				DelegateCache.lightCreator ?? (DelegateCache.lightCreator = DelegateCache.Instance.OnLightCreated))
 			{
-				onApplied = cl.OnApplied
+				onApplied = context.OnApplied
 			};
 		}
 
@@ -356,20 +356,20 @@ namespace SOLNOTEC.SDK.Platform
 		/// its recorded category (the default value if none was recorded); each item's errors are
 		/// logged so the others still proceed.
 		/// </summary>
-		private void ReplaceAll(List<PendingPair> b)
+		private void ReplaceAll(List<PendingPair> pairs)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceAll)} {b.Count}");
-			if (b.Count == 0)
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReplaceAll)} {pairs.Count}");
+			if (pairs.Count == 0)
 			{
 				return;
 			}
-			foreach (PendingPair pending in b)
+			foreach (PendingPair pending in pairs)
 			{
 				this.UnpairDevice(pending.extension, pending.key);
 			}
 			this.onEnd();
 			Thread.Sleep(2000);
-			foreach (PendingPair pending in b)
+			foreach (PendingPair pending in pairs)
 			{
 				try
 				{
@@ -410,14 +410,14 @@ namespace SOLNOTEC.SDK.Platform
 		/// withdraws its entity and managed device, reserves the device ID for the swap and removes
 		/// it from the map; it does not dispose the extension.
 		/// </summary>
-		private void UnpairDevice(IPlatformExtension b, string d)
+		private void UnpairDevice(IPlatformExtension extension, string key)
 		{
-			string controllerId = ((ReflectedAttributeDriverEntity)b).ControllerId;
+			string controllerId = ((ReflectedAttributeDriverEntity)extension).ControllerId;
 			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(UnpairDevice)} {controllerId}");
-			this.onPlatformLicense -= b.onLicenseStateChanged;
-			this.onPlatformDebug -= b.onDebuggingStateChange;
-			this.onPlatformDisconnect -= b.onPlatformDisconnect;
-			b.onPlatformDisconnect();
+			this.onPlatformLicense -= extension.onLicenseStateChanged;
+			this.onPlatformDebug -= extension.onDebuggingStateChange;
+			this.onPlatformDisconnect -= extension.onPlatformDisconnect;
+			extension.onPlatformDisconnect();
 			lock (this.entitiesLock)
 			{
 				ConfigurableDriverEntity entity;
@@ -432,8 +432,8 @@ namespace SOLNOTEC.SDK.Platform
 			}
 			lock (this.extensionsLock)
 			{
-				this.replacingDevices.Add(d);
-				this.GetExtensions().Remove(d);
+				this.replacingDevices.Add(key);
+				this.GetExtensions().Remove(key);
 			}
 		}
 
@@ -459,9 +459,9 @@ namespace SOLNOTEC.SDK.Platform
 		/// Disposes any earlier timer and captures a new generation in the closure; once saving has
 		/// stopped, no timer is created.
 		/// </summary>
-		private void ScheduleRelease(int b)
+		private void ScheduleRelease(int delay)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ScheduleRelease)} in {b}");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ScheduleRelease)} in {delay}");
 			lock (this.savedLock)
 			{
 				this.releaseTimer?.Dispose();
@@ -469,21 +469,21 @@ namespace SOLNOTEC.SDK.Platform
 				int generation = ++this.releaseGeneration;
 				if (!this.savingStopped)
 				{
-					this.releaseTimer = new SOLNOTECTimer(() => this.ReleaseSaved(generation), b, false, false);
+					this.releaseTimer = new SOLNOTECTimer(() => this.ReleaseSaved(generation), delay, false, false);
 				}
 			}
 		}
 
-		private void ReleaseSaved(int b)
+		private void ReleaseSaved(int generation)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReleaseSaved)} {b}");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(ReleaseSaved)} {generation}");
 			try
 			{
 				lock (this.savedLock)
 				{
 					// A timer from an older generation, or one firing after StopSaving, does
 					// nothing; releaseSaved itself is called outside the lock.
-					if (b != this.releaseGeneration || this.savingStopped)
+					if (generation != this.releaseGeneration || this.savingStopped)
 					{
 						return;
 					}
