@@ -49,21 +49,21 @@ namespace SOLNOTEC.SDK.Platform
 		//    every read and write to linkThread and linkThreadGeneration are also all controlled by linkLock
 		//    likewise, closing is only ever written to with linkLock held
 
-		private void RunLink(Action b, int d)
+		private void RunLink(Action link, int generation)
 		{
-			// Runs the action only if no cancel has happened since linkAgain captured d; for
+			// Runs the action only if no cancel has happened since linkAgain captured generation; for
 			// example, linkAgain captures 3, a new key bumps linkGeneration to 4, and the pending
 			// timeout then returns without running.
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(RunLink)}({d})");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(RunLink)}({generation})");
 			lock (this.linkLock)
 			{
-				if (this.closing || d != this.linkGeneration) return;
+				if (this.closing || generation != this.linkGeneration) return;
 				this.linkThread = Thread.CurrentThread;
-				this.linkThreadGeneration = d;
+				this.linkThreadGeneration = generation;
 			}
 			try
 			{
-				b?.Invoke();
+				link?.Invoke();
 			}
 			finally
 			{
@@ -86,17 +86,17 @@ namespace SOLNOTEC.SDK.Platform
 			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(linkDone)}");
 			this.StopLinking(false);
 		}
-		private void StopLinking(bool b)
+		private void StopLinking(bool shuttingDown)
 		{
 			// The polling and queue are taken out under the lock but disposed after it is
 			// released, because their callbacks (RunLink, RunQueuedLink) take linkLock themselves.
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(StopLinking)}({b})");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(StopLinking)}({shuttingDown})");
 			SOLNOTECPolling polling = null;
-			PCQueue<Tuple<string, Action>> dtex = null;
+			PCQueue<Tuple<string, Action>> queue = null;
 			lock (this.linkLock)
 			{
 				//	if we're shutting down...
-				if (b) this.closing = true;
+				if (shuttingDown) this.closing = true;
 				//	kill both of those
 				++this.linkGeneration;
 				// When called from inside a running action, that action is marked stale, so its
@@ -107,15 +107,15 @@ namespace SOLNOTEC.SDK.Platform
 				}
 				polling       = this.linkPolling;
 				this.linkPolling      = null;
-				if (b)
+				if (shuttingDown)
 				{
-					dtex = this.linkQueue;
+					queue = this.linkQueue;
 					this.linkQueue = null;
 				}
 			}
 
 			polling?.Dispose();
-			dtex?.Stop(false);
+			queue?.Stop(false);
 		}
 
 		protected string linkedKey => this.currentLinkKey;
@@ -127,7 +127,7 @@ namespace SOLNOTEC.SDK.Platform
 			// drops the retry polling and makes the entries already queued for the old key skip in
 			// RunQueuedLink.
 			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}::{nameof(linkInBackground)} linking {key}");
-			SOLNOTECPolling dtex = null;
+			SOLNOTECPolling oldPolling = null;
 			lock (this.linkLock)
 			{
 				if (this.closing) return;
@@ -150,7 +150,7 @@ namespace SOLNOTEC.SDK.Platform
 						//	we need that polling operation to be aware that it's been killed
 						this.linkThreadGeneration = this.linkGeneration;
 					}
-					dtex = this.linkPolling;
+					oldPolling = this.linkPolling;
 					this.linkPolling = null;
 				}
 				//	take whatever the new key is
@@ -184,20 +184,20 @@ namespace SOLNOTEC.SDK.Platform
 			}
 			// The dropped polling is disposed outside the lock for the same reason as in
 			// StopLinking.
-			dtex?.Dispose();
+			oldPolling?.Dispose();
 		}
 
-		private void RunQueuedLink(string b, Action d)
+		private void RunQueuedLink(string key, Action link)
 		{
 			// Entries for a key that is no longer current, or that arrive after closing, are
 			// skipped; the generation is captured only after that check, so a newer key queued
 			// while this entry waited wins.
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}::{nameof(RunQueuedLink)} dequeued {b}");
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}::{nameof(RunQueuedLink)} dequeued {key}");
 			lock (this.linkLock)
 			{
-				if (this.closing || b != this.currentLinkKey)
+				if (this.closing || key != this.currentLinkKey)
 				{
-					this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}::{nameof(RunQueuedLink)} dequeued {b} but != {this.currentLinkKey}");
+					this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}::{nameof(RunQueuedLink)} dequeued {key} but != {this.currentLinkKey}");
 					return;
 				}
 				//  as a newer link might have come in while we were waiting for this link to start
@@ -208,7 +208,7 @@ namespace SOLNOTEC.SDK.Platform
 			try
 			{
 				//  and now we can do it...
-				d?.Invoke();
+				link?.Invoke();
 			}
 			finally
 			{

@@ -33,19 +33,18 @@ namespace SOLNOTEC.SDK.Platform
 		/// <summary>
 		/// Writes through the debug switch, which must already exist.
 		/// </summary>
-		private void LogToSwitch(string b) => this.GetDebugSwitch().Log(b);
-		private void OnDebugChanged(bool b)
+		private void LogToSwitch(string text) => this.GetDebugSwitch().Log(text);
+		private void OnDebugChanged(bool isOn)
 		{
 			this.handleDebug();
 		}
 
 		private bool																				IsLoggerDebugEnabled()
 		{
-			bool? flag = this.GetResources()?.InitLogger?.DebugEnabled;
-			return flag.GetValueOrDefault();
+			return this.GetResources()?.InitLogger?.DebugEnabled ?? false;
 		}
 
-		private void OnDequeued(System.Tuple<string, System.Action> b) => this.RunQueuedLink(b.Item1, b.Item2);
+		private void OnDequeued(System.Tuple<string, System.Action> entry) => this.RunQueuedLink(entry.Item1, entry.Item2);
 
 		private void OnLicensed()
 		{
@@ -59,18 +58,18 @@ namespace SOLNOTEC.SDK.Platform
 			}
 			this.onError($"//	{this.GetLogName()} is not licensed");
 		}
-		private void ExtensionConsole(string b) => this.onConsole?.Invoke(b);
-		private void OnShadesChanged(object b) => this.ReplaceNative(0);
-		private void OnFansChanged(object b) => this.ReplaceNative(1);
-		private void OnSensorsChanged(object b) => this.ReplaceNative(3);
-		private void OnPowerChanged(object b) => this.ReplaceNative(2);
-		private void OnSecurityChanged(object b) => this.ReplaceNative(4);
-		private void OnRememberedRelaysLoaded(object b) => this.ApplyRememberedRelays();
+		private void ExtensionConsole(string text) => this.onConsole?.Invoke(text);
+		private void OnShadesChanged(object state) => this.ReplaceNative(0);
+		private void OnFansChanged(object state) => this.ReplaceNative(1);
+		private void OnSensorsChanged(object state) => this.ReplaceNative(3);
+		private void OnPowerChanged(object state) => this.ReplaceNative(2);
+		private void OnSecurityChanged(object state) => this.ReplaceNative(4);
+		private void OnRememberedRelaysLoaded(object state) => this.ApplyRememberedRelays();
 
 		/// <summary>
 		/// An error is hushed when its message is "Not Implemented" or its key was marked by
 		/// noAnswer.
 		/// </summary>
-		private bool IsHushed(System.Collections.Generic.KeyValuePair<string, string> b) => b.Value == "Not Implemented" || this.hushedErrors.Contains(b.Key);
+		private bool IsHushed(System.Collections.Generic.KeyValuePair<string, string> error) => error.Value == "Not Implemented" || this.hushedErrors.Contains(error.Key);
 	}
 }
