@@ -26,14 +26,14 @@ namespace SOLNOTEC.SDK.Platform
 			this.GetLicense()?.Dispose();
 			this.GetDebugSwitch()?.Dispose();
 			this.StopLinking(true);
-			System.Collections.Generic.List<SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension> bv;
+			System.Collections.Generic.List<SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension> paired;
 			lock (this.extensionsLock)
 			{
-				bv = this.GetExtensions().Values.ToList();
+				paired = this.GetExtensions().Values.ToList();
 			}
-			foreach (var v in bv)
+			foreach (var extension in paired)
 			{
-				this.DisposeExtension(v);
+				this.DisposeExtension(extension);
 			}
 			SOLNOTEC.Support.SOLNOTECPolling.release(this);
 			base.Dispose();

@@ -28,21 +28,21 @@ namespace SOLNOTEC.SDK.Platform
 					return new CPLLCSDKPairedShade(this, t, this.IsDebugging(), this.useNativeShades, t.hasPosition);
 				}
 				//	first we check if this thing has the remake method...
-				if (old is CPLLCSDKPlatformExtension ba && ba.remake != null)
+				if (old is CPLLCSDKPlatformExtension extension && extension.remake != null)
 				{
-					return ba.remake(this.IsDebugging());
+					return extension.remake(this.IsDebugging());
 				}
 				//	then we fall back on reflection
-				var c = old.GetType().GetConstructors();
-				foreach (var x in c)
+				var constructors = old.GetType().GetConstructors();
+				foreach (var constructor in constructors)
 				{
-					var v = x.GetParameters();
-					if (v.Length == 3 &&
-						v[0].ParameterType.IsAssignableFrom(this.GetType()) &&
-						v[1].ParameterType.IsInstanceOfType(device) &&
-						v[2].ParameterType == typeof(bool))
+					var parameters = constructor.GetParameters();
+					if (parameters.Length == 3 &&
+						parameters[0].ParameterType.IsAssignableFrom(this.GetType()) &&
+						parameters[1].ParameterType.IsInstanceOfType(device) &&
+						parameters[2].ParameterType == typeof(bool))
 					{
-						return (SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension)x.Invoke(new object[]
+						return (SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension)constructor.Invoke(new object[]
 						{
 							this,
 							device,

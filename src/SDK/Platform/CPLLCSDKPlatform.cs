@@ -234,7 +234,7 @@ namespace SOLNOTEC.SDK.Platform
 		/// Published to the SDK in onEnd; SetManagedDevice always swaps in a new dictionary, so a
 		/// reference onEnd has taken is not mutated afterwards.
 		/// </summary>
-		[Crestron.DeviceDrivers.SDK.EntityModel.Attributes.EntityPropertyAttribute(Id = "platform:managedDevices")]
+		[Crestron.DeviceDrivers.SDK.EntityModel.Attributes.EntityPropertyAttribute(Id = SDKPlatform.PROP_MANAGED_DEVICES)]
 		public System.Collections.Generic.IDictionary<string, SOLNOTEC.SDK.Definitions.PlatformManagedDevice>  ManagedDevices{
 			get => managedDevices;
 			set => managedDevices = value;
@@ -313,20 +313,20 @@ namespace SOLNOTEC.SDK.Platform
 		/// forwarded as given.
 		/// </summary>
 		internal void SetDeviceName(
-			SOLNOTEC.BaseClass.SOLNOTECBaseDevice	b
-		,	string							d)
+			SOLNOTEC.BaseClass.SOLNOTECBaseDevice	device
+		,	string							name)
 		{
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(SetDeviceName)} renaming {b?.ID} as {d}");
-			CPLLCSDKPairedHVACOverview e;
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(SetDeviceName)} renaming {device?.ID} as {name}");
+			CPLLCSDKPairedHVACOverview overview;
 			lock (this.extensionsLock)
 			{
-				if (b != null)
+				if (device != null)
 				{
-					this.deviceNames[b.ID] = d ?? string.Empty;
+					this.deviceNames[device.ID] = name ?? string.Empty;
 				}
-				e = this.hvacOverview;
+				overview = this.hvacOverview;
 			}
-			e?.setName(b, d);
+			overview?.setName(device, name);
 		}
 		/// <summary>
 		/// Publishes pending child entity changes: it drains both lists under entitiesLock, then
@@ -337,24 +337,23 @@ namespace SOLNOTEC.SDK.Platform
 			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(onEnd)}");
 			//	get our subcontrollers and update the driver... we don't want the UpdateSubControllers method's process to
 			//	be executed while we are holding the lock
-			System.Collections.Generic.List<ConfigurableDriverEntity> x;
-			System.Collections.Generic.List<string> w;
+			System.Collections.Generic.List<ConfigurableDriverEntity> entities;
+			System.Collections.Generic.List<string> removed;
 			lock (this.entitiesLock)
 			{
-				x = this.GetConfigurableEntities().ToList();
-				w = this.GetRemovedKeys().ToList();
+				entities = this.GetConfigurableEntities().ToList();
+				removed = this.GetRemovedKeys().ToList();
 				this.GetConfigurableEntities().Clear();
 				this.GetRemovedKeys().Clear();
 			}
 			// While closing, the drained lists are dropped and nothing is published.
 			if (this.closing) return;
-			this.UpdateSubControllers(x, w);
+			this.UpdateSubControllers(entities, removed);
 			lock (this.notifyLock)
 			{
-				System.Collections.Generic.IDictionary<string, SOLNOTEC.SDK.Definitions.PlatformManagedDevice> z = this.ManagedDevices;
 				this.NotifyPropertyChanged(
 					SDKPlatform.PROP_MANAGED_DEVICES,
-					this.CreateValueForEntries(z)
+					this.CreateValueForEntries(this.ManagedDevices)
 				);
 			}
 		}
