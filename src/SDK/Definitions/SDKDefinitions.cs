@@ -31,7 +31,7 @@ namespace SOLNOTEC.SDK.Definitions
 	public static class SDKConfigurationItems
 	{
 		/// <summary>The temperature scale the platform hands its showers.</summary>
-		public const string CONFIG_TOKEN_KEY				= CPLLCIO.cTempScale;
+		public const string CONFIG_TEMP_SCALE				= CPLLCIO.cTempScale;
 		public const string CONFIG_PAIRED_LIGHT_REMEMBER	= CPLLCIO.cLights;
 		public const string CONFIG_ENHANCED_SHADES			= CPLLCIO.cNativeShades;
 		public const string CONFIG_ENHANCED_FANS			= CPLLCIO.cNativeFans;

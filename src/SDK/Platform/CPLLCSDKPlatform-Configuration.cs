@@ -60,9 +60,9 @@ namespace SOLNOTEC.SDK.Platform
 			//	handle the real thing...
 			this.HoldSaved();
 			this.GetSerialIO().Update(values);
-			if (this.GetAttributes().ContainsKey(SDKConfigurationItems.CONFIG_TOKEN_KEY))
+			if (this.GetAttributes().ContainsKey(SDKConfigurationItems.CONFIG_TEMP_SCALE))
 			{
-				this.SetTempScale(this.GetSerialIO().getString(SDKConfigurationItems.CONFIG_TOKEN_KEY));
+				this.SetTempScale(this.GetSerialIO().getString(SDKConfigurationItems.CONFIG_TEMP_SCALE));
 			}
 			// Loads the remembered relays only if the item is declared; LoadRememberedRelays
 			// itself runs its body once.
@@ -112,13 +112,13 @@ namespace SOLNOTEC.SDK.Platform
 		/// </summary>
 		protected virtual void handleDebug()
 		{
-			var z = this.GetDebugSwitch().isOn;
-			if (z == this.IsDebugging()) return;
-			this.SetDebugging(z);
-			this.GetDebugSwitch().onConsole = z ? this.toConsole : null;
-			this.onConsole?.Invoke($"'{nameof(CPLLCSDKPlatform)}' declaring debugging '{z}'");
-			if (this.GetSerialIO() != null) this.GetSerialIO().onConsole = z ? this.toConsole : null;
-			this.onPlatformDebug?.Invoke(z);
+			var isOn = this.GetDebugSwitch().isOn;
+			if (isOn == this.IsDebugging()) return;
+			this.SetDebugging(isOn);
+			this.GetDebugSwitch().onConsole = isOn ? this.toConsole : null;
+			this.onConsole?.Invoke($"'{nameof(CPLLCSDKPlatform)}' declaring debugging '{isOn}'");
+			if (this.GetSerialIO() != null) this.GetSerialIO().onConsole = isOn ? this.toConsole : null;
+			this.onPlatformDebug?.Invoke(isOn);
 		}
 		protected virtual void handleDisconnect()
 		{
@@ -197,16 +197,16 @@ namespace SOLNOTEC.SDK.Platform
 			}
 			// Keys are collected first and removed afterwards, since removing from the dictionary
 			// while enumerating it would throw.
-			List<string> m = (from n in this.GetErrors()
-					   where this.IsHushed(n)
-					   select n.Key).ToList<string>();
-			foreach (string key in m)
+			List<string> hushed = (from error in this.GetErrors()
+					   where this.IsHushed(error)
+					   select error.Key).ToList<string>();
+			foreach (string key in hushed)
 			{
 				this.GetErrors().Remove(key);
 			}
-			if (m.Count > 0)
+			if (hushed.Count > 0)
 			{
-				this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(FilterResendErrors)} hush hush, {m.Count} configuration changes...");
+				this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}.{nameof(FilterResendErrors)} hush hush, {hushed.Count} configuration changes...");
 			}
 		}
 	}

@@ -57,20 +57,20 @@ namespace SOLNOTEC.SDK.Platform
 		protected bool setSerialChannel()
 		{
 			// The channel is trimmed, and a null value counts as empty.
-			string n = (this.GetSerialIO().getString(SDKConfigurationItems.CONFIG_SERIAL_CHANNEL) ?? string.Empty).Trim();
-			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}::{nameof(setSerialChannel)} [{n}]=={this.serialChannel}?");
+			string channel = (this.GetSerialIO().getString(SDKConfigurationItems.CONFIG_SERIAL_CHANNEL) ?? string.Empty).Trim();
+			this.onConsole?.Invoke($"{nameof(CPLLCSDKPlatform)}::{nameof(setSerialChannel)} [{channel}]=={this.serialChannel}?");
 			// Returns false with no transport or a blank channel, true when the channel is
 			// unchanged; SetChannelId is called only for a new value, for example "2" after "1".
-			if (this.Transport == null || n == string.Empty)
+			if (this.Transport == null || channel == string.Empty)
 			{
 				return false;
 			}
-			if (n == this.serialChannel)
+			if (channel == this.serialChannel)
 			{
 				return true;
 			}
-			this.Transport.SetChannelId(n);
-			this.serialChannel = n;
+			this.Transport.SetChannelId(channel);
+			this.serialChannel = channel;
 			return true;
 		}
 

@@ -157,7 +157,7 @@ namespace SOLNOTEC.SDK.Platform
 		/// </summary>
 		private string  serialChannel = string.Empty;
 		/// <summary>
-		/// Filled in ApplyConfigurationItems from the value of CONFIG_TOKEN_KEY when that item is
+		/// Filled in ApplyConfigurationItems from the value of CONFIG_TEMP_SCALE when that item is
 		/// declared.
 		/// </summary>
 		private string  temperatureScale = string.Empty;
