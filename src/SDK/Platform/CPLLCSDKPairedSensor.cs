@@ -395,15 +395,15 @@ namespace SOLNOTEC.SDK.Platform
         public void setDisplay(string title, string text)
         {
             onConsole?.Invoke("CPLLCSDKPairedSensor => " + getSensor().Name + " : Broadcasting [" + title + "]: " + text + "...");
-            string[] array = displayTexts.FirstOrDefault(f => f[1] == title);
-            if (array == null)
+            string[] entry = displayTexts.FirstOrDefault(f => f[1] == title);
+            if (entry == null)
             {
                 return;
             }
-            array[2] = (text ?? string.Empty);
+            entry[2] = (text ?? string.Empty);
             if (getNative() == null)
             {
-                nd?.setLive(array[0], array[2]);
+                nd?.setLive(entry[0], entry[2]);
             }
         }
 
@@ -414,9 +414,9 @@ namespace SOLNOTEC.SDK.Platform
         private void resetDisplay()
         {
             onConsole?.Invoke(string.Format("CPLLCSDKPairedSensor => {0} : {1} : Resetting : Count = {2}", "Span.Platform.Extension", getSensor().Name, displayTexts.Count));
-            foreach (string[] array in displayTexts)
+            foreach (string[] entry in displayTexts)
             {
-                nd?.setLive(array[0], array[2]);
+                nd?.setLive(entry[0], entry[2]);
             }
         }
     }

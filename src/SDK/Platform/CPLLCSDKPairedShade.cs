@@ -49,10 +49,10 @@ namespace SOLNOTEC.SDK.Platform
             isTesting = testing;
             Settings.isTesting = testing;
             UxCategory = SOLNOTEC.SDK.Definitions.DeviceUxCategory.Shade;
-            SOLNOTECCoverDevice solnoTecCoverDevice = device as SOLNOTECCoverDevice;
-            if (native && solnoTecCoverDevice != null)
+            SOLNOTECCoverDevice cover = device as SOLNOTECCoverDevice;
+            if (native && cover != null)
             {
-                configure(solnoTecCoverDevice, position);
+                configure(cover, position);
                 // Returns early, so none of the tri-state settings below apply and triState is
                 // never created on the native path.
                 return;
@@ -256,7 +256,7 @@ namespace SOLNOTEC.SDK.Platform
                 // missing key or null value throws, and that is caught and reported under
                 // FAVORITE_RECALL. Nothing happens unless the favourite delegate is set and
                 // returns a SOLNOTECShade.
-                SOLNOTECAction.SQ(this, "shade.favorite.set", "FAVORITE_RECALL").onExecuted = delegate(string id, IDictionary<string, DriverEntityValue> d)
+                SOLNOTECAction.SQ(this, "shade.favorite.set", "FAVORITE_RECALL").onExecuted = delegate(string id, IDictionary<string, DriverEntityValue> values)
                 {
                     try
                     {
@@ -268,7 +268,7 @@ namespace SOLNOTEC.SDK.Platform
                             {
                                 // The last argument lets setPosition ask whether this wrapper is
                                 // being disposed.
-                                shade.setPosition((int)d["FAVORITE_POSITION"].NullableIntegerValue.Value, (int)d["FAVORITE_ANGLE"].NullableIntegerValue.Value, delegate
+                                shade.setPosition((int)values["FAVORITE_POSITION"].NullableIntegerValue.Value, (int)values["FAVORITE_ANGLE"].NullableIntegerValue.Value, delegate
                                 {
                                     return base.isDisposing;
                                 });
@@ -283,13 +283,13 @@ namespace SOLNOTEC.SDK.Platform
             }
             if (coverDevice.hasSaveFavorite)
             {
-                SOLNOTECAction.SQ(this, "shade.favorite.save", "FAVORITE_SAVE/DELETE").onExecuted = delegate (string id, IDictionary<string, DriverEntityValue> d)
+                SOLNOTECAction.SQ(this, "shade.favorite.save", "FAVORITE_SAVE/DELETE").onExecuted = delegate (string id, IDictionary<string, DriverEntityValue> values)
                 {
                     try
                     {
                         // Only an explicit true saves. False or a null value deletes the
                         // favourite.
-                        if (d["FAVORITE_SAVE/DELETE"].NullableBooleanValue == true)
+                        if (values["FAVORITE_SAVE/DELETE"].NullableBooleanValue == true)
                         {
                             coverDevice.saveFavorite();
                         }

@@ -34,9 +34,9 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>
         /// The constructor calls this first, and pollingScope returns the stored value.
         /// </summary>
-        internal void SetOwner(CPLLCSDKPlatform argument)
+        internal void SetOwner(CPLLCSDKPlatform owner)
         {
-            this._platform = argument;
+            this._platform = owner;
         }
 
         public DeviceUxCategory UxCategory { get; set; }
@@ -47,7 +47,7 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         private bool _hasApplied;
         public bool hasApplied { get { return this._hasApplied; } }
-        internal void SetApplied(bool argument) { this._hasApplied = argument; }
+        internal void SetApplied(bool applied) { this._hasApplied = applied; }
 
         protected internal Func<bool, IPlatformExtension> remake;
         /// <summary>
@@ -157,8 +157,7 @@ namespace SOLNOTEC.SDK.Platform
             // The flag is set before the base call, so it is true even when the base returns
             // errors or throws.
             this.SetApplied(true);
-            var errors = base.ApplyConfigurationItems(action, stepId, values);
-            return errors;
+            return base.ApplyConfigurationItems(action, stepId, values);
         }
 
         public void onLicenseStateChanged(bool state) {
