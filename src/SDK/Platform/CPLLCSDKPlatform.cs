@@ -294,9 +294,9 @@ namespace SOLNOTEC.SDK.Platform
 				{
 					current = this.GetExtensions().Values.ToList();
 				}
-				foreach (SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension n in current)
+				foreach (SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension extension in current)
 				{
-					(n as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionBase)?.resendOnline();
+					(extension as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionBase)?.resendOnline();
 				}
 			}
 			catch (System.Exception e)
