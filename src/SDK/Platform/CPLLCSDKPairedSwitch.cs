@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Platform
                 onEnd();
                 if (isPlain)
                 {
-                    GetOwner().SetRelayPaired(relayDevice, io.getBool(CPLLCIO.cLight));
+                    GetOwner().SetRelayRemembered(relayDevice, io.getBool(CPLLCIO.cLight));
                 }
             }
             return handleApplyConfigurationItemsReturn();
