@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Device
         /// Created only in click-eating mode, together with extText, so code that touches it
         /// assumes extText is also present.
         /// </summary>
-        private BatterySyncHandler satusAndFeedback;
+        private BatterySyncHandler battery;
         private CPLLCSDKUIXButton closeButton;
         private CPLLCSDKUIXButton openButton;
 
@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.Device
                 if (eatClicks())
                 {
                     extText = new CPLLCSDKExtensionUITextList(ownerExtension, "DeviceClick", 120, 2);
-                    satusAndFeedback = new BatterySyncHandler(ownerExtension, mDevice);
+                    battery = new BatterySyncHandler(ownerExtension, mDevice);
                 }
             }
             catch (Exception e)
@@ -164,7 +164,7 @@ namespace SOLNOTEC.SDK.Device
         /// Tracks the sanitized names of custom events this instance registered, so they can be
         /// removed on re-registration and so deviceEvent triggers only those events.
         /// </summary>
-        private List<string> meArrayCustomEvents = new List<string>();
+        private List<string> customEvents = new List<string>();
 
         /// <summary>
         /// Initialize the device extension. Create the UIs and services.
@@ -201,21 +201,21 @@ namespace SOLNOTEC.SDK.Device
                 extToggle.onConsole = mOnConsole;
                 extToggle.onException += onException;
                 extToggle.onButtonPressed += extToggle_buttonPressed;
-                extToggle.onStateChanged += FbsStateChanged;
+                extToggle.onStateChanged += extToggle_stateChanged;
                 extToggle.onValueChanged += extToggle_valueChanged;
                 extToggle.Link(Settings.isTesting);
                 // Seeds the toggle with the relay's current on/off state so the first render
                 // matches the device.
                 extToggle.setValue(mDevice.isOn);
 
-                // extText and satusAndFeedback are created together, so checking one guards both.
+                // extText and battery are created together, so checking one guards both.
                 if (extText != null)
                 {
                     extText.onConsole = mOnConsole;
                     extText.onException = onException;
                     extText.Link(Settings.isTesting);
-                    satusAndFeedback.SetConsole(mOnConsole);
-                    satusAndFeedback.ExceptionSink = onException;
+                    battery.SetConsole(mOnConsole);
+                    battery.ExceptionSink = onException;
                 }
                 // Initialization runs first so that updateUI, which returns early until
                 // isInitialized is set, can go ahead.
@@ -235,21 +235,21 @@ namespace SOLNOTEC.SDK.Device
         public void licenseStateChanged(bool state)
         {
             onConsole?.Invoke(string.Format("{0}{1}: isLicensed {2}", "CPLLCSDKDeviceRelay: ", mDevice.Name, state));
-            licenseStateChanged2(state);
+            updateLicense(state);
         }
 
         /// <summary>
         /// Occurs from the driver and within the device
         /// </summary>
-        /// <param name="b"></param>
-        private void licenseStateChanged2(bool b)
+        /// <param name="state"></param>
+        private void updateLicense(bool state)
         {
             // Sets EntityIsLicensed to the license state AND device availability. For example,
             // licensed but unavailable gives false. It returns quietly until establishProperties
             // has registered the property.
-            onConsole?.Invoke(string.Format("{0}{1}: SOLNOTECDevice.Licensed {2}: SOLNOTECDevice.isAvailable {3}", "CPLLCSDKDeviceRelay: ", mDevice.Name, b, mDevice.isAvailable));
+            onConsole?.Invoke(string.Format("{0}{1}: SOLNOTECDevice.Licensed {2}: SOLNOTECDevice.isAvailable {3}", "CPLLCSDKDeviceRelay: ", mDevice.Name, state, mDevice.isAvailable));
             if (!ownerExtension.Properties.ContainsKey("EntityIsLicensed")) { return; }
-            ((SOLNOTECProperty<bool>)ownerExtension.Properties["EntityIsLicensed"]).Value = (b && mDevice.isAvailable);
+            ((SOLNOTECProperty<bool>)ownerExtension.Properties["EntityIsLicensed"]).Value = (state && mDevice.isAvailable);
         }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace SOLNOTEC.SDK.Device
         public void establishProperties()
         {
             // Base UI and main properties are registered before EntityIsLicensed, which starts as
-            // true, and before the extension properties. licenseStateChanged2 does nothing until
+            // true, and before the extension properties. updateLicense does nothing until
             // that property exists.
             try
             {
@@ -321,7 +321,7 @@ namespace SOLNOTEC.SDK.Device
                 extPin?.establishProperties();
                 extToggle?.establishProperties();
                 extText?.establishProperties();
-                satusAndFeedback?.RegisterProperties();
+                battery?.RegisterProperties();
             }
             catch (Exception e)
             {
@@ -349,14 +349,14 @@ namespace SOLNOTEC.SDK.Device
 
                 // Removes the custom events from any earlier call, so calling this again after a
                 // settings change leaves no stale events behind.
-                foreach (string events in meArrayCustomEvents)
+                foreach (string key in customEvents)
                 {
-                    SOLNOTECEvent.Remove(ownerExtension, events);
+                    SOLNOTECEvent.Remove(ownerExtension, key);
                 }
-                meArrayCustomEvents.Clear();
+                customEvents.Clear();
                 // Runs before the hasEvents early return so the battery event is switched off as
                 // well as on.
-                satusAndFeedback?.ToggleBatteryEvent(Settings.hasEvents);
+                battery?.ToggleBatteryEvent(Settings.hasEvents);
 
                 if (!Settings.hasEvents)
                 {
@@ -376,10 +376,10 @@ namespace SOLNOTEC.SDK.Device
                         // "EventDoorOpen".
                         var eventName = ToAlphanumeric(name);
                         if (eventName == "Event") { continue; }
-                        if (meArrayCustomEvents.Contains(eventName)) { continue; }
+                        if (customEvents.Contains(eventName)) { continue; }
 
                         ownerExtension.Events[eventName] = new SOLNOTECEvent(ownerExtension, eventName, name, true);
-                        meArrayCustomEvents.Add(eventName);
+                        customEvents.Add(eventName);
                     }
                 }
             }
@@ -425,7 +425,7 @@ namespace SOLNOTEC.SDK.Device
                 var eventName = ToAlphanumeric(name);
                 // Only events this instance registered, and which the owner still holds, are
                 // triggered; others with the same key are ignored.
-                if (!meArrayCustomEvents.Contains(eventName) || !ownerExtension.Events.ContainsKey(eventName))
+                if (!customEvents.Contains(eventName) || !ownerExtension.Events.ContainsKey(eventName))
                 {
                     return false;
                 }
@@ -529,14 +529,14 @@ namespace SOLNOTEC.SDK.Device
         {
             // Refreshes EntityIsLicensed first so availability changes are published even when
             // updateUI returns early.
-            licenseStateChanged2(ownerExtension.isLicensed);
+            updateLicense(ownerExtension.isLicensed);
             try
             {
                 onConsole?.Invoke(string.Format("{0}{1}: ceDevice.isOn {2}", "CPLLCSDKDeviceRelay: ", mDevice.Name, mDevice.isOn));
                 extToggle?.setValue(mDevice.isOn);
                 updateUI();
                 // The battery state is active only while the entity is active.
-                satusAndFeedback?.SyncBatteryState(isActive());
+                battery?.SyncBatteryState(isActive());
             }
             catch (Exception e)
             {
@@ -577,7 +577,7 @@ namespace SOLNOTEC.SDK.Device
             if (mDevice.isAvailable)
             {
                 lines.Add(CPLLCSDKExtensionUIBase.friendlyName(Settings.coverType, sCurrentState));
-                var line2 = satusAndFeedback?.DescribeBattery();
+                var line2 = battery?.DescribeBattery();
                 if (line2 != null)
                 {
                     lines.Add(line2);
@@ -593,7 +593,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUI()
         {
-            licenseStateChanged2(ownerExtension.isLicensed);
+            updateLicense(ownerExtension.isLicensed);
             try
             {
                 onConsole?.Invoke(string.Format("{0}{1}: HasError {2}: IsInitializing {3}: IsLicensed {4}: isEnabled {5}: SOLNOTECDevice.isOn {6}", "CPLLCSDKDeviceRelay: ", mDevice.Name, ownerExtension.Base._hasError, ownerExtension.initializing, ownerExtension.isLicensed, ownerExtension.isEnabled, mDevice.isOn));
@@ -669,7 +669,7 @@ namespace SOLNOTEC.SDK.Device
         /// Copies the toggle's display and feedback into UIDisplay and both caption properties in
         /// one batch.
         /// </summary>
-        private void FbsStateChanged(string uiDisplay, string feedback)
+        private void extToggle_stateChanged(string uiDisplay, string feedback)
         {
             onConsole?.Invoke(string.Format("{0}{1}: hasDevice {2}", "CPLLCSDKDeviceRelay: ", mDevice.Name, Settings.isDevice));
             using (ownerExtension.Base.PropertyChangeTracker.StartBatchedUpdate())
@@ -693,11 +693,11 @@ namespace SOLNOTEC.SDK.Device
         /// Drives the relay only when Settings.isDevice is true and the entity is active. A toggle
         /// value of true sends setClose and false sends setOpen, so "on" means closed.
         /// </summary>
-        private void extToggle_valueChanged(bool b)
+        private void extToggle_valueChanged(bool state)
         {
-            onConsole?.Invoke(string.Format("{0}{1}: State: {2}: hasDevice {3}", "CPLLCSDKDeviceRelay: ", mDevice.Name, b, Settings.isDevice));
+            onConsole?.Invoke(string.Format("{0}{1}: State: {2}: hasDevice {3}", "CPLLCSDKDeviceRelay: ", mDevice.Name, state, Settings.isDevice));
             if (!Settings.isDevice || !isActive()) { return; }
-            if (b)
+            if (state)
             {
                 mDevice.setClose();
             }
