@@ -119,7 +119,7 @@ namespace SOLNOTEC.SDK.Device
             get { return kind; }
         }
 
-        private void SetKind(SOLNOTECSensorKind b) => kind = b;                         // sensor kind
+        private void SetKind(SOLNOTECSensorKind value) => kind = value;                 // sensor kind
 
         /// <summary>
         /// Any kind other than none has an on/off state, which adds open/close controls, a state
@@ -130,61 +130,61 @@ namespace SOLNOTEC.SDK.Device
         private SOLNOTECSensorDevice sensor;                                            // instantiated device driver
         internal SOLNOTECSensorDevice GetSensor() => sensor;                            // instantiated device driver
 
-        internal void SetSensor(SOLNOTECSensorDevice b) => sensor = b;                  // instantiated device driver
+        internal void SetSensor(SOLNOTECSensorDevice value) => sensor = value;          // instantiated device driver
 
         private ICPLLCOwner owner;                                                   // owner driver
 
         internal ICPLLCOwner GetOwner() => owner;
 
-        internal void SetOwner(ICPLLCOwner b) => owner = b;
+        internal void SetOwner(ICPLLCOwner value) => owner = value;
 
         private CPLLCSDKDeviceSettings settings;                                     // device settings
 
         internal CPLLCSDKDeviceSettings GetSettings() => settings;
 
-        internal void SetSettings(CPLLCSDKDeviceSettings b) => settings = b;
+        internal void SetSettings(CPLLCSDKDeviceSettings value) => settings = value;
 
         CPLLCSDKExtensionUIScreen screen;
 
         CPLLCSDKExtensionUIScreen GetScreen() => screen;
 
-        void SetScreen(CPLLCSDKExtensionUIScreen b) => screen = b;
+        void SetScreen(CPLLCSDKExtensionUIScreen value) => screen = value;
 
         CPLLCSDKExtensionUIEnableDisable enableDisable;
 
         CPLLCSDKExtensionUIEnableDisable GetEnableDisable() => enableDisable;
 
-        void SetEnableDisable(CPLLCSDKExtensionUIEnableDisable b) => enableDisable = b;
+        void SetEnableDisable(CPLLCSDKExtensionUIEnableDisable value) => enableDisable = value;
 
         CPLLCSDKExtensionUIPinCode pinCode;
 
         CPLLCSDKExtensionUIPinCode GetPinCode() => pinCode;
 
-        void SetPinCode(CPLLCSDKExtensionUIPinCode b) => pinCode = b;
+        void SetPinCode(CPLLCSDKExtensionUIPinCode value) => pinCode = value;
 
         CPLLCSDKExtensionUITextList textList;
 
         CPLLCSDKExtensionUITextList GetTextList() => textList;
 
-        void SetTextList(CPLLCSDKExtensionUITextList b) => textList = b;
+        void SetTextList(CPLLCSDKExtensionUITextList value) => textList = value;
 
         CPLLCSDKExtensionUIButton resetButton;
 
         CPLLCSDKExtensionUIButton GetResetButton() => resetButton;
 
-        void SetResetButton(CPLLCSDKExtensionUIButton b) => resetButton = b;
+        void SetResetButton(CPLLCSDKExtensionUIButton value) => resetButton = value;
 
         SOLNOTECChangeEvent stateEvent;
 
         SOLNOTECChangeEvent GetStateEvent() => stateEvent;
 
-        void SetStateEvent(SOLNOTECChangeEvent b) => stateEvent = b;
+        void SetStateEvent(SOLNOTECChangeEvent value) => stateEvent = value;
 
         BatterySyncHandler battery;
 
         BatterySyncHandler GetBattery() => battery;
 
-        void SetBattery(BatterySyncHandler b) => battery = b;
+        void SetBattery(BatterySyncHandler value) => battery = value;
 
         /// <summary>
         /// Constructor to add the sensor / power meter readings.
@@ -406,7 +406,7 @@ namespace SOLNOTEC.SDK.Device
 
                 // One string attribute per descriptor key; above and below entries share the same
                 // ValueKey, so both descriptors point at the same configured value.
-                foreach(ReadingDescriptor sr in GetReadings().Where(b => b.ValueKey != null))
+                foreach(ReadingDescriptor sr in GetReadings().Where(e => e.ValueKey != null))
                     GetOwner().nd.addString(
                         sr.ValueKey,
                         sr.TitleKey,
@@ -470,8 +470,6 @@ namespace SOLNOTEC.SDK.Device
 
             GetStateEvent()?.Reset();
 
-            var lines = GetReadings();
-
             // Log line listing each descriptor with its current value formatted to two decimals,
             // or "n/r" when unsupported or unreported; the && short-circuit keeps IsReported from
             // running on a missing meter.
@@ -479,7 +477,7 @@ namespace SOLNOTEC.SDK.Device
                 "\tCPLLCSDKDeviceSensorReadings->RetrieveAttributes() instance \"" + GetSensor().Name + "\"," +
                 GetSettings().tempScale +
                 "\r\n" +
-                string.Join("\r\n", lines.Select(e => 
+                string.Join("\r\n", GetReadings().Select(e => 
                     string.Format("\t{0}:\r\n\t\t{1} - {2} = {3}", e.ValueKey, e.OnEventName, e.OffEventLabel, (e.HasValue() && e.IsReported()) ? e.ReadValue().ToString("f2") : "n/r"))));
             // Ends with a full refresh so the new thresholds, scale and labels take effect at
             // once.
@@ -492,11 +490,11 @@ namespace SOLNOTEC.SDK.Device
 
             // The "cover" attribute, when non-blank, replaces both the UI title and coverType, the
             // prefix used in the state event labels and the state property name.
-            var tl = GetOwner().nd.getString("cover");                               // title
-            if(!string.IsNullOrWhiteSpace(tl))
+            var title = GetOwner().nd.getString("cover");
+            if(!string.IsNullOrWhiteSpace(title))
             {
-                GetSettings().uiTitle = tl;
-                GetSettings().coverType = tl;
+                GetSettings().uiTitle = title;
+                GetSettings().coverType = title;
             }
 
             GetSettings().iconOpen = GetAttribute("openIcon", GetSettings().iconOpen);
@@ -514,15 +512,15 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
-        private string GetAttribute(string a, string va)
+        private string GetAttribute(string key, string current)
         {
-            onConsole?.Invoke("\tCPLLCSDKDeviceSensorReadings->GetAttribute() instance \"" + GetSensor().Name + "\",\tattribute = \"" + a);
+            onConsole?.Invoke("\tCPLLCSDKDeviceSensorReadings->GetAttribute() instance \"" + GetSensor().Name + "\",\tattribute = \"" + key);
 
-            var v = GetOwner().nd.getString(a);                                      // attribute
+            var value = GetOwner().nd.getString(key);
 
-            // Blank or whitespace keeps the current value (va); otherwise the trimmed attribute
+            // Blank or whitespace keeps the current value; otherwise the trimmed attribute
             // wins, e.g. "  Lamp " becomes "Lamp".
-            return !string.IsNullOrWhiteSpace(v) ? v.Trim() : va;
+            return !string.IsNullOrWhiteSpace(value) ? value.Trim() : current;
         }
 
         /// <summary>
@@ -675,11 +673,10 @@ namespace SOLNOTEC.SDK.Device
         {
             if(string.IsNullOrWhiteSpace(s)) return null;
 
-            var t = s.Trim();
             double v;
 
             return double.TryParse(
-                t,
+                s.Trim(),
                 NumberStyles.Float,
                 CultureInfo.InvariantCulture,
                 out v) 
@@ -755,16 +752,16 @@ namespace SOLNOTEC.SDK.Device
         /// The type T fixed here must match every later UpdateProperty&lt;T&gt; call for the key,
         /// or the cast there throws.
         /// </summary>
-        private void EstablishProperty<T>(string k, string n, T v)
+        private void EstablishProperty<T>(string key, string friendlyName, T value)
         {
-            onConsole?.Invoke("\tCPLLCSDKDeviceSensorReadings->establishProperty() instance \"" + GetSensor().Name + "\",\tkey = \"" + k + "\",\tfriendly name = \"" + n);
+            onConsole?.Invoke("\tCPLLCSDKDeviceSensorReadings->establishProperty() instance \"" + GetSensor().Name + "\",\tkey = \"" + key + "\",\tfriendly name = \"" + friendlyName);
 
-            if(GetOwner().Properties.ContainsKey(k))
+            if(GetOwner().Properties.ContainsKey(key))
                 return;
 
-            GetOwner().Properties[k] = new SOLNOTECProperty<T>(GetOwner(), k, null, null, null, null, true, false, false, null, null, null, null, n)
+            GetOwner().Properties[key] = new SOLNOTECProperty<T>(GetOwner(), key, null, null, null, null, true, false, false, null, null, null, null, friendlyName)
             {
-                Value = v
+                Value = value
             };
         }
         #endregion establishProperties
@@ -775,27 +772,27 @@ namespace SOLNOTEC.SDK.Device
         /// Update SOLNOTEC SDK read only properties, defined in the Entity Model, only if they have changed.
         /// </summary>
         /// <typeparam name="T">customized template parameter - calling code handles type cast</typeparam>
-        /// <param name="k">key for collection</param>
-        /// <param name="v">new value for SOLNOTEC SDK property</param>
-        void UpdateProperty<T>(string k, T v)
+        /// <param name="key">key for collection</param>
+        /// <param name="value">new value for SOLNOTEC SDK property</param>
+        void UpdateProperty<T>(string key, T value)
         {
             onConsole?.Invoke(string.Format(
                 "\t{0}@CPLLCSDKDeviceSensorReadings->updateProperty() instance \"{1}\",\tkey = \"{2}\",\tnew value = \"{3}\"", 
                  CPLLCSDKExtensionUISensorCore.coreMetaName,
                  GetSensor().Name,
-                 k,
-                 v));
+                 key,
+                 value));
 
             // Unknown keys are ignored, so readings without a registered property are silently
             // skipped.
-            if(!GetOwner().Properties.ContainsKey(k))
+            if(!GetOwner().Properties.ContainsKey(key))
                 return;
 
-            var prop = (SOLNOTECProperty<T>)GetOwner().Properties[k];
+            var prop = (SOLNOTECProperty<T>)GetOwner().Properties[key];
             // Assigns only on change, so unchanged readings do not raise property change
             // notifications.
-            if(!EqualityComparer<T>.Default.Equals(prop.Value, v))
-                prop.Value = v;
+            if(!EqualityComparer<T>.Default.Equals(prop.Value, value))
+                prop.Value = value;
         }
         #endregion updateProperty
 
@@ -834,9 +831,9 @@ namespace SOLNOTEC.SDK.Device
 
             try
             {
-                var m = GetSensor().powerMeter;
-                if(m != null && m.onResetEnergy != null)
-                    m.onResetEnergy.Invoke();
+                var meter = GetSensor().powerMeter;
+                if(meter != null && meter.onResetEnergy != null)
+                    meter.onResetEnergy.Invoke();
                 else
                     GetSensor().setResetEnergy();
             }
@@ -1034,22 +1031,22 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Sets the icon, name and status properties.
         /// </summary>
-        void UpdateStatus(bool es)                                                   // enable / disable state
+        void UpdateStatus(bool enabled)                                              // enable / disable state
         {
             // Status reads "Disabled" when disabled. The icon is iconClose only for a state sensor
             // that is on, and iconOpen otherwise, including sensors without state.
-            var html = es ? StatusText() : "Disabled";
+            var status = enabled ? StatusText() : "Disabled";
 
             var iconName = HasState() && GetSensor().isOn ? GetSettings().iconClose : GetSettings().iconOpen;
 
-            onConsole?.Invoke("\tCPLLCSDKDeviceSensorReadings->updateStatus() instance \"" + GetSensor().Name + "\",\ticonName = " + iconName + "\r\n" + html); 
+            onConsole?.Invoke("\tCPLLCSDKDeviceSensorReadings->updateStatus() instance \"" + GetSensor().Name + "\",\ticonName = " + iconName + "\r\n" + status); 
 
             using(GetOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 ((SOLNOTECProperty<string>)GetOwner().Properties[CPLLCSDKDeviceSensorCore.pIconName]).Value = iconName;
                 ((SOLNOTECProperty<string>)GetOwner().Properties[CPLLCSDKDeviceSensorCore.pName]).Value = GetSettings().uiTitle;
-                ((SOLNOTECProperty<string>)GetOwner().Properties[CPLLCSDKDeviceSensorCore.pStatus]).Value = html;
-                ((SOLNOTECProperty<string>)GetOwner().Properties[CPLLCSDKDeviceSensorCore.pStatusFriendly]).Value = html;
+                ((SOLNOTECProperty<string>)GetOwner().Properties[CPLLCSDKDeviceSensorCore.pStatus]).Value = status;
+                ((SOLNOTECProperty<string>)GetOwner().Properties[CPLLCSDKDeviceSensorCore.pStatusFriendly]).Value = status;
             }
         }
 
@@ -1111,10 +1108,10 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         string PressureText()                                                            // create string pressure
         {
-            var hpa = (GetSensor().pressureUnits ?? string.Empty).Trim();                // 'kPa' - 'hPa'
+            var units = (GetSensor().pressureUnits ?? string.Empty).Trim();              // 'kPa' - 'hPa'
             var scale = GetSettings().tempScale;                                         // set by control system
 
-            double factor = PressureFactor(hpa);                                         // provider units
+            double factor = PressureFactor(units);                                       // provider units
 
             if(factor > 0 && scale == CPLLCSDKDeviceCore.pUnitTemperatureFahrenheit)
                 return string.Format("{0:f2}  inHg", GetSensor().pressure * factor * .02953);
@@ -1122,13 +1119,13 @@ namespace SOLNOTEC.SDK.Device
             if(factor > 0 && scale == CPLLCSDKDeviceCore.pUnitTemperatureCelsius)
                 return string.Format("{0:f0}  mbar", GetSensor().pressure * factor);
 
-            return string.Format("{0:f0}  {1}", GetSensor().pressure, hpa).Trim();
+            return string.Format("{0:f0}  {1}", GetSensor().pressure, units).Trim();
         }
 
-        static double PressureFactor(string s)
+        static double PressureFactor(string units)
         {
             // Case-insensitive unit match to a multiplier into hPa; 0 marks an unrecognised unit.
-            switch(s.ToLowerInvariant())
+            switch(units.ToLowerInvariant())
             {
                 case "hpa": return 1.0;
                 case "mb": return 1.0;
@@ -1246,9 +1243,9 @@ namespace SOLNOTEC.SDK.Device
             if(HasState()) a.Add(CPLLCSDKExtensionUIBase.friendlyName(GetSettings().coverType, GetSensor().isOn ? CloseText() : OpenText()));
             a.AddRange(ReadingLines(false));
 
-            var nt = GetBattery().DescribeBattery();
-            if(nt != null)
-                a.Add(nt);
+            var batteryText = GetBattery().DescribeBattery();
+            if(batteryText != null)
+                a.Add(batteryText);
 
             if(GetSensor().lastSeen != DateTime.MinValue)
                 a.Add(GetSensor().lastSeen.Date == DateTime.Today
@@ -1430,7 +1427,7 @@ namespace SOLNOTEC.SDK.Device
                 onException?.Invoke("CPLLCSDKDeviceSensorReadings->updateUI() instance \"" + GetSensor().Name + "\" failure", e);
             }
         }
-        #endregion CLPLLC updateUI
+        #endregion updateUI
         #region actionStateEnableDisable
 
         /// <summary>
