@@ -24,8 +24,8 @@ namespace SOLNOTEC.SDK.Device
         public const string SAVE_UI_LABEL = "uiLabel";
         public const string ATTRIBUTE_ICON_LABEL_UI_ICON = "Icon";
         public const string ATTRIBUTE_ICON_DESCRIPTION_UI_ICON = "Icon shown when no button gives one";
-        public const string ATTRIBUTE_UI_LABEL_LABEL_UI_ICON = "Label";
-        public const string ATTRIBUTE_UI_LABEL_DESCRIPTION_UI_ICON = "Label shown when no button gives one";
+        public const string ATTRIBUTE_LABEL_LABEL_UI_LABEL = "Label";
+        public const string ATTRIBUTE_LABEL_DESCRIPTION_UI_LABEL = "Label shown when no button gives one";
 
         // page
         public const string SAVE_UI_VISIBILITY = "hidden";
@@ -33,7 +33,7 @@ namespace SOLNOTEC.SDK.Device
         public const string SAVE_UI_NAME_NORMAL = "Buttons";
         public const string SAVE_UI_LAYOUT_NORMAL = "ButtonList";
         // the event key of a name with no letters or digits
-        public const string SAVE_UNAVAILABLE = "Event";
+        public const string EMPTY_EVENT_KEY = "Event";
 
         // exceptions
         public const string DEVICE_ITEM_ARGUMENT_NULL = "The list needs an item id";

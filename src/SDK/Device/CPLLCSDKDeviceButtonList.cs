@@ -322,10 +322,9 @@ namespace SOLNOTEC.SDK.Device
                 return;
             }
 
-            SOLNOTECProperty<bool> license = (SOLNOTECProperty<bool>)owner_.Properties[PROPERTY_LICENSE];
             // The shown license is true only when both conditions hold; for example, state true
             // with the device unavailable writes false.
-            license.Value = state && device_.isAvailable;
+            ((SOLNOTECProperty<bool>)owner_.Properties[PROPERTY_LICENSE]).Value = state && device_.isAvailable;
         }
         #endregion
 
@@ -348,7 +347,7 @@ namespace SOLNOTEC.SDK.Device
                 // The saved icon defaults to settings_.iconClose and the saved label to an empty
                 // string; RetrieveAttributes reads both back by the same keys.
                 owner_.nd.addString(SAVE_UI_ICON, ATTRIBUTE_ICON_LABEL_UI_ICON, ATTRIBUTE_ICON_DESCRIPTION_UI_ICON, settings_.iconClose, false, false);
-                owner_.nd.addString(SAVE_UI_LABEL, ATTRIBUTE_UI_LABEL_LABEL_UI_ICON, ATTRIBUTE_UI_LABEL_DESCRIPTION_UI_ICON, String.Empty, false, false);
+                owner_.nd.addString(SAVE_UI_LABEL, ATTRIBUTE_LABEL_LABEL_UI_LABEL, ATTRIBUTE_LABEL_DESCRIPTION_UI_LABEL, String.Empty, false, false);
                 _list.establishAttributes();
                 enableDisable_?.establishAttributes();
                 addAttributes?.Invoke();
@@ -516,20 +515,20 @@ namespace SOLNOTEC.SDK.Device
 
                 _list?.establishEvents();
                 // A null event list counts as empty.
-                foreach (string evnt in settings_.deviceEvents ?? new List<string>())
+                foreach (string name in settings_.deviceEvents ?? new List<string>())
                 {
                     // Names are reduced to alphanumeric keys; a name whose key equals
-                    // SAVE_UNAVAILABLE is skipped, and two names that reduce to the same key are
+                    // EMPTY_EVENT_KEY is skipped, and two names that reduce to the same key are
                     // registered once, under the first name.
-                    string key = CPLLCSDKDeviceRelay.ToAlphanumeric(evnt);
-                    if (key == SAVE_UNAVAILABLE)
+                    string key = CPLLCSDKDeviceRelay.ToAlphanumeric(name);
+                    if (key == EMPTY_EVENT_KEY)
                     {
                         continue;
                     }
 
                     if (!eventsClear_.Contains(key))
                     {
-                        owner_.Events[key] = new SOLNOTECEvent(owner_, key, evnt, true);
+                        owner_.Events[key] = new SOLNOTECEvent(owner_, key, name, true);
                         eventsClear_.Add(key);
                     }
                 }
@@ -798,8 +797,7 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(string.Format(METHOD_NEW_LIST, METHOD_CONSTRUCTOR, device_.Name, item, number));
             // The list takes its cover type from the settings; an override can return a different
             // list, as long as it does not rely on fields set later in the constructor.
-            CPLLCSDKExtensionUIButtonList list = new CPLLCSDKExtensionUIButtonList(owner_, settings_.coverType, 100, item, number);
-            return list;
+            return new CPLLCSDKExtensionUIButtonList(owner_, settings_.coverType, 100, item, number);
         }
         #endregion
 
