@@ -34,27 +34,27 @@ namespace SOLNOTEC.BaseClass
 		/// </summary>
 		public Double voltage { get { return _voltage; } set { _voltage = value; markVoltageReported(true); } }
 		public Boolean voltageReported { get { return _voltageReported; } }
-		private void markVoltageReported(Boolean b) { _voltageReported = b; }
+		private void markVoltageReported(Boolean reported) { _voltageReported = reported; }
 		public Boolean hasAmperage { get; set; }
 		private Double _amperage;
 		public Double amperage { get { return _amperage; } set { _amperage = value; markAmperageReported(true); } }
 		public Boolean amperageReported { get { return _amperageReported; } }
-		private void markAmperageReported(Boolean b) { _amperageReported = b; }
+		private void markAmperageReported(Boolean reported) { _amperageReported = reported; }
 		public Boolean hasPower { get; set; }
 		private Double _power;
 		public Double power { get { return _power; } set { _power = value; markPowerReported(true); } }
 		public Boolean powerReported { get { return _powerReported; } }
-		private void markPowerReported(Boolean b) { _powerReported = b; }
+		private void markPowerReported(Boolean reported) { _powerReported = reported; }
 		public Boolean hasEnergy { get; set; }
 		private Double _energy;
 		public Double energy { get { return _energy; } set { _energy = value; markEnergyReported(true); } }
 		public Boolean energyReported { get { return _energyReported; } }
-		private void markEnergyReported(Boolean b) { _energyReported = b; }
+		private void markEnergyReported(Boolean reported) { _energyReported = reported; }
 		public Boolean hasFrequency { get; set; }
 		private Double _frequency;
 		public Double frequency { get { return _frequency; } set { _frequency = value; markFrequencyReported(true); } }
 		public Boolean frequencyReported { get { return _frequencyReported; } }
-		private void markFrequencyReported(Boolean b) { _frequencyReported = b; }
+		private void markFrequencyReported(Boolean reported) { _frequencyReported = reported; }
 		public Boolean canResetEnergy { get; set; }
 
 		/// <summary>

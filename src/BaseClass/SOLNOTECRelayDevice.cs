@@ -39,7 +39,7 @@ namespace SOLNOTEC.BaseClass
 
 		public Boolean batteryLevelReported { get { return _batteryLevelReported; } }
 
-		private void markBatteryLevelReported(Boolean b) { _batteryLevelReported = b; }
+		private void markBatteryLevelReported(Boolean reported) { _batteryLevelReported = reported; }
 		// =====================================================================
 		// ACTIONS — base stubs, overridden by drivers
 		// =====================================================================

@@ -118,7 +118,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool temperatureReported { get => _temperatureReported; }
-        private void reportTemperature(bool b) { _temperatureReported = b; }
+        private void reportTemperature(bool reported) { _temperatureReported = reported; }
         public bool isCelsius { get => _isCelsius; set => _isCelsius = value; }
 
 
@@ -133,7 +133,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool humidityReported { get => _humidityReported; }
-        private void reportHumidity(bool b) { _humidityReported = b; }
+        private void reportHumidity(bool reported) { _humidityReported = reported; }
 
         public bool hasAbsoluteHumidity { get => _hasAbsoluteHumidity; set => _hasAbsoluteHumidity = value; }
         public double absoluteHumidity
@@ -146,7 +146,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool absoluteHumidityReported { get => _absoluteHumidityReported; }
-        private void reportAbsoluteHumidity(bool b) { _absoluteHumidityReported = b; }
+        private void reportAbsoluteHumidity(bool reported) { _absoluteHumidityReported = reported; }
 
         public bool hasLightLevel { get => _hasLightLevel; set => _hasLightLevel = value; }
         public long lightLevel
@@ -159,7 +159,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool lightLevelReported { get => _lightLevelReported; }
-        private void reportLightLevel(bool b) { _lightLevelReported = b; }
+        private void reportLightLevel(bool reported) { _lightLevelReported = reported; }
         /// <summary>
         /// Replacing the range does not clamp or re-check the current lightLevel against it.
         /// </summary>
@@ -176,7 +176,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool relativeLightReported { get => _relativeLightReported; }
-        private void reportRelativeLight(bool b) { _relativeLightReported = b; }
+        private void reportRelativeLight(bool reported) { _relativeLightReported = reported; }
 
         public bool hasLightColorTemperature { get => _hasLightColorTemperature; set => _hasLightColorTemperature = value; }
         public long lightColorTemperature
@@ -189,7 +189,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool lightColorTemperatureReported { get => _lightColorTemperatureReported; }
-        private void reportLightColorTemperature(bool b) { _lightColorTemperatureReported = b; }
+        private void reportLightColorTemperature(bool reported) { _lightColorTemperatureReported = reported; }
         public SOLNOTECRange colorTemperatureRange { get => _colorTemperatureRange; set => _colorTemperatureRange = value; }
 
         public bool hasPressure { get => _hasPressure; set => _hasPressure = value; }
@@ -203,7 +203,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool pressureReported { get => _pressureReported; }
-        private void reportPressure(bool b) { _pressureReported = b; }
+        private void reportPressure(bool reported) { _pressureReported = reported; }
         public string pressureUnits { get => _pressureUnits; set => _pressureUnits = value; }
 
         public bool hasInternalPhotosensor { get => _hasInternalPhotosensor; set => _hasInternalPhotosensor = value; }
@@ -213,11 +213,11 @@ namespace SOLNOTEC.BaseClass
             set
             {
                 _internalPhotosensor = value;
-                ReportInternalPhotocensor(true);
+                reportInternalPhotosensor(true);
             }
         }
         public bool internalPhotosensorReported { get => _internalPhotosensorReported; }
-        private void ReportInternalPhotocensor(bool b) { _internalPhotosensorReported = b; }
+        private void reportInternalPhotosensor(bool reported) { _internalPhotosensorReported = reported; }
 
         public bool hasExternalPhotosensor { get => _hasExternalPhotosensor; set => _hasExternalPhotosensor = value; }
         public long externalPhotosensor
@@ -226,11 +226,11 @@ namespace SOLNOTEC.BaseClass
             set
             {
                 _externalPhotosensor = value;
-                ReportExternalPhotocensor(true);
+                reportExternalPhotosensor(true);
             }
         }
         public bool externalPhotosensorReported { get => _externalPhotosensorReported; }
-        private void ReportExternalPhotocensor(bool b) { _externalPhotosensorReported = b; }
+        private void reportExternalPhotosensor(bool reported) { _externalPhotosensorReported = reported; }
 
 
         public bool hasActiveTimeout { get => _hasActiveTimeout; set => _hasActiveTimeout = value; }

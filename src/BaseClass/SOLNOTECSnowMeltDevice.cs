@@ -16,9 +16,9 @@ namespace SOLNOTEC.BaseClass
 
         private SOLNOTECSnowMeltMode _mode;
         /// <summary>
-        /// Defaults to true and is exposed under the name hasStartStop.
+        /// Defaults to true.
         /// </summary>
-        private bool _useStartStop = true;
+        private bool _hasStartStop = true;
 
         private bool _useFahrenheit = true;
         private bool _hasSlabTemp;
@@ -52,7 +52,7 @@ namespace SOLNOTEC.BaseClass
         public bool isEnabled { get => mode == SOLNOTECSnowMeltMode.idle || mode == SOLNOTECSnowMeltMode.melting; }
 
 
-        public bool hasStartStop { get => _useStartStop; set => _useStartStop = value; }
+        public bool hasStartStop { get => _hasStartStop; set => _hasStartStop = value; }
 
 
         public bool useFahrenheit { get => _useFahrenheit; set => _useFahrenheit = value; }

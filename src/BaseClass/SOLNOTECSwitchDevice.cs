@@ -18,10 +18,10 @@ namespace SOLNOTEC.BaseClass
         private bool _isDimmable;
         private bool _hasIntRamp;
 
-        private double _I;
+        private double _intensity;
         private SOLNOTECScale _IScale = new SOLNOTECScale();
 
-        private long _TT;
+        private long _transitionTime;
         /// <summary>
         /// Defaults to 1, which makes TTdevice equal to TransitionTime until a driver sets a larger
         /// unit.
@@ -42,10 +42,10 @@ namespace SOLNOTEC.BaseClass
         public bool isDimmable { get => _isDimmable; set => _isDimmable = value; }
         public bool hasIntRamp { get => _hasIntRamp; set => _hasIntRamp = value; }
 
-        public double Intensity { get => _I; set => _I = value; }
+        public double Intensity { get => _intensity; set => _intensity = value; }
         public SOLNOTECScale IScale { get => _IScale; set => _IScale = value; }
 
-        public long TransitionTime { get => _TT; set => _TT = value; }
+        public long TransitionTime { get => _transitionTime; set => _transitionTime = value; }
         public long TTunitMs { get => _TTunitMs; set => _TTunitMs = value; }
         /// <summary>
         /// Reading divides with integer truncation and writing multiplies: with TTunitMs 100, a

@@ -40,7 +40,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool flowRateReported { get => _flowRateReported; }
-        void reportFlowRate(bool b) { _flowRateReported = b; }
+        void reportFlowRate(bool reported) { _flowRateReported = reported; }
 
 
         public bool hasUsageToday { get => _hasUsageToday; set => _hasUsageToday = value; }
@@ -53,7 +53,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool usageTodayReported { get => _usageTodayReported; }
-        void reportUsageToday(bool b) { _usageTodayReported = b; }
+        void reportUsageToday(bool reported) { _usageTodayReported = reported; }
 
 
         public bool hasUsageMonth { get => _hasUsageMonth; set => _hasUsageMonth = value; }
@@ -66,7 +66,7 @@ namespace SOLNOTEC.BaseClass
             }
         }
         public bool usageMonthReported { get => _usageMonthReported; }
-        void reportUsageMonth(bool b) { _usageMonthReported = b; }
+        void reportUsageMonth(bool reported) { _usageMonthReported = reported; }
 
         /// <summary>
         /// Depends only on the has-flags, so a meter counts as present before any reading has been
