@@ -1061,17 +1061,17 @@ namespace SOLNOTEC.SDK.Device
             if(!GetSensor().isAvailable)
                 return "Sensor Not Available";
 
-            var a = new List<string>();
+            var lines = new List<string>();
 
-            if(GetSensor().hasTemperature && GetSensor().temperatureReported) a.Add(FormatTemperature(GetSensor().temperature));
-            if(GetSensor().hasHumidity && GetSensor().humidityReported) a.Add(string.Format("{0:f0} %", GetSensor().humidity));
-            if(a.Count == 0) a.Add(NoReadingsText());
+            if(GetSensor().hasTemperature && GetSensor().temperatureReported) lines.Add(FormatTemperature(GetSensor().temperature));
+            if(GetSensor().hasHumidity && GetSensor().humidityReported) lines.Add(string.Format("{0:f0} %", GetSensor().humidity));
+            if(lines.Count == 0) lines.Add(NoReadingsText());
 
-            if(HasState()) a.Insert(0, GetSensor().isOn ? CloseText() : OpenText());
+            if(HasState()) lines.Insert(0, GetSensor().isOn ? CloseText() : OpenText());
 
             return string.Join(
                 "\r\n", 
-                a.Where(e => !string.IsNullOrWhiteSpace(e)));
+                lines.Where(e => !string.IsNullOrWhiteSpace(e)));
         }
 
         /// <summary>
@@ -1235,24 +1235,24 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         List<string> StatusLines()                                               // second paragraph last message plus
         {
-            var a = new List<string>();
+            var lines = new List<string>();
 
             if(!GetSensor().isAvailable)
-                return a;
+                return lines;
 
-            if(HasState()) a.Add(CPLLCSDKExtensionUIBase.friendlyName(GetSettings().coverType, GetSensor().isOn ? CloseText() : OpenText()));
-            a.AddRange(ReadingLines(false));
+            if(HasState()) lines.Add(CPLLCSDKExtensionUIBase.friendlyName(GetSettings().coverType, GetSensor().isOn ? CloseText() : OpenText()));
+            lines.AddRange(ReadingLines(false));
 
             var batteryText = GetBattery().DescribeBattery();
             if(batteryText != null)
-                a.Add(batteryText);
+                lines.Add(batteryText);
 
             if(GetSensor().lastSeen != DateTime.MinValue)
-                a.Add(GetSensor().lastSeen.Date == DateTime.Today
+                lines.Add(GetSensor().lastSeen.Date == DateTime.Today
                     ? string.Format("Online, seen today, {0:t}, " + CPLLCSDK.APP_VERSION, GetSensor().lastSeen)
                     : string.Format("Online, last seen {0:g}, " + CPLLCSDK.APP_VERSION, GetSensor().lastSeen));
 
-            return a;
+            return lines;
         }
 
         /// <summary>
@@ -1262,12 +1262,12 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         List<string> ReadingLines(bool forceAll)                               // create each UI reading
         {
-            var w = new List<string>();
+            var lines = new List<string>();
 
             Action<bool, bool, string, Func<string>> o = (hv, rp, f, r) =>      // has value, is reported, friendly, instance function
             {
                 if(!hv && !forceAll) return;
-                w.Add(string.Format("{0}: {1}", f, rp ? r() : "n/r"));
+                lines.Add(string.Format("{0}: {1}", f, rp ? r() : "n/r"));
             };
 
             o(GetSensor().hasTemperature,             GetSensor().temperatureReported,              CPLLCSDKDeviceSensorCore.nTemperature,
@@ -1307,8 +1307,8 @@ namespace SOLNOTEC.SDK.Device
 
                 // Active air-quality warnings are appended after the readings, one "WARNING:" line
                 // each; a null list adds nothing.
-                foreach(var a in ar.activeWarnings ?? new List<string>())
-                    w.Add("WARNING: " + a);
+                foreach(var warning in ar.activeWarnings ?? new List<string>())
+                    lines.Add("WARNING: " + warning);
             }
 
             var pr = GetSensor().powerMeter;                                            // power meter readings
@@ -1331,7 +1331,7 @@ namespace SOLNOTEC.SDK.Device
                 o(wr.hasUsageMonth,             wr.usageMonthReported,                  "Usage Month",    () => VolumeText(wr.usageMonth));
             }
 
-            return w;
+            return lines;
         }
 
         void UpdateChangeEvents()                                                // update instance change events
