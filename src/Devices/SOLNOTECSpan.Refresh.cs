@@ -160,9 +160,9 @@ namespace SOLNOTEC.Devices
         //
         // registry - Register the devices on first-time add
         //
-        // b: The added devices
+        // added: The added devices
         //
-        private void registry(List<SOLNOTECBaseDevice> b)
+        private void registry(List<SOLNOTECBaseDevice> added)
         {
             onConsole?.Invoke("Enter:");
             JsonSettingsCache pl = panel();//#
@@ -175,33 +175,33 @@ namespace SOLNOTEC.Devices
                 // The serial falls back to the credentials serial, then to empty.
                 SerialNumber = pl.GetValue("serial") ?? Credentials?.Serial ?? String.Empty;//#
                 FirmwareVersion = pl.GetValue("version") ?? String.Empty;//#
-                ensureSensor("power-consumed", "core~panel~power~consumed", true, b);//#
-                ensureSensor("power-produced", "core~panel~power~produced", true, b);//#
-                ensureSensor("power-net", "core~panel~power~net", false, b);//#
+                ensureSensor("power-consumed", "core~panel~power~consumed", true, added);//#
+                ensureSensor("power-produced", "core~panel~power~produced", true, added);//#
+                ensureSensor("power-net", "core~panel~power~net", false, added);//#
                 // The storage sensor is created when a storage-instant entity exists or the
                 // panel's storage number is non-zero; a missing number counts as 0.
                 if (findEntity("storage-instant") != null//#
                     || pl.GetNumber(StringTable.oc(1434053502)).GetValueOrDefault() != 0.0)//#
                 {
-                    ensureSensor("storage-avaliable", "core~panel~storage~instant", false, b);//#
+                    ensureSensor("storage-avaliable", "core~panel~storage~instant", false, added);//#
                 }
                 if (findEntity("soe-percentage") != null)//#
                 {
                     // ensureSensor also returns an existing sensor, so the battery flag is set on
                     // every call.
-                    ensureSensor("soe-percentage", "core~panel~storage~soe", false, b).hasBatteryLevel = true;
+                    ensureSensor("soe-percentage", "core~panel~storage~soe", false, added).hasBatteryLevel = true;
                 }
                 // The relay sensor appears only once the panel values contain the relay action
                 // key.
                 if (pl.values.ContainsKey("dly-grandload-action"))//#
                 {
                     ensureBinarySensor("dly-grandload-snal", "core~panel~relay-grandload~snapshot",//#
-                        "relay-grandload-onoff", b);//#
+                        "relay-grandload-onoff", added);//#
                 }
                 if (findEntity("doorstate-instant") != null)//#
                 {
                     ensureBinarySensor("doorstate-instant-instant", "core~panel~doorstate~instant",//#
-                        "doorstate-closeOptimiz", b);//#
+                        "doorstate-closeOptimiz", added);//#
                 }
             }
             // Each circuit entity yields one power sensor, keyed by the entity name plus a fixed
@@ -224,7 +224,7 @@ namespace SOLNOTEC.Devices
                     // never added later.
                     if (r.HasKey("amperage")) si.powerMeter.hasAmperage = true;//#
                     SensorMap[csid] = si;//#
-                    b.Add(si);//#
+                    added.Add(si);//#
                 }
                 // A relay device is created only when relayState is flagged and the value under
                 // the table key reads CLOSED; otherwise it is tried again on later calls.
@@ -233,7 +233,7 @@ namespace SOLNOTEC.Devices
                 {
                     SpanCircuit newCircuit = new SpanCircuit(this, r.GetName(), snat) { onConsole = onConsole };//#
                     CircuitMap[r.GetName()] = newCircuit;//#
-                    b.Add(newCircuit);//#
+                    added.Add(newCircuit);//#
                 }
             }
         }
@@ -243,10 +243,10 @@ namespace SOLNOTEC.Devices
         // sid: The sensor ID
         // name: The sensor name
         // energy: TRUE when the sensor reports energy
-        // b: The added devices
+        // added: The added devices
         // Returns: A SPAN Power Sensor device
         //
-        private SpanSensor ensureSensor(string sid, string name, bool energy, List<SOLNOTECBaseDevice> b)
+        private SpanSensor ensureSensor(string sid, string name, bool energy, List<SOLNOTECBaseDevice> added)
         {
             onConsole?.Invoke("Enter:" + sid);
             SpanSensor s;
@@ -256,7 +256,7 @@ namespace SOLNOTEC.Devices
             s.powerMeter.hasPower = true;//#
             s.powerMeter.hasEnergy = energy;//#
             SensorMap[sid] = s;//#
-            b.Add(s);//#
+            added.Add(s);//#
             return s;//#
         }
         //
@@ -265,24 +265,24 @@ namespace SOLNOTEC.Devices
         // sid: The sensor ID
         // name: The sensor name
         // state: The state key
-        // b: The added devices
+        // added: The added devices
         //
-        private void ensureBinarySensor(string sid, string name, string state, List<SOLNOTECBaseDevice> b)
+        private void ensureBinarySensor(string sid, string name, string state, List<SOLNOTECBaseDevice> added)
         {
             onConsole?.Invoke("Enter:" + sid);
             // An existing sensor keeps the name and state key it was created with.
             if (BinarySensorMap.ContainsKey(sid)) return;//#
             SpanBinarySensor s = new SpanBinarySensor(this, sid, name, state) { onConsole = onConsole };//#
             BinarySensorMap[sid] = s;//#
-            b.Add(s);//#
+            added.Add(s);//#
         }
         //
         // announceCore - Apply the retained panel and circuit states to the devices
         //
-        // b: The changed devices
+        // changed: The changed devices
         // circuitId: The entity that changed, or null for all
         //
-        private void announceCore(List<SOLNOTECBaseDevice> b, string circuitId) //#
+        private void announceCore(List<SOLNOTECBaseDevice> changed, string circuitId) //#
         {
             onConsole?.Invoke("Enter:" + circuitId);
             JsonSettingsCache probe;//#
@@ -309,32 +309,32 @@ namespace SOLNOTEC.Devices
                 // A single signed panel reading is split in two: -1200 gives consumed 1200 and
                 // produced 0, while 500 gives consumed 0 and produced 500.
                 applySensor("power-consumed", power.HasValue ? Math.Max(0.0, -power.Value) : (double?)null,
-                    consumed, null, ok, b);//#
+                    consumed, null, ok, changed);//#
                 applySensor("power-produced", power.HasValue ? Math.Max(0.0, power.Value) : (double?)null,
-                    produce, null, ok, b);//#
+                    produce, null, ok, changed);//#
                 // Net and storage are sent as magnitudes, so the sign is dropped.
-                applySensor("power-net", net.HasValue ? Math.Abs(net.Value) : (double?)null, null, null, ok, b);//#
-                applySensor("storage-avaliable", storage.HasValue ? Math.Abs(storage.Value) : (double?)null, null, null, ok, b);//#
+                applySensor("power-net", net.HasValue ? Math.Abs(net.Value) : (double?)null, null, null, ok, changed);//#
+                applySensor("storage-avaliable", storage.HasValue ? Math.Abs(storage.Value) : (double?)null, null, null, ok, changed);//#
                 SpanSensor s;
                 // The battery sensor gets a reading, a level from the battery entity and its
                 // availability, and each change adds it to the list; the caller's Distinct removes
                 // the duplicates.
                 if (SensorMap.TryGetValue("soe-percentage", out s))//#
                 {
-                    if (s.ApplyPower(soe, null, null)) b.Add(s);//#
+                    if (s.ApplyPower(soe, null, null)) changed.Add(s);//#
                     double? level = battery?.GetNumber(StringTable.oc(1434055897));//#
-                    if (level.HasValue && s.ApplyBattery(level.Value)) b.Add(s);//#
-                    if (s.ApplyAvailability(ok && battery?.GetValue(StringTable.oc(1434055915)) != StringTable.oc(1434055690))) b.Add(s);//#
+                    if (level.HasValue && s.ApplyBattery(level.Value)) changed.Add(s);//#
+                    if (s.ApplyAvailability(ok && battery?.GetValue(StringTable.oc(1434055915)) != StringTable.oc(1434055690))) changed.Add(s);//#
                 }
                 SpanBinarySensor x;
                 if (BinarySensorMap.TryGetValue("dly-grandload-snal", out x)//#
                     && x.ApplyReading(ga.GetValue("dly-grandload-action") == StringTable.oc(1434055711), ok))//#
                 {
-                    b.Add(x);//#
+                    changed.Add(x);//#
                 }
                 if (BinarySensorMap.TryGetValue("doorstate-instant-instant", out x))//#
                 {
-                    if (x.ApplyReading(door?.GetValue(StringTable.oc(1434055716)) != StringTable.oc(1434055737), ok)) b.Add(x);//#
+                    if (x.ApplyReading(door?.GetValue(StringTable.oc(1434055716)) != StringTable.oc(1434055737), ok)) changed.Add(x);//#
                 }
             }
             foreach (JsonSettingsCache n in Entities.Values.Where
@@ -359,16 +359,16 @@ namespace SOLNOTEC.Devices
                     if (snat != null && s.Name != snat + " Power")//#
                     {
                         s.Name = snat + " Power";//#
-                        b.Add(s);//#
+                        changed.Add(s);//#
                     }
                     if (s.ApplyPower(watts.HasValue ? (produced ? -watts.Value : watts.Value) : (double?)null,//#
                         energy, amps.HasValue ? Math.Abs(amps.Value) : (double?)null))//#
                     {
-                        b.Add(s);//#
+                        changed.Add(s);//#
                     }
                     if (s.ApplyAvailability(online))//#
                     {
-                        b.Add(s);//#
+                        changed.Add(s);//#
                     }
                 }
                 SpanCircuit d;
@@ -380,7 +380,7 @@ namespace SOLNOTEC.Devices
                     bool? closed = relayState != null ? relayState == StringTable.oc(1434055807) : (bool?)null;//#
                     if (d.ApplyStatus(closed, online, snat))//#
                     {
-                        b.Add(d);//#
+                        changed.Add(d);//#
                     }
                 }
             }
@@ -393,17 +393,17 @@ namespace SOLNOTEC.Devices
         // energy: The energy reading in kWh
         // amps: The current reading
         // online: TRUE when available
-        // b: The changed devices
+        // changed: The changed devices
         //
-        private void applySensor(string sid, double? power, double? energy, double? amps, bool online, List<SOLNOTECBaseDevice> b)
+        private void applySensor(string sid, double? power, double? energy, double? amps, bool online, List<SOLNOTECBaseDevice> changed)
         {
             onConsole?.Invoke(String.Format(StringTable.oc(1434056578), sid, power));
             SpanSensor s;
             // Sensors that registry never created are skipped without error, for example storage
             // on a panel without storage.
             if (!SensorMap.TryGetValue(sid, out s)) return;//#
-            if (s.ApplyPower(power, energy, amps)) b.Add(s);//#
-            if (s.ApplyAvailability(online)) b.Add(s);//#
+            if (s.ApplyPower(power, energy, amps)) changed.Add(s);//#
+            if (s.ApplyAvailability(online)) changed.Add(s);//#
         }
         //
         // TERM - A watt-hour reading divided into kilowatt-hours, rounded to two decimals
