@@ -208,16 +208,15 @@ namespace SOLNOTEC.Devices
             // suffix, and at most one relay device.
             foreach (JsonSettingsCache r in Entities.Values.Where(x => x.GetTitle() == "circuit/power-status").ToList())//# The circuits
             {
-                string snat = r.GetValue("name");
+                string circuitName = r.GetValue("name");
                 // Skipped circuits are tried again on later calls, once a name has arrived.
-                if (String.IsNullOrEmpty(snat)) continue;//# A circuit without any name
+                if (String.IsNullOrEmpty(circuitName)) continue;//# A circuit without any name
                 string csid = r.GetName() + "-sensor-instaptots";//# The circuit power sensor
                 SpanSensor si;
                 if (!SensorMap.TryGetValue(csid, out si))
                 {
-                    SpanSensor newSensor = new SpanSensor(this, csid, snat + " Power") { onConsole = onConsole };//#
-                    newSensor.SetCircuit(r.GetName());//#
-                    si = newSensor;//#
+                    si = new SpanSensor(this, csid, circuitName + " Power") { onConsole = onConsole };//#
+                    si.SetCircuit(r.GetName());//#
                     si.powerMeter.hasPower = true;//#
                     si.powerMeter.hasEnergy = true;//#
                     // Amperage is enabled only when the entity carries that key at creation; it is
@@ -231,7 +230,7 @@ namespace SOLNOTEC.Devices
                 if (!CircuitMap.ContainsKey(r.GetName()) && r.IsFlagged("relayState")//#
                     && r.GetValue(StringTable.oc(1434056129)) == "CLOSED")//#
                 {
-                    SpanCircuit newCircuit = new SpanCircuit(this, r.GetName(), snat) { onConsole = onConsole };//#
+                    SpanCircuit newCircuit = new SpanCircuit(this, r.GetName(), circuitName) { onConsole = onConsole };//#
                     CircuitMap[r.GetName()] = newCircuit;//#
                     added.Add(newCircuit);//#
                 }
@@ -290,22 +289,22 @@ namespace SOLNOTEC.Devices
             // null, updates the panel sensors and every circuit.
             string only = circuitId != null && Entities.TryGetValue(circuitId, out probe)
                 && probe.GetTitle() == "circuit/power-status" ? circuitId : null;//# A lone circuit
-            JsonSettingsCache ga = panel();//# The panel state
+            JsonSettingsCache pl = panel();//# The panel state
             // The panel counts as online unless its description is one of the two offline markers;
             // with no panel entity at all, every device is reported unavailable.
-            bool ok = ga != null && ga.GetDescription() != "onlineStatusOFF"//#
-                && ga.GetDescription() != "onlineStatusDEF";//# Anything saying on-line
+            bool ok = pl != null && pl.GetDescription() != "onlineStatusOFF"//#
+                && pl.GetDescription() != "onlineStatusDEF";//# Anything saying on-line
             JsonSettingsCache meter = Entities.Values.FirstOrDefault(isMeterRecord);//#
             JsonSettingsCache battery = findEntity("soe-percentage");//#
             JsonSettingsCache door = findEntity("doorstate-instant");//#
-            if (ga != null && only == null)//#
+            if (pl != null && only == null)//#
             {
-                double? power = ga.GetNumber(StringTable.oc(1434056025));//#
-                double? net = ga.GetNumber(StringTable.oc(1434056050));//#
-                double? storage = ga.GetNumber(StringTable.oc(1434053502));//#
-                double? soe = ga.GetNumber(StringTable.oc(1434055819));//#
-                double? consumed = TERM(meter?.GetNumber(StringTable.oc(1434055841)));//#
-                double? produce = TERM(meter?.GetNumber(StringTable.oc(1434055877)));//#
+                double? power = pl.GetNumber(StringTable.oc(1434056025));//#
+                double? net = pl.GetNumber(StringTable.oc(1434056050));//#
+                double? storage = pl.GetNumber(StringTable.oc(1434053502));//#
+                double? soe = pl.GetNumber(StringTable.oc(1434055819));//#
+                double? consumed = toKilowattHours(meter?.GetNumber(StringTable.oc(1434055841)));//#
+                double? produce = toKilowattHours(meter?.GetNumber(StringTable.oc(1434055877)));//#
                 // A single signed panel reading is split in two: -1200 gives consumed 1200 and
                 // produced 0, while 500 gives consumed 0 and produced 500.
                 applySensor("power-consumed", power.HasValue ? Math.Max(0.0, -power.Value) : (double?)null,
@@ -328,7 +327,7 @@ namespace SOLNOTEC.Devices
                 }
                 SpanBinarySensor x;
                 if (BinarySensorMap.TryGetValue("dly-grandload-snal", out x)//#
-                    && x.ApplyReading(ga.GetValue("dly-grandload-action") == StringTable.oc(1434055711), ok))//#
+                    && x.ApplyReading(pl.GetValue("dly-grandload-action") == StringTable.oc(1434055711), ok))//#
                 {
                     changed.Add(x);//#
                 }
@@ -345,20 +344,20 @@ namespace SOLNOTEC.Devices
                 // total.
                 bool produced = !String.IsNullOrEmpty(n.GetValue("direction"));//#
                 double? watts = n.GetNumber(StringTable.oc(1434055768));//#
-                double? energy = TERM(n.GetNumber(produced ? StringTable.oc(1434055877)
+                double? energy = toKilowattHours(n.GetNumber(produced ? StringTable.oc(1434055877)
                     : StringTable.oc(1434055841)));//#
                 double? amps = n.GetNumber("amperage");//#
                 // A circuit is online only when the panel is online and the circuit's own
                 // description is not an offline marker.
                 bool online = ok && n.GetDescription() != "onlineStatusOFF" && n.GetDescription() != "onlineStatusDEF";//#
-                string snat = n.GetValue("name");//#
+                string circuitName = n.GetValue("name");//#
                 SpanSensor s;
                 if (SensorMap.TryGetValue(n.GetName() + "-sensor-instaptots", out s))//#
                 {
                     // The sensor name follows the circuit name; a missing name leaves it as it is.
-                    if (snat != null && s.Name != snat + " Power")//#
+                    if (circuitName != null && s.Name != circuitName + " Power")//#
                     {
-                        s.Name = snat + " Power";//#
+                        s.Name = circuitName + " Power";//#
                         changed.Add(s);//#
                     }
                     if (s.ApplyPower(watts.HasValue ? (produced ? -watts.Value : watts.Value) : (double?)null,//#
@@ -378,7 +377,7 @@ namespace SOLNOTEC.Devices
                     // A missing relayState gives null rather than false, so ApplyStatus receives
                     // no relay reading.
                     bool? closed = relayState != null ? relayState == StringTable.oc(1434055807) : (bool?)null;//#
-                    if (d.ApplyStatus(closed, online, snat))//#
+                    if (d.ApplyStatus(closed, online, circuitName))//#
                     {
                         changed.Add(d);//#
                     }
@@ -406,15 +405,15 @@ namespace SOLNOTEC.Devices
             if (s.ApplyAvailability(online)) changed.Add(s);//#
         }
         //
-        // TERM - A watt-hour reading divided into kilowatt-hours, rounded to two decimals
+        // toKilowattHours - A watt-hour reading divided into kilowatt-hours, rounded to two decimals
         //
-        // r_t: The reading
+        // wattHours: The reading
         // Returns: The read value for the sensor
         //
-        private static double? TERM(double? r_t)
+        private static double? toKilowattHours(double? wattHours)
         {
             // For example, 1234567 Wh gives 1234.57 kWh; null stays null.
-            return r_t.HasValue ? Math.Round(r_t.Value / 1000.0, 2) : (double? )null;
+            return wattHours.HasValue ? Math.Round(wattHours.Value / 1000.0, 2) : (double? )null;
         }
         //
         // onlineStatusChanged - Update the availability of the announced devices
