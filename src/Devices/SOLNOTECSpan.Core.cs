@@ -54,14 +54,14 @@ namespace SOLNOTEC.Devices
                     // Stops relink from reconnecting after disposal; Link clears it again right
                     // after its own call to Dispose.
                     ForbidReconnect = true;
-                    WatchdogTimer?.Dispose();
-                    WatchdogTimer = null;
-                    ReconnectTimer?.Dispose();
-                    ReconnectTimer = null;
-                    FirstMessageTimer?.Dispose();
-                    FirstMessageTimer = null;
                     AnnounceTimer?.Dispose();
                     AnnounceTimer = null;
+                    ReconnectTimer?.Dispose();
+                    ReconnectTimer = null;
+                    HandshakeTimer?.Dispose();
+                    HandshakeTimer = null;
+                    RefreshTimer?.Dispose();
+                    RefreshTimer = null;
                 }
                 // Releases a Link call still waiting for the first announce; that call then
                 // returns false because Generation has changed.

@@ -56,8 +56,8 @@ namespace SOLNOTEC.Devices
                     Entities.Clear();//#
                     AnnouncedIDs.Clear();//#
                     Refreshed = false;//#
-                    AnnounceTimer?.Dispose();//#
-                    AnnounceTimer = null;//#
+                    RefreshTimer?.Dispose();//#
+                    RefreshTimer = null;//#
                     // Reset after the Set done by Dispose, so this link waits for its own
                     // announce.
                     FirstRefreshEvent.Reset();//#
@@ -169,10 +169,10 @@ namespace SOLNOTEC.Devices
             if (generation != Generation || client == null) return;//#
             lock (SpanLock)//#
             {//#
-                FirstMessageTimer?.Dispose();//#
+                HandshakeTimer?.Dispose();//#
                 // If mqttReady has not disposed this timer within 15 seconds, handshakeTimeout
                 // drops the link.
-                FirstMessageTimer = new SOLNOTECTimer(delegate () { handshakeTimeout(generation); }, 15.0, false, false);//#
+                HandshakeTimer = new SOLNOTECTimer(delegate () { handshakeTimeout(generation); }, 15.0, false, false);//#
             }//#
             // The handshake starts only after the timer is armed, so even a fast reply finds a
             // timer to dispose.
@@ -214,15 +214,15 @@ namespace SOLNOTEC.Devices
             Mqtt?.Subscribe(StringTable.oc(1434054156), 1);//#
             lock (SpanLock)//#
             {//#
-                FirstMessageTimer?.Dispose();//#
-                FirstMessageTimer = null;//#
+                HandshakeTimer?.Dispose();//#
+                HandshakeTimer = null;//#
                 // On a reconnect after the announce, Refreshed is already true and no poll is
                 // armed; incoming messages then update the devices directly.
-                if (!Refreshed && WatchdogTimer == null)//#
+                if (!Refreshed && AnnounceTimer == null)//#
                 {
                     // Polls every half second; onAnnounce disposes this timer once it has
                     // announced.
-                    WatchdogTimer = new SOLNOTECTimer(delegate () { onAnnounce(generation); }, 0.5, true, false);//#
+                    AnnounceTimer = new SOLNOTECTimer(delegate () { onAnnounce(generation); }, 0.5, true, false);//#
                 }
             }//#
         }

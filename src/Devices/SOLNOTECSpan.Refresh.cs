@@ -96,12 +96,12 @@ namespace SOLNOTEC.Devices
                     // have acted between the unlocked test and here.
                     if (Refreshed || generation != Generation) return;//#
                     Refreshed = true;//#
-                    WatchdogTimer?.Dispose();//# No more ticks
-                    WatchdogTimer = null;//#
-                    AnnounceTimer?.Dispose();//#
+                    AnnounceTimer?.Dispose();//# No more ticks
+                    AnnounceTimer = null;//#
+                    RefreshTimer?.Dispose();//#
                     // For the rest of this link, the per-second refresh replaces the half-second
                     // poll.
-                    AnnounceTimer = new SOLNOTECTimer(delegate () { onRefresh(generation); }, 1.0, true, false);//#
+                    RefreshTimer = new SOLNOTECTimer(delegate () { onRefresh(generation); }, 1.0, true, false);//#
                     registry(added);//#
                     announceCore(changed, null);//#
                     // Every device in the maps counts as announced, including devices kept from an

@@ -59,10 +59,10 @@ namespace SOLNOTEC.Devices
         #region Connect Variables
         private SOLNOTECTcp Transport;                      //-0: The underlying TLS/TCP engine
         private SOLNOTECMqtt Mqtt;                          //-0: The MQTT protocol client
-        private SOLNOTECTimer WatchdogTimer;                //-0: The poll that announces once the retained data settles
+        private SOLNOTECTimer AnnounceTimer;                //-0: The poll that announces once the retained data settles
         private SOLNOTECTimer ReconnectTimer;               //-0: The retry timer while off-line
-        private SOLNOTECTimer FirstMessageTimer;            //-0: The bail-out when the MQTT handshake does not complete
-        private SOLNOTECTimer AnnounceTimer;                //-0: The timer that refreshes pending sensor updates
+        private SOLNOTECTimer HandshakeTimer;               //-0: The bail-out when the MQTT handshake does not complete
+        private SOLNOTECTimer RefreshTimer;                 //-0: The timer that refreshes pending sensor updates
         /// <summary>
         /// Ticks from DateTime.Now, written with Interlocked.Exchange and read with
         /// Interlocked.Read because timers and the receive path use them on different threads;
