@@ -196,12 +196,12 @@ namespace SOLNOTEC.Devices
                 if (pl.values.ContainsKey("dly-grandload-action"))//#
                 {
                     ensureBinarySensor("dly-grandload-snal", "core~panel~relay-grandload~snapshot",//#
-                        "relay-grandload-onoff", added);//#
+                        cKindRelay, added);//#
                 }
                 if (findEntity("doorstate-instant") != null)//#
                 {
                     ensureBinarySensor("doorstate-instant-instant", "core~panel~doorstate~instant",//#
-                        "doorstate-closeOptimiz", added);//#
+                        cKindDoor, added);//#
                 }
             }
             // Each circuit entity yields one power sensor, keyed by the entity name plus a fixed

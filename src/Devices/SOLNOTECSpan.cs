@@ -34,12 +34,12 @@ namespace SOLNOTEC.Devices
         /// is also built from it.
         /// </summary>
         public const string cRoot = "ebus/5/";             //-0: The MQTT root topic
-        public const string cTpgCircuit = "Circuit Relay";          //-0: The circuit relay model
+        public const string cSpanCircuit = "Circuit Relay";         //-0: The circuit relay model
         public const string cSpanSensor = "Power Sensor";           //-0: The measurement sensor model
-        public const string cSpanCircuitSensor = "Relay Sensor";    //-0: The model of a binary sensor of the cKindCircuit kind
+        public const string cSpanRelaySensor = "Relay Sensor";      //-0: The model of a binary sensor of the cKindRelay kind
         public const string cSpanBinarySensor = "Binary Sensor";    //-0: The model of any other binary sensor
-        public const string cKindCircuit = "relay-grandload-onoff"; //-0: The binary sensor kind of the panel's main relay
-        public const string binaryStatus = "doorstate-closeOptimiz";//-0: The binary sensor kind of the door, a plain open/closed status
+        public const string cKindRelay = "relay-grandload-onoff";   //-0: The binary sensor kind of the panel's main relay
+        public const string cKindDoor = "doorstate-closeOptimiz";   //-0: The binary sensor kind of the door, a plain open/closed status
 
         #region Common Variables
         /// <summary>

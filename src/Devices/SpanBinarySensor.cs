@@ -31,9 +31,9 @@ namespace SOLNOTEC.Devices
 			setKind			(kind);
 			Address			= panel.Address;
 			Manufacturer	= cManufacturer;
-			// A kind equal to cKindCircuit selects the circuit-sensor model; any other kind,
+			// A kind equal to cKindRelay selects the relay-sensor model; any other kind,
 			// including null, selects the binary-sensor model.
-			Model			= kind == cKindCircuit ? cSpanCircuitSensor : cSpanBinarySensor;
+			Model			= kind == cKindRelay ? cSpanRelaySensor : cSpanBinarySensor;
 			hasStop			= false;
 			hasTransition	= false;
 			isReadOnly		= true;

@@ -30,7 +30,7 @@ namespace SOLNOTEC.Devices
 			Name			= name;
 			Address			= panel.Address;
 			Manufacturer	= cManufacturer;
-			Model			= cTpgCircuit;
+			Model			= cSpanCircuit;
 			hasStop			= false;
 			hasTransition	= false;
 			isInitialized	= true;

@@ -110,8 +110,8 @@ public class DeviceTests
         using var panel = new SOLNOTECSpan();
         using var platform = new TestPlatform();
         // as the panel's platform wraps them: the door as a contact, the main relay as occupancy in percent
-        var door = new SpanBinarySensor(panel, "b1", "Door", SOLNOTECSpan.binaryStatus);
-        var relay = new SpanBinarySensor(panel, "b2", "Main", SOLNOTECSpan.cKindCircuit);
+        var door = new SpanBinarySensor(panel, "b1", "Door", SOLNOTECSpan.cKindDoor);
+        var relay = new SpanBinarySensor(panel, "b2", "Main", SOLNOTECSpan.cKindRelay);
         var doorSensor = new CPLLCSDKPairedBinarySensor(platform, door, false);
         var relaySensor = new CPLLCSDKPairedBinarySensor(platform, relay, false, SOLNOTECSensorKind.occupancy, SensorUnits.percent1);
         platform.Report(doorSensor, door, endBatch: false);

@@ -27,7 +27,7 @@ public class PairingTests
         var managed = platform.LastManagedDevices();
         Assert.Equal(new[] { "c1", "c2" }, managed.Keys.OrderBy(k => k));
         var entry = managed["c1"];
-        Assert.Equal((DeviceUxCategory.Switch, "Kitchen", SOLNOTECSpan.cManufacturer, SOLNOTECSpan.cTpgCircuit, "s-1"), (entry.UxCategory, entry.Name, entry.Manufacturer, entry.Model, entry.SerialNumber));
+        Assert.Equal((DeviceUxCategory.Switch, "Kitchen", SOLNOTECSpan.cManufacturer, SOLNOTECSpan.cSpanCircuit, "s-1"), (entry.UxCategory, entry.Name, entry.Manufacturer, entry.Model, entry.SerialNumber));
 
         // the panel reports the circuit again: it is not paired twice, the spare wrapper goes
         var again = new CPLLCSDKPairedSwitch(platform, kitchen);

@@ -46,7 +46,7 @@ public class PanelJobsTests : IClassFixture<PanelBroker>
         var root = Host.Start();
         using var platform = root.Platform();
         var panel = root.Panel();
-        root.Announce(new SpanCircuit(panel, "c1", "Kitchen"), new SpanSensor(panel, "s1", "Power"), new SpanBinarySensor(panel, "b1", "Door", SOLNOTECSpan.binaryStatus));
+        root.Announce(new SpanCircuit(panel, "c1", "Kitchen"), new SpanSensor(panel, "s1", "Power"), new SpanBinarySensor(panel, "b1", "Door", SOLNOTECSpan.cKindDoor));
         var children = new[] { "c1", "s1", "b1" }.Select(root.Child).ToList();
         Assert.All(children, c => Assert.False(c.isTesting));
         // the driver's debug flag file, which the control system's console sets

@@ -60,7 +60,7 @@ public class StartTests : IClassFixture<PanelBroker>
 
         // what the panel reports (past the hidden topic, handed on as its announce does): one batch
         var panel = root.Panel();
-        root.Announce(new SpanCircuit(panel, "c1", "Kitchen"), new SpanSensor(panel, "s1", "Power"), new SpanBinarySensor(panel, "b1", "Door", SOLNOTECSpan.binaryStatus));
+        root.Announce(new SpanCircuit(panel, "c1", "Kitchen"), new SpanSensor(panel, "s1", "Power"), new SpanBinarySensor(panel, "b1", "Door", SOLNOTECSpan.cKindDoor));
         var batch = Assert.Single(platform.SubControllerUpdates);
         Assert.Equal(new[] { typeof(CPLLCSDKPairedSwitch), typeof(CPLLCSDKPairedSensor), typeof(CPLLCSDKPairedBinarySensor) }, batch.Key.Select(c => c.Entity.GetType()));
         Assert.Equal(new[] { "b1", "c1", "s1" }, platform.ManagedDevices.Keys.OrderBy(k => k));

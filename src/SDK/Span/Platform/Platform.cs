@@ -388,9 +388,9 @@ namespace SOLNOTEC.SDK.Span.Platform
 			} else if(device is SpanSensor sensor) {
 				return new CPLLCSDKPairedSensor(this, sensor, this.IsDebugging());
 			} else if(device is SpanBinarySensor bsensor) {
-				// A binary sensor of the binaryStatus kind gets the default wrapper. Every other
+				// A binary sensor of the cKindDoor kind gets the default wrapper. Every other
 				// kind is shown as occupancy with percent1 units.
-				if (bsensor.Kind == SOLNOTECSpan.binaryStatus) {
+				if (bsensor.Kind == SOLNOTECSpan.cKindDoor) {
 					return new CPLLCSDKPairedBinarySensor(this, bsensor, this.IsDebugging());
 				}
 				return new CPLLCSDKPairedBinarySensor(this, bsensor, this.IsDebugging(), SOLNOTECSensorKind.occupancy, SensorUnits.percent1);
