@@ -27,12 +27,12 @@ namespace SOLNOTEC.Devices
 		private string					circuit						= String.Empty;
 		private readonly Stopwatch		timer						= new Stopwatch();
 		/// <summary>
-		/// pending becomes true after the first send, so the very first TrySend always passes. need
+		/// sentOnce becomes true after the first send, so the very first TrySend always passes. held
 		/// marks an update held back by the throttle, and showAvailable is the availability at the
 		/// last send.
 		/// </summary>
-		private bool					pending						= false;
-		private bool					need						= false;
+		private bool					sentOnce					= false;
+		private bool					held						= false;
 		private bool					showAvailable				= false;
 
 		/// <summary>
@@ -130,11 +130,11 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("SpanSensor.updated: " + ID);
 			lock (timer)
 			{
-				if (pending && isAvailable == showAvailable)
+				if (sentOnce && isAvailable == showAvailable)
 				{
 					if (timer.Elapsed.TotalSeconds < cShowEvery)
 					{
-						need				= true;
+						held				= true;
 						return false;
 					}
 				}
@@ -148,7 +148,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("SpanSensor.ring: " + ID);
 			lock (timer)
 			{
-				if (!need || timer.Elapsed.TotalSeconds < cShowEvery)
+				if (!held || timer.Elapsed.TotalSeconds < cShowEvery)
 				{
 					return false;
 				}
@@ -162,8 +162,8 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("SpanSensor.configure: " + ID);
 			lock (timer)
 			{
-				pending					= true;
-				need					= false;
+				sentOnce				= true;
+				held					= false;
 				showAvailable			= isAvailable;
 				timer.Restart			();
 			}
