@@ -13,7 +13,7 @@ namespace SOLNOTEC.Devices
 	{
 		private string					serial			= String.Empty;
 		private string					password		= String.Empty;
-		private int						port			= 8883;
+		private int						port			= SOLNOTECSpan.cMqttPort;
 
 		/// <summary>
 		/// Constructs the object.

@@ -114,7 +114,7 @@ namespace SOLNOTEC.SDK.Span.Platform
 
 			// These are the starting values: an empty address and port 80. ApplyConfigurationItems
 			// also falls back to 80 when the stored port is zero or negative.
-			this.GetSerialIO().establishIP(string.Empty, 80);
+			this.GetSerialIO().establishIP(string.Empty, SOLNOTECSpan.cHttpPort);
 
 			this.GetSerialIO().addString(Platform.regURL, "https://openhome.io/product-approval?source=driver", "Span Panel Link", string.Empty, false, false);
 			this.GetSerialIO().errorsOn("Panel Link", Platform.regURL);
@@ -186,7 +186,7 @@ namespace SOLNOTEC.SDK.Span.Platform
 						// A stored port of 0 or less becomes 80, so a blank port and an explicit
 						// 80 produce the same key.
 						if (httpPort <= 0) {
-							httpPort = 80;
+							httpPort = SOLNOTECSpan.cHttpPort;
 						}
 						// The key has the shape address:port:passphrase, so changing any of the
 						// three makes it differ from linkedKey and forces a new link.
