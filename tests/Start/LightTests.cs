@@ -25,7 +25,7 @@ public class LightTests : IClassFixture<PanelBroker>
         using var platform = root.Platform();
         // the host replays the saved configuration: the panel's credentials and the remembered circuit
         Assert.Null(root.Apply(Apply.Apply, null, (SpanPlatform.ipAddress, "127.0.0.1"), (SpanPlatform.port, Host.ClosedPort()),
-            (SpanPlatform.tag, Host.Saved(broker.Port)), (SpanPlatform.address, "127.0.0.1"), (CPLLCIO.cLights, "c5")));
+            (SpanPlatform.savedToken, Host.Saved(broker.Port)), (SpanPlatform.savedAddress, "127.0.0.1"), (CPLLCIO.cLights, "c5")));
         Assert.True(SpinWait.SpinUntil(() => root.Panel().isOnline, 5000));
         var panel = root.Panel();
         var pump = new SpanCircuit(panel, "c5", "Pump");

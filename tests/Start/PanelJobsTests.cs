@@ -70,7 +70,7 @@ public class PanelJobsTests : IClassFixture<PanelBroker>
         var root = Host.Start();
         var platform = root.Platform();
         Assert.Null(root.Apply(Apply.Apply, null, (SpanPlatform.ipAddress, "127.0.0.1"), (SpanPlatform.port, Host.ClosedPort()),
-            (SpanPlatform.tag, Host.Saved(broker.Port)), (SpanPlatform.address, "127.0.0.1"), (CPLLCIO.cNativeSensors, false)));
+            (SpanPlatform.savedToken, Host.Saved(broker.Port)), (SpanPlatform.savedAddress, "127.0.0.1"), (CPLLCIO.cNativeSensors, false)));
         Assert.True(SpinWait.SpinUntil(() => root.Panel().isOnline, 5000));
         var panel = root.Panel();
         root.Announce(new SpanCircuit(panel, "c1", "Kitchen"), new SpanSensor(panel, "s1", "Power"));

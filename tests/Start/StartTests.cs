@@ -31,7 +31,7 @@ public class StartTests : IClassFixture<PanelBroker>
         Assert.Equal(new[] { SpanPlatform.ipAddress, SpanPlatform.port, SpanPlatform.regURL }, first.Items);
         var second = definition.Steps.Single(s => s.StepId == first.NextStep);
         Assert.Equal("Add Span Panel", second.StepId);
-        Assert.Subset(second.Items.ToHashSet(), new HashSet<string> { secrets.ACCESS_CODE, CPLLCIO.cNativeSensors, CPLLCIO.cLights, SpanPlatform.tag, SpanPlatform.address });
+        Assert.Subset(second.Items.ToHashSet(), new HashSet<string> { secrets.ACCESS_CODE, CPLLCIO.cNativeSensors, CPLLCIO.cLights, SpanPlatform.savedToken, SpanPlatform.savedAddress });
 
         // the first step alone links nothing; the panel step with a blank address is refused on it
         Assert.Null(root.Apply(Apply.NextStep, first.StepId, (SpanPlatform.ipAddress, ""), (SpanPlatform.port, 80)));
@@ -53,7 +53,7 @@ public class StartTests : IClassFixture<PanelBroker>
         using var platform = root.Platform();
         int connects() => broker.Printed.Count(l => l.StartsWith("CONNECT ") && l.EndsWith(" user:" + PanelBroker.Serial + " -> Success"));
         int before = connects();
-        (string, object)[] values = { (SpanPlatform.ipAddress, "127.0.0.1"), (SpanPlatform.port, Host.ClosedPort()), (SpanPlatform.regURL, ""), (SpanPlatform.tag, Host.Saved(broker.Port)), (SpanPlatform.address, "127.0.0.1") };
+        (string, object)[] values = { (SpanPlatform.ipAddress, "127.0.0.1"), (SpanPlatform.port, Host.ClosedPort()), (SpanPlatform.regURL, ""), (SpanPlatform.savedToken, Host.Saved(broker.Port)), (SpanPlatform.savedAddress, "127.0.0.1") };
         Assert.Null(root.Apply(Apply.Apply, null, values));
         Assert.True(SpinWait.SpinUntil(() => root.Panel().isOnline, 5000));
         Assert.Equal(before + 1, connects());

@@ -39,19 +39,19 @@ namespace SOLNOTEC.SDK.Span.Platform
 		/// This is true between the client's onBegin and onEnd callbacks. While it is false, each
 		/// newly added device calls onEnd by itself.
 		/// </summary>
-		private volatile bool _hasFoundDevice;
+		private volatile bool _inBatch;
 		/// <summary>
 		/// Each apply that attempts a link increments this. A retry keeps the number it started
 		/// with and stops once the current value differs.
 		/// </summary>
-		private volatile int _try;
+		private volatile int _attempt;
 
 		/// <summary>The panel link's passphrase item.</summary>
 		public const string regURL = "span-link";
 		/// <summary>Saved: the panel's credentials.</summary>
-		public const string tag = "span-token";
+		public const string savedToken = "span-token";
 		/// <summary>Saved: the address the credentials were obtained at.</summary>
-		public const string address = "span-address";
+		public const string savedAddress = "span-address";
 		/// <summary>The address and port items that CPLLCIO.establishIP creates.</summary>
 		public const string ipAddress = CPLLCIO.cErrAddress;
 		public const string port = "ip-port";
@@ -127,10 +127,10 @@ namespace SOLNOTEC.SDK.Span.Platform
 
 			this.GetSerialIO().addAsLights();
 
-			// Two persisted strings: the serialised credentials under tag, and the address they
-			// were obtained at under address. Both start empty.
-			this.GetSerialIO().addSaved<string>(Platform.tag, string.Empty);
-			this.GetSerialIO().addSaved<string>(Platform.address, string.Empty);
+			// Two persisted strings: the serialised credentials under savedToken, and the address
+			// they were obtained at under savedAddress. Both start empty.
+			this.GetSerialIO().addSaved<string>(Platform.savedToken, string.Empty);
+			this.GetSerialIO().addSaved<string>(Platform.savedAddress, string.Empty);
 			CPLLCIO.fillIn(this.GetSerialIO().Args.Definition.Items);
 			// The controller sends every apply back to this class's ApplyConfigurationItems. The
 			// same instance is handed to the IO object so both refer to one controller.
@@ -152,7 +152,7 @@ namespace SOLNOTEC.SDK.Span.Platform
 			this._span.onError = this.onError;
 			this._span.onInvalidIP = this.invalidIP;
 			this._span.onInvalidLogin = this.invalidLogin;
-			this._span.onCredentials = this.handleLink;
+			this._span.onCredentials = this.storeCredentials;
 			this._span.onAdd = this.establishNewDevice;
 			this._span.onUpdate = this.onUpdate;
 			this._span.onBegin = this.linkBegin;
@@ -193,12 +193,12 @@ namespace SOLNOTEC.SDK.Span.Platform
 						var key = string.Format("{0}:{1}:{2}", ipTarget, httpPort, passphrase);
 						// This claims a new attempt number, and any retry still holding an older
 						// number will stop.
-						int attempt = ++this._try;
-						SOLNOTEC.Devices.SpanCredentials cachedToken = SOLNOTEC.Devices.SpanCredentials.parse(this.GetSerialIO().getSaved<string>(Platform.tag, string.Empty), null);
+						int attempt = ++this._attempt;
+						SOLNOTEC.Devices.SpanCredentials cachedToken = SOLNOTEC.Devices.SpanCredentials.parse(this.GetSerialIO().getSaved<string>(Platform.savedToken, string.Empty), null);
 						// The cached token is checked again only when the entered address differs
 						// from the one stored with it. updateTokenCache returns null if the serial
 						// does not match.
-						if (cachedToken != null && ipTarget != string.Empty && this.GetSerialIO().getSaved<string>(Platform.address, string.Empty) != ipTarget) {
+						if (cachedToken != null && ipTarget != string.Empty && this.GetSerialIO().getSaved<string>(Platform.savedAddress, string.Empty) != ipTarget) {
 							cachedToken = this.updateTokenCache(ipTarget, httpPort, cachedToken);
 						}
 						this.linkDone();
@@ -254,13 +254,13 @@ namespace SOLNOTEC.SDK.Span.Platform
 		/// </summary>
 		private void registerLater(string address, int httpPort, string passphrase, string key, int attempt) {
 			this.onConsole?.Invoke("Platform(" + SOLNOTEC.SDK.Platform.Driver.vendor + ")::registerLater(" + address + ", " + httpPort + ") entered");
-			if (this._willDispose || attempt != this._try) {
+			if (this._willDispose || attempt != this._attempt) {
 				return;
 			}
 			this._span.HttpPort = httpPort;
 			bool invalidPassphrase;
 			SOLNOTEC.Devices.SpanCredentials newToken = this._span.register(address, passphrase, out invalidPassphrase);
-			if (this._willDispose || attempt != this._try) {
+			if (this._willDispose || attempt != this._attempt) {
 				return;
 			}
 			// Each failure reports its reason and queues the same retry again. Retries go on until
@@ -292,11 +292,11 @@ namespace SOLNOTEC.SDK.Span.Platform
 			this._span.HttpPort = httpPort;
 			string checkedSerial = this._span.checkAddress(ipTarget);         //Does the new address have a different serial than what's cached?
 			if(checkedSerial != null && checkedSerial != cachedToken.Serial) {	//Conflict
-				this.GetSerialIO().storeSaved<string>(Platform.tag, string.Empty);
+				this.GetSerialIO().storeSaved<string>(Platform.savedToken, string.Empty);
 				return null;
 			}
 			if (checkedSerial != null) { // No conflict
-				this.GetSerialIO().storeSaved<string>(Platform.address, ipTarget);
+				this.GetSerialIO().storeSaved<string>(Platform.savedAddress, ipTarget);
 			}
 			return cachedToken;
 		}
@@ -307,8 +307,8 @@ namespace SOLNOTEC.SDK.Span.Platform
 		/// </summary>
 		private void updateTokenAndAddress(string address, SOLNOTEC.Devices.SpanCredentials newToken) {
 			this.onConsole?.Invoke("Platform::updateTokenAndAddress() entered: " + address);
-			this.GetSerialIO().storeSaved<string>(Platform.address, address);
-			this.GetSerialIO().storeSaved<string>(Platform.tag, newToken.ToString());
+			this.GetSerialIO().storeSaved<string>(Platform.savedAddress, address);
+			this.GetSerialIO().storeSaved<string>(Platform.savedToken, newToken.ToString());
 		}
 
 		/// <summary>
@@ -316,7 +316,7 @@ namespace SOLNOTEC.SDK.Span.Platform
 		/// </summary>
 		private void invalidLogin() {
 			this.onConsole?.Invoke("Platform::invalidLogin() entered");
-			this.GetSerialIO().storeSaved<string>(Platform.tag, string.Empty);
+			this.GetSerialIO().storeSaved<string>(Platform.savedToken, string.Empty);
 			if (this._span.Passphrase == string.Empty) {
 				this.onError("The Span Panel at " + this._span.Address + " needs a passphrase, but none has been entered yet.");
 			} else {
@@ -337,7 +337,7 @@ namespace SOLNOTEC.SDK.Span.Platform
 				this._span.HttpPort = httpPort;
 				// The token is read again from the saved string here, so credentials stored just
 				// before by registration or updateTokenCache are the ones Link uses.
-				this._span.Link(ipTarget, SOLNOTEC.Devices.SpanCredentials.parse(this.GetSerialIO().getSaved<string>(Platform.tag, string.Empty), null), passphrase);
+				this._span.Link(ipTarget, SOLNOTEC.Devices.SpanCredentials.parse(this.GetSerialIO().getSaved<string>(Platform.savedToken, string.Empty), null), passphrase);
 				// If Dispose began while Link was running, the client is disposed again after Link
 				// returns.
 				if (this._willDispose) {
@@ -373,7 +373,7 @@ namespace SOLNOTEC.SDK.Span.Platform
 				this.establishPairedDevice(extension, device, extension.UxCategory);
 				// Outside a begin/end pair, each added device calls onEnd right away. During a
 				// link, onEnd waits for the client's end callback.
-				if (!this._hasFoundDevice) {
+				if (!this._inBatch) {
 					this.onEnd();
 				}
 			} catch (Exception ex) {
@@ -405,16 +405,16 @@ namespace SOLNOTEC.SDK.Span.Platform
 		/// <summary>
 		/// Credentials pushed by the client are stored against the client's current address.
 		/// </summary>
-		private void handleLink(SOLNOTEC.Devices.SpanCredentials authToken) {
-			this.updateTokenAndAddress(this._span.Address, authToken);
+		private void storeCredentials(SOLNOTEC.Devices.SpanCredentials credentials) {
+			this.updateTokenAndAddress(this._span.Address, credentials);
 		}
 
 		private void linkBegin() {
-			this._hasFoundDevice = true;
+			this._inBatch = true;
 		}
 
 		private void linkEnd() {
-			this._hasFoundDevice = false;
+			this._inBatch = false;
 			this.onEnd();
 		}
 	}
