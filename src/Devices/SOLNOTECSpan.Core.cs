@@ -82,13 +82,13 @@ namespace SOLNOTEC.Devices
         //
         // PublishSwitchState - Publish the relay control
         //
-        // did: The relay DeviceId
+        // deviceId: The relay DeviceId
         // state: TRUE when ON
         // Returns: TRUE on successfully sent
         //
-        internal bool PublishSwitchState(string did, bool state)
+        internal bool PublishSwitchState(string deviceId, bool state)
         {
-            onConsole?.Invoke(String.Format("Enter: {0} state:{1}", did, state));//#
+            onConsole?.Invoke(String.Format("Enter: {0} state:{1}", deviceId, state));//#
             // A local copy is used because Dispose may set the field to null on another thread
             // between the check and the publish.
             SOLNOTECMqtt client = Mqtt;//#
@@ -99,7 +99,7 @@ namespace SOLNOTEC.Devices
                 onError?.Invoke(Address + " MQTT");
                 return false;
             }
-            return client.Publish(cRoot + did + StringTable.oc(1434056494),
+            return client.Publish(cRoot + deviceId + StringTable.oc(1434056494),
                 state ? StringTable.oc(1434055807) : StringTable.oc(1434055711), 1, false);//#
         }
     }
