@@ -96,12 +96,12 @@ namespace SOLNOTEC.Devices
                     // have acted between the unlocked test and here.
                     if (Refreshed || generation != Generation) return;//#
                     Refreshed = true;//#
-                    WatchdogTimer?.Dispose();//# No more ticks
-                    WatchdogTimer = null;//#
-                    AnnounceTimer?.Dispose();//#
+                    AnnounceTimer?.Dispose();//# No more ticks
+                    AnnounceTimer = null;//#
+                    RefreshTimer?.Dispose();//#
                     // For the rest of this link, the per-second refresh replaces the half-second
                     // poll.
-                    AnnounceTimer = new SOLNOTECTimer(delegate () { onRefresh(generation); }, 1.0, true, false);//#
+                    RefreshTimer = new SOLNOTECTimer(delegate () { onRefresh(generation); }, 1.0, true, false);//#
                     registry(added);//#
                     announceCore(changed, null);//#
                     // Every device in the maps counts as announced, including devices kept from an
@@ -160,9 +160,9 @@ namespace SOLNOTEC.Devices
         //
         // registry - Register the devices on first-time add
         //
-        // b: The added devices
+        // added: The added devices
         //
-        private void registry(List<SOLNOTECBaseDevice> b)
+        private void registry(List<SOLNOTECBaseDevice> added)
         {
             onConsole?.Invoke("Enter:");
             JsonSettingsCache pl = panel();//#
@@ -175,65 +175,64 @@ namespace SOLNOTEC.Devices
                 // The serial falls back to the credentials serial, then to empty.
                 SerialNumber = pl.GetValue("serial") ?? Credentials?.Serial ?? String.Empty;//#
                 FirmwareVersion = pl.GetValue("version") ?? String.Empty;//#
-                ensureSensor("power-consumed", "core~panel~power~consumed", true, b);//#
-                ensureSensor("power-produced", "core~panel~power~produced", true, b);//#
-                ensureSensor("power-net", "core~panel~power~net", false, b);//#
+                ensureSensor("power-consumed", "core~panel~power~consumed", true, added);//#
+                ensureSensor("power-produced", "core~panel~power~produced", true, added);//#
+                ensureSensor("power-net", "core~panel~power~net", false, added);//#
                 // The storage sensor is created when a storage-instant entity exists or the
                 // panel's storage number is non-zero; a missing number counts as 0.
                 if (findEntity("storage-instant") != null//#
                     || pl.GetNumber(StringTable.oc(1434053502)).GetValueOrDefault() != 0.0)//#
                 {
-                    ensureSensor("storage-avaliable", "core~panel~storage~instant", false, b);//#
+                    ensureSensor("storage-avaliable", "core~panel~storage~instant", false, added);//#
                 }
                 if (findEntity("soe-percentage") != null)//#
                 {
                     // ensureSensor also returns an existing sensor, so the battery flag is set on
                     // every call.
-                    ensureSensor("soe-percentage", "core~panel~storage~soe", false, b).hasBatteryLevel = true;
+                    ensureSensor("soe-percentage", "core~panel~storage~soe", false, added).hasBatteryLevel = true;
                 }
                 // The relay sensor appears only once the panel values contain the relay action
                 // key.
                 if (pl.values.ContainsKey("dly-grandload-action"))//#
                 {
                     ensureBinarySensor("dly-grandload-snal", "core~panel~relay-grandload~snapshot",//#
-                        "relay-grandload-onoff", b);//#
+                        cKindRelay, added);//#
                 }
                 if (findEntity("doorstate-instant") != null)//#
                 {
                     ensureBinarySensor("doorstate-instant-instant", "core~panel~doorstate~instant",//#
-                        "doorstate-closeOptimiz", b);//#
+                        cKindDoor, added);//#
                 }
             }
             // Each circuit entity yields one power sensor, keyed by the entity name plus a fixed
             // suffix, and at most one relay device.
             foreach (JsonSettingsCache r in Entities.Values.Where(x => x.GetTitle() == "circuit/power-status").ToList())//# The circuits
             {
-                string snat = r.GetValue("name");
+                string circuitName = r.GetValue("name");
                 // Skipped circuits are tried again on later calls, once a name has arrived.
-                if (String.IsNullOrEmpty(snat)) continue;//# A circuit without any name
+                if (String.IsNullOrEmpty(circuitName)) continue;//# A circuit without any name
                 string csid = r.GetName() + "-sensor-instaptots";//# The circuit power sensor
                 SpanSensor si;
                 if (!SensorMap.TryGetValue(csid, out si))
                 {
-                    SpanSensor newSensor = new SpanSensor(this, csid, snat + " Power") { onConsole = onConsole };//#
-                    newSensor.SetCircuit(r.GetName());//#
-                    si = newSensor;//#
+                    si = new SpanSensor(this, csid, circuitName + " Power") { onConsole = onConsole };//#
+                    si.SetCircuit(r.GetName());//#
                     si.powerMeter.hasPower = true;//#
                     si.powerMeter.hasEnergy = true;//#
                     // Amperage is enabled only when the entity carries that key at creation; it is
                     // never added later.
                     if (r.HasKey("amperage")) si.powerMeter.hasAmperage = true;//#
                     SensorMap[csid] = si;//#
-                    b.Add(si);//#
+                    added.Add(si);//#
                 }
                 // A relay device is created only when relayState is flagged and the value under
                 // the table key reads CLOSED; otherwise it is tried again on later calls.
                 if (!CircuitMap.ContainsKey(r.GetName()) && r.IsFlagged("relayState")//#
                     && r.GetValue(StringTable.oc(1434056129)) == "CLOSED")//#
                 {
-                    SpanCircuit newCircuit = new SpanCircuit(this, r.GetName(), snat) { onConsole = onConsole };//#
+                    SpanCircuit newCircuit = new SpanCircuit(this, r.GetName(), circuitName) { onConsole = onConsole };//#
                     CircuitMap[r.GetName()] = newCircuit;//#
-                    b.Add(newCircuit);//#
+                    added.Add(newCircuit);//#
                 }
             }
         }
@@ -243,10 +242,10 @@ namespace SOLNOTEC.Devices
         // sid: The sensor ID
         // name: The sensor name
         // energy: TRUE when the sensor reports energy
-        // b: The added devices
+        // added: The added devices
         // Returns: A SPAN Power Sensor device
         //
-        private SpanSensor ensureSensor(string sid, string name, bool energy, List<SOLNOTECBaseDevice> b)
+        private SpanSensor ensureSensor(string sid, string name, bool energy, List<SOLNOTECBaseDevice> added)
         {
             onConsole?.Invoke("Enter:" + sid);
             SpanSensor s;
@@ -256,7 +255,7 @@ namespace SOLNOTEC.Devices
             s.powerMeter.hasPower = true;//#
             s.powerMeter.hasEnergy = energy;//#
             SensorMap[sid] = s;//#
-            b.Add(s);//#
+            added.Add(s);//#
             return s;//#
         }
         //
@@ -265,24 +264,24 @@ namespace SOLNOTEC.Devices
         // sid: The sensor ID
         // name: The sensor name
         // state: The state key
-        // b: The added devices
+        // added: The added devices
         //
-        private void ensureBinarySensor(string sid, string name, string state, List<SOLNOTECBaseDevice> b)
+        private void ensureBinarySensor(string sid, string name, string state, List<SOLNOTECBaseDevice> added)
         {
             onConsole?.Invoke("Enter:" + sid);
             // An existing sensor keeps the name and state key it was created with.
             if (BinarySensorMap.ContainsKey(sid)) return;//#
             SpanBinarySensor s = new SpanBinarySensor(this, sid, name, state) { onConsole = onConsole };//#
             BinarySensorMap[sid] = s;//#
-            b.Add(s);//#
+            added.Add(s);//#
         }
         //
         // announceCore - Apply the retained panel and circuit states to the devices
         //
-        // b: The changed devices
+        // changed: The changed devices
         // circuitId: The entity that changed, or null for all
         //
-        private void announceCore(List<SOLNOTECBaseDevice> b, string circuitId) //#
+        private void announceCore(List<SOLNOTECBaseDevice> changed, string circuitId) //#
         {
             onConsole?.Invoke("Enter:" + circuitId);
             JsonSettingsCache probe;//#
@@ -290,51 +289,51 @@ namespace SOLNOTEC.Devices
             // null, updates the panel sensors and every circuit.
             string only = circuitId != null && Entities.TryGetValue(circuitId, out probe)
                 && probe.GetTitle() == "circuit/power-status" ? circuitId : null;//# A lone circuit
-            JsonSettingsCache ga = panel();//# The panel state
+            JsonSettingsCache pl = panel();//# The panel state
             // The panel counts as online unless its description is one of the two offline markers;
             // with no panel entity at all, every device is reported unavailable.
-            bool ok = ga != null && ga.GetDescription() != "onlineStatusOFF"//#
-                && ga.GetDescription() != "onlineStatusDEF";//# Anything saying on-line
+            bool ok = pl != null && pl.GetDescription() != "onlineStatusOFF"//#
+                && pl.GetDescription() != "onlineStatusDEF";//# Anything saying on-line
             JsonSettingsCache meter = Entities.Values.FirstOrDefault(isMeterRecord);//#
             JsonSettingsCache battery = findEntity("soe-percentage");//#
             JsonSettingsCache door = findEntity("doorstate-instant");//#
-            if (ga != null && only == null)//#
+            if (pl != null && only == null)//#
             {
-                double? power = ga.GetNumber(StringTable.oc(1434056025));//#
-                double? net = ga.GetNumber(StringTable.oc(1434056050));//#
-                double? storage = ga.GetNumber(StringTable.oc(1434053502));//#
-                double? soe = ga.GetNumber(StringTable.oc(1434055819));//#
-                double? consumed = TERM(meter?.GetNumber(StringTable.oc(1434055841)));//#
-                double? produce = TERM(meter?.GetNumber(StringTable.oc(1434055877)));//#
+                double? power = pl.GetNumber(StringTable.oc(1434056025));//#
+                double? net = pl.GetNumber(StringTable.oc(1434056050));//#
+                double? storage = pl.GetNumber(StringTable.oc(1434053502));//#
+                double? soe = pl.GetNumber(StringTable.oc(1434055819));//#
+                double? consumed = toKilowattHours(meter?.GetNumber(StringTable.oc(1434055841)));//#
+                double? produce = toKilowattHours(meter?.GetNumber(StringTable.oc(1434055877)));//#
                 // A single signed panel reading is split in two: -1200 gives consumed 1200 and
                 // produced 0, while 500 gives consumed 0 and produced 500.
                 applySensor("power-consumed", power.HasValue ? Math.Max(0.0, -power.Value) : (double?)null,
-                    consumed, null, ok, b);//#
+                    consumed, null, ok, changed);//#
                 applySensor("power-produced", power.HasValue ? Math.Max(0.0, power.Value) : (double?)null,
-                    produce, null, ok, b);//#
+                    produce, null, ok, changed);//#
                 // Net and storage are sent as magnitudes, so the sign is dropped.
-                applySensor("power-net", net.HasValue ? Math.Abs(net.Value) : (double?)null, null, null, ok, b);//#
-                applySensor("storage-avaliable", storage.HasValue ? Math.Abs(storage.Value) : (double?)null, null, null, ok, b);//#
+                applySensor("power-net", net.HasValue ? Math.Abs(net.Value) : (double?)null, null, null, ok, changed);//#
+                applySensor("storage-avaliable", storage.HasValue ? Math.Abs(storage.Value) : (double?)null, null, null, ok, changed);//#
                 SpanSensor s;
                 // The battery sensor gets a reading, a level from the battery entity and its
                 // availability, and each change adds it to the list; the caller's Distinct removes
                 // the duplicates.
                 if (SensorMap.TryGetValue("soe-percentage", out s))//#
                 {
-                    if (s.ApplyPower(soe, null, null)) b.Add(s);//#
+                    if (s.ApplyPower(soe, null, null)) changed.Add(s);//#
                     double? level = battery?.GetNumber(StringTable.oc(1434055897));//#
-                    if (level.HasValue && s.ApplyBattery(level.Value)) b.Add(s);//#
-                    if (s.ApplyAvailability(ok && battery?.GetValue(StringTable.oc(1434055915)) != StringTable.oc(1434055690))) b.Add(s);//#
+                    if (level.HasValue && s.ApplyBattery(level.Value)) changed.Add(s);//#
+                    if (s.ApplyAvailability(ok && battery?.GetValue(StringTable.oc(1434055915)) != StringTable.oc(1434055690))) changed.Add(s);//#
                 }
                 SpanBinarySensor x;
                 if (BinarySensorMap.TryGetValue("dly-grandload-snal", out x)//#
-                    && x.ApplyReading(ga.GetValue("dly-grandload-action") == StringTable.oc(1434055711), ok))//#
+                    && x.ApplyReading(pl.GetValue("dly-grandload-action") == StringTable.oc(1434055711), ok))//#
                 {
-                    b.Add(x);//#
+                    changed.Add(x);//#
                 }
                 if (BinarySensorMap.TryGetValue("doorstate-instant-instant", out x))//#
                 {
-                    if (x.ApplyReading(door?.GetValue(StringTable.oc(1434055716)) != StringTable.oc(1434055737), ok)) b.Add(x);//#
+                    if (x.ApplyReading(door?.GetValue(StringTable.oc(1434055716)) != StringTable.oc(1434055737), ok)) changed.Add(x);//#
                 }
             }
             foreach (JsonSettingsCache n in Entities.Values.Where
@@ -345,30 +344,30 @@ namespace SOLNOTEC.Devices
                 // total.
                 bool produced = !String.IsNullOrEmpty(n.GetValue("direction"));//#
                 double? watts = n.GetNumber(StringTable.oc(1434055768));//#
-                double? energy = TERM(n.GetNumber(produced ? StringTable.oc(1434055877)
+                double? energy = toKilowattHours(n.GetNumber(produced ? StringTable.oc(1434055877)
                     : StringTable.oc(1434055841)));//#
                 double? amps = n.GetNumber("amperage");//#
                 // A circuit is online only when the panel is online and the circuit's own
                 // description is not an offline marker.
                 bool online = ok && n.GetDescription() != "onlineStatusOFF" && n.GetDescription() != "onlineStatusDEF";//#
-                string snat = n.GetValue("name");//#
+                string circuitName = n.GetValue("name");//#
                 SpanSensor s;
                 if (SensorMap.TryGetValue(n.GetName() + "-sensor-instaptots", out s))//#
                 {
                     // The sensor name follows the circuit name; a missing name leaves it as it is.
-                    if (snat != null && s.Name != snat + " Power")//#
+                    if (circuitName != null && s.Name != circuitName + " Power")//#
                     {
-                        s.Name = snat + " Power";//#
-                        b.Add(s);//#
+                        s.Name = circuitName + " Power";//#
+                        changed.Add(s);//#
                     }
                     if (s.ApplyPower(watts.HasValue ? (produced ? -watts.Value : watts.Value) : (double?)null,//#
                         energy, amps.HasValue ? Math.Abs(amps.Value) : (double?)null))//#
                     {
-                        b.Add(s);//#
+                        changed.Add(s);//#
                     }
                     if (s.ApplyAvailability(online))//#
                     {
-                        b.Add(s);//#
+                        changed.Add(s);//#
                     }
                 }
                 SpanCircuit d;
@@ -378,9 +377,9 @@ namespace SOLNOTEC.Devices
                     // A missing relayState gives null rather than false, so ApplyStatus receives
                     // no relay reading.
                     bool? closed = relayState != null ? relayState == StringTable.oc(1434055807) : (bool?)null;//#
-                    if (d.ApplyStatus(closed, online, snat))//#
+                    if (d.ApplyStatus(closed, online, circuitName))//#
                     {
-                        b.Add(d);//#
+                        changed.Add(d);//#
                     }
                 }
             }
@@ -393,28 +392,28 @@ namespace SOLNOTEC.Devices
         // energy: The energy reading in kWh
         // amps: The current reading
         // online: TRUE when available
-        // b: The changed devices
+        // changed: The changed devices
         //
-        private void applySensor(string sid, double? power, double? energy, double? amps, bool online, List<SOLNOTECBaseDevice> b)
+        private void applySensor(string sid, double? power, double? energy, double? amps, bool online, List<SOLNOTECBaseDevice> changed)
         {
             onConsole?.Invoke(String.Format(StringTable.oc(1434056578), sid, power));
             SpanSensor s;
             // Sensors that registry never created are skipped without error, for example storage
             // on a panel without storage.
             if (!SensorMap.TryGetValue(sid, out s)) return;//#
-            if (s.ApplyPower(power, energy, amps)) b.Add(s);//#
-            if (s.ApplyAvailability(online)) b.Add(s);//#
+            if (s.ApplyPower(power, energy, amps)) changed.Add(s);//#
+            if (s.ApplyAvailability(online)) changed.Add(s);//#
         }
         //
-        // TERM - A watt-hour reading divided into kilowatt-hours, rounded to two decimals
+        // toKilowattHours - A watt-hour reading divided into kilowatt-hours, rounded to two decimals
         //
-        // r_t: The reading
+        // wattHours: The reading
         // Returns: The read value for the sensor
         //
-        private static double? TERM(double? r_t)
+        private static double? toKilowattHours(double? wattHours)
         {
             // For example, 1234567 Wh gives 1234.57 kWh; null stays null.
-            return r_t.HasValue ? Math.Round(r_t.Value / 1000.0, 2) : (double? )null;
+            return wattHours.HasValue ? Math.Round(wattHours.Value / 1000.0, 2) : (double? )null;
         }
         //
         // onlineStatusChanged - Update the availability of the announced devices

@@ -34,12 +34,12 @@ namespace SOLNOTEC.Devices
         /// is also built from it.
         /// </summary>
         public const string cRoot = "ebus/5/";             //-0: The MQTT root topic
-        public const string cTpgCircuit = "Circuit Relay";          //-0: The circuit relay model
+        public const string cSpanCircuit = "Circuit Relay";         //-0: The circuit relay model
         public const string cSpanSensor = "Power Sensor";           //-0: The measurement sensor model
-        public const string cSpanCircuitSensor = "Relay Sensor";    //-0: The model of a binary sensor of the cKindCircuit kind
+        public const string cSpanRelaySensor = "Relay Sensor";      //-0: The model of a binary sensor of the cKindRelay kind
         public const string cSpanBinarySensor = "Binary Sensor";    //-0: The model of any other binary sensor
-        public const string cKindCircuit = "relay-grandload-onoff"; //-0: The binary sensor kind of the panel's main relay
-        public const string binaryStatus = "doorstate-closeOptimiz";//-0: The binary sensor kind of the door, a plain open/closed status
+        public const string cKindRelay = "relay-grandload-onoff";   //-0: The binary sensor kind of the panel's main relay
+        public const string cKindDoor = "doorstate-closeOptimiz";   //-0: The binary sensor kind of the door, a plain open/closed status
 
         #region Common Variables
         /// <summary>
@@ -59,10 +59,10 @@ namespace SOLNOTEC.Devices
         #region Connect Variables
         private SOLNOTECTcp Transport;                      //-0: The underlying TLS/TCP engine
         private SOLNOTECMqtt Mqtt;                          //-0: The MQTT protocol client
-        private SOLNOTECTimer WatchdogTimer;                //-0: The poll that announces once the retained data settles
+        private SOLNOTECTimer AnnounceTimer;                //-0: The poll that announces once the retained data settles
         private SOLNOTECTimer ReconnectTimer;               //-0: The retry timer while off-line
-        private SOLNOTECTimer FirstMessageTimer;            //-0: The bail-out when the MQTT handshake does not complete
-        private SOLNOTECTimer AnnounceTimer;                //-0: The timer that refreshes pending sensor updates
+        private SOLNOTECTimer HandshakeTimer;               //-0: The bail-out when the MQTT handshake does not complete
+        private SOLNOTECTimer RefreshTimer;                 //-0: The timer that refreshes pending sensor updates
         /// <summary>
         /// Ticks from DateTime.Now, written with Interlocked.Exchange and read with
         /// Interlocked.Read because timers and the receive path use them on different threads;
