@@ -8,7 +8,7 @@ using System.Threading;
 /// WebSocket transport over System.Net.WebSockets.ClientWebSocket, with the same
 /// operations as the raw TCP client.
 /// </summary>
-internal sealed class ClientWebSocketTransport : IBTSpanWstspTransport, IDisposable
+internal sealed class ClientWebSocketTransport : IWebSocketTransport, IDisposable
 {
     private readonly Action<string> log;
     private readonly ClientWebSocket ws = new ClientWebSocket();
@@ -28,7 +28,7 @@ internal sealed class ClientWebSocketTransport : IBTSpanWstspTransport, IDisposa
     {
     }
 
-    void IBTSpanWstspTransport.SendPing(int timeoutSeconds) { this.Ping(timeoutSeconds); }
+    void IWebSocketTransport.SendPing(int timeoutSeconds) { this.Ping(timeoutSeconds); }
 
     public void Connect(Uri uri, Dictionary<string, string> headers, string subProtocol, int timeoutSeconds, CancellationToken ct)
     {

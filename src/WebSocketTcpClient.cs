@@ -16,7 +16,7 @@ using SOLNOTEC.Support;
 /// for secure endpoints): the HTTP upgrade handshake, client-side masked framing, and a
 /// blocking receive loop that reassembles fragmented messages and answers pings.
 /// </summary>
-internal sealed partial class WebSocketTcpClient : IBTSpanWstspTransport, IDisposable
+internal sealed partial class WebSocketTcpClient : IWebSocketTransport, IDisposable
 {
     private const SslProtocols Tls13Protocol = (SslProtocols)12288;
 

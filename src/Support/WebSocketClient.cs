@@ -27,7 +27,7 @@ namespace SOLNOTEC.Support
 		private readonly object sendLock = new object();
 		private const int timeoutSeconds = 10;
 		private Uri uri;
-		private volatile IBTSpanWstspTransport transport;
+		private volatile IWebSocketTransport transport;
 		private volatile bool disposed;
 
 		public void Link(string url)
@@ -55,7 +55,7 @@ namespace SOLNOTEC.Support
 
 		public void Send(string text)
 		{
-			IBTSpanWstspTransport t = transport;
+			IWebSocketTransport t = transport;
 			if (t == null) throw new InvalidOperationException("WebSocketClient is not open");
 			lock (sendLock) t.SendText(Encoding.UTF8.GetBytes(text), timeoutSeconds, cancel.Token);
 		}
@@ -63,7 +63,7 @@ namespace SOLNOTEC.Support
 		public void Dispose()
 		{
 			disposed = true;
-			IBTSpanWstspTransport t = transport;
+			IWebSocketTransport t = transport;
 			// The close frame goes out before the pending receive is cancelled, which aborts the socket.
 			t?.CloseGracefully();
 			cancel.Cancel();
@@ -73,7 +73,7 @@ namespace SOLNOTEC.Support
 		}
 
 		// The framework's client where the platform has one, else the client written on TCP.
-		private IBTSpanWstspTransport CreateTransport()
+		private IWebSocketTransport CreateTransport()
 		{
 			try
 			{

@@ -8,7 +8,7 @@ using System.Threading;
 /// binary messages, receive one whole message at a time, close. WebSocketTcpClient and
 /// ClientWebSocketTransport implement it.
 /// </summary>
-internal interface IBTSpanWstspTransport : IDisposable
+internal interface IWebSocketTransport : IDisposable
 {
     bool IsOpen { get; }
     string StateName { get; }
