@@ -24,11 +24,9 @@ internal sealed class ClientWebSocketTransport : IWebSocketTransport, IDisposabl
     public string StateName { get { return this.ws.State.ToString(); } }
     public long LastActivityMs { get { return Interlocked.Read(ref this.lastActivityMs); } }
 
-    public void Ping(int seconds)
+    public void SendPing(int timeoutSeconds)
     {
     }
-
-    void IWebSocketTransport.SendPing(int timeoutSeconds) { this.Ping(timeoutSeconds); }
 
     public void Connect(Uri uri, Dictionary<string, string> headers, string subProtocol, int timeoutSeconds, CancellationToken ct)
     {
