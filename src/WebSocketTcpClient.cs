@@ -18,8 +18,6 @@ using SOLNOTEC.Support;
 /// </summary>
 internal sealed partial class WebSocketTcpClient : IWebSocketTransport, IDisposable
 {
-    private const SslProtocols Tls13Protocol = (SslProtocols)12288;
-
     private readonly Action<string> log;
     private TcpClient tcpClient;
     private Stream stream;
@@ -66,7 +64,7 @@ internal sealed partial class WebSocketTcpClient : IWebSocketTransport, IDisposa
                 SslStream ssl = new SslStream(connection, false, CertificateCallbackHolder.RemoteCertificateCallback ?? (CertificateCallbackHolder.RemoteCertificateCallback = CertificateCallbackHolder.instance.ValidateServerCertificate));
                 SslProtocols protocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
                 if (typeof(object).Assembly.GetName().Name == StringTable.Get(1433952189)) {
-                    protocols |= Tls13Protocol;
+                    protocols |= SslProtocols.Tls13;
                 }
                 ssl.AuthenticateAsClient(uri.Host, null, protocols, false);
                 connection = ssl;

@@ -551,7 +551,7 @@ namespace SOLNOTEC.Support
                     if (typeof(object).Assembly.GetName().Name == "SimplSharpHelperInterface")
                     {
                         // TLS 1.3
-                        protocols |= (SslProtocols)12288;
+                        protocols |= SslProtocols.Tls13;
                     }
 
                     // Uses tlsHost when it is not blank, otherwise the link address, as both the
