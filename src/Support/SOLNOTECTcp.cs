@@ -820,8 +820,8 @@ namespace SOLNOTEC.Support
                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, value != 0);
                     if (value == 0) return;
 
-                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TypeOfService, keepAliveStart);
-                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, keepAliveRepeat);
+                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, keepAliveStart);
+                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, keepAliveRepeat);
                 }
             }
             catch (Exception ex)
