@@ -112,8 +112,8 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Held in seconds; setKeepAlive multiplies it by 1000 where the socket needs milliseconds.
         /// </summary>
-        private int keepAliveStartTicks = 10;
-        private int keepAliveRepeatTicks = 10;
+        private int keepAliveStartSeconds = 10;
+        private int keepAliveRepeatSeconds = 10;
         /// <summary>
         /// Bounds the TCP connect wait and the TLS handshake read, and sets how long Link waits for
         /// the first attempt.
@@ -142,16 +142,16 @@ namespace SOLNOTEC.Support
         {
             // Applied only when a connection is made or enableKeepAlive is called, not to an
             // already open socket by the setter itself.
-            get { return keepAliveStartTicks; }
-            set { keepAliveStartTicks = value; }
+            get { return keepAliveStartSeconds; }
+            set { keepAliveStartSeconds = value; }
         }
 
         /// <summary>TCP keep-alive repeat interval, in seconds
         /// (default: 10).</summary>
         public int keepAliveRepeat
         {
-            get { return keepAliveRepeatTicks; }
-            set { keepAliveRepeatTicks = value; }
+            get { return keepAliveRepeatSeconds; }
+            set { keepAliveRepeatSeconds = value; }
         }
 
         /// <summary>Connect / TLS handshake timeout in seconds
