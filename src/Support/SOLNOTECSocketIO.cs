@@ -330,9 +330,9 @@ namespace SOLNOTEC.Support
 
         /// <summary>
         /// Drives the Engine.IO v3 ping; the server's pongs restart the heartbeat timeout through
-        /// the other overload.
+        /// _wsScheduleTimer.
         /// </summary>
-        void _wsScheduleTimer(WebSocketClient ws, double secs)
+        void _wsSchedulePing(WebSocketClient ws, double secs)
         {
             // the ping timer: pings the server every secs until disposed or replaced
             if (this.onConsole != null) this.onConsole("SocketIO heartbeat trigger elapsedSecs = " + secs);
@@ -464,7 +464,7 @@ namespace SOLNOTEC.Support
                         // packet from the server in _wsMessageData.
                         if (this._eio == 3)
                         {
-                            this._wsScheduleTimer(ws, Math.Max(1, pingInterval / 1000.0));        // v3: the client pings every pingInterval
+                            this._wsSchedulePing(ws, Math.Max(1, pingInterval / 1000.0));        // v3: the client pings every pingInterval
                         }
                         else
                         {
