@@ -376,7 +376,7 @@ namespace SOLNOTEC.Support
                     {
                         onException?.Invoke(StringTable.oc(1433939091), ex);
                     }
-                    if ((object)message[StringTable.oc(1434056260)] == null)
+                    if (message[StringTable.oc(1434056260)] == null)
                     {
                         continue;
                     }
