@@ -136,7 +136,7 @@ namespace SOLNOTEC.Support
 		{
 			onConsole?.Invoke("[SOLNOTECMqtt] SUBSCRIBE " + filter);
 			if (!ready) return false;
-			List<byte> body = new List<byte>(id(nextId()));
+			List<byte> body = new List<byte>(twoBytes(nextId()));
 			body.AddRange(text(filter));
 			body.Add((byte)Math.Max(0, Math.Min(2, qos)));
 			return write(packet(0x82, body));
@@ -158,7 +158,7 @@ namespace SOLNOTEC.Support
 			if (confirm)
 			{
 				n = nextId();
-				body.AddRange(id(n));
+				body.AddRange(twoBytes(n));
 				ack = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 				lock (locker) acks[n] = ack;
 			}
@@ -322,7 +322,7 @@ namespace SOLNOTEC.Support
 			lock (locker) return packetId = packetId % 0xFFFF + 1;
 		}
 
-		private static byte[] id(int n)
+		private static byte[] twoBytes(int n)
 		{
 			return new byte[] { (byte)(n >> 8), (byte)n };
 		}
@@ -331,7 +331,7 @@ namespace SOLNOTEC.Support
 		private static byte[] text(string s)
 		{
 			byte[] b = Encoding.UTF8.GetBytes(s ?? String.Empty);
-			return id(b.Length).Concat(b).ToArray();
+			return twoBytes(b.Length).Concat(b).ToArray();
 		}
 
 		// A fixed header, the remaining length, then the body.
