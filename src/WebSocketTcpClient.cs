@@ -16,7 +16,7 @@ using SOLNOTEC.Support;
 /// for secure endpoints): the HTTP upgrade handshake, client-side masked framing, and a
 /// blocking receive loop that reassembles fragmented messages and answers pings.
 /// </summary>
-internal sealed partial class WebSocketTcpClient : IWebSocketTransport, IDisposable
+internal sealed class WebSocketTcpClient : IWebSocketTransport, IDisposable
 {
     private readonly Action<string> log;
     private TcpClient tcpClient;
@@ -307,7 +307,7 @@ internal sealed partial class WebSocketTcpClient : IWebSocketTransport, IDisposa
     }
 
     [Serializable]
-    private sealed partial class CertificateCallbackHolder
+    private sealed class CertificateCallbackHolder
     {
         public static RemoteCertificateValidationCallback RemoteCertificateCallback;
         public static readonly CertificateCallbackHolder instance = new CertificateCallbackHolder();

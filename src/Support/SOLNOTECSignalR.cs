@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 namespace SOLNOTEC.Support
 {
-    public partial class SOLNOTECSignalR : IDisposable
+    public class SOLNOTECSignalR : IDisposable
     {
         /// <summary>
         /// Record separator (U+001E) that ends every outgoing JSON record and splits incoming
@@ -410,7 +410,7 @@ namespace SOLNOTEC.Support
             }
         }
 
-        private sealed partial class LinkContext
+        private sealed class LinkContext
         {
             public SOLNOTECSignalR Owner;
             public WebSocketClient Socket;
@@ -437,7 +437,7 @@ namespace SOLNOTEC.Support
             }
         }
 
-        private sealed partial class TimerContext
+        private sealed class TimerContext
         {
             public SOLNOTECSignalR Owner;
             public WebSocketClient Socket;
