@@ -8,7 +8,7 @@ using System.Threading;
 /// WebSocket transport over System.Net.WebSockets.ClientWebSocket, with the same
 /// operations as the raw TCP client.
 /// </summary>
-internal sealed class ClientWebSocketTransport : IBTSpanWstspTransport, IDisposable
+internal sealed class ClientWebSocketTransport : IWebSocketTransport, IDisposable
 {
     private readonly Action<string> log;
     private readonly ClientWebSocket ws = new ClientWebSocket();
@@ -24,11 +24,9 @@ internal sealed class ClientWebSocketTransport : IBTSpanWstspTransport, IDisposa
     public string StateName { get { return this.ws.State.ToString(); } }
     public long LastActivityMs { get { return Interlocked.Read(ref this.lastActivityMs); } }
 
-    public void Ping(int seconds)
+    public void SendPing(int timeoutSeconds)
     {
     }
-
-    void IBTSpanWstspTransport.SendPing(int timeoutSeconds) { this.Ping(timeoutSeconds); }
 
     public void Connect(Uri uri, Dictionary<string, string> headers, string subProtocol, int timeoutSeconds, CancellationToken ct)
     {

@@ -16,10 +16,8 @@ using SOLNOTEC.Support;
 /// for secure endpoints): the HTTP upgrade handshake, client-side masked framing, and a
 /// blocking receive loop that reassembles fragmented messages and answers pings.
 /// </summary>
-internal sealed partial class WebSocketTcpClient : IBTSpanWstspTransport, IDisposable
+internal sealed class WebSocketTcpClient : IWebSocketTransport, IDisposable
 {
-    private const SslProtocols Tls13Protocol = (SslProtocols)12288;
-
     private readonly Action<string> log;
     private TcpClient tcpClient;
     private Stream stream;
@@ -66,7 +64,7 @@ internal sealed partial class WebSocketTcpClient : IBTSpanWstspTransport, IDispo
                 SslStream ssl = new SslStream(connection, false, CertificateCallbackHolder.RemoteCertificateCallback ?? (CertificateCallbackHolder.RemoteCertificateCallback = CertificateCallbackHolder.instance.ValidateServerCertificate));
                 SslProtocols protocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
                 if (typeof(object).Assembly.GetName().Name == StringTable.Get(1433952189)) {
-                    protocols |= Tls13Protocol;
+                    protocols |= SslProtocols.Tls13;
                 }
                 ssl.AuthenticateAsClient(uri.Host, null, protocols, false);
                 connection = ssl;
@@ -309,7 +307,7 @@ internal sealed partial class WebSocketTcpClient : IBTSpanWstspTransport, IDispo
     }
 
     [Serializable]
-    private sealed partial class CertificateCallbackHolder
+    private sealed class CertificateCallbackHolder
     {
         public static RemoteCertificateValidationCallback RemoteCertificateCallback;
         public static readonly CertificateCallbackHolder instance = new CertificateCallbackHolder();
