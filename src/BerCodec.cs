@@ -148,7 +148,7 @@ internal static partial class BerCodec
             // cached filter, and it stays null when none does.
             if (pduTag == 0xA7 || pduTag == 0xA6)
             {
-                SOLNOTECSnmpValue first = message.Varbinds.FirstOrDefault(DelegateCache.FirstValueFilter ?? (DelegateCache.FirstValueFilter = DelegateCache.Instance.my));
+                SOLNOTECSnmpValue first = message.Varbinds.FirstOrDefault(DelegateCache.TrapOidFilter ?? (DelegateCache.TrapOidFilter = DelegateCache.Instance.IsTrapOid));
                 message.Description = first?.asString;
             }
 
@@ -293,7 +293,7 @@ internal static partial class BerCodec
     private static byte[] EncodeObjectId(string oid)
     {
         // Each dot-separated part is turned into a ulong by the cached ParseArc delegate.
-        List<ulong> arcs = NormalizeOid(oid).Split('.').Select(DelegateCache.ParseArc ?? (DelegateCache.ParseArc = DelegateCache.Instance.my)).ToList();
+        List<ulong> arcs = NormalizeOid(oid).Split('.').Select(DelegateCache.ParseArc ?? (DelegateCache.ParseArc = DelegateCache.Instance.ParseArcValue)).ToList();
 
         // Requires at least two arcs and a first arc of 0, 1 or 2. The second arc must be below 40
         // unless the first is 2, so the pair fits in one combined value.
@@ -370,7 +370,7 @@ internal static partial class BerCodec
     private static byte[] Concat(params byte[][] parts)
     {
         // Joins the arrays in argument order into one new array.
-        return parts.SelectMany(DelegateCache.ByteSequenceSelector ?? (DelegateCache.ByteSequenceSelector = DelegateCache.Instance.my)).ToArray();
+        return parts.SelectMany(DelegateCache.ByteSequenceSelector ?? (DelegateCache.ByteSequenceSelector = DelegateCache.Instance.SelectBytes)).ToArray();
     }
 
     [Serializable]
@@ -380,23 +380,23 @@ internal static partial class BerCodec
         /// Each delegate field starts null and is filled from Instance on first use, then reused on
         /// later calls.
         /// </summary>
-        public static Func<SOLNOTECSnmpValue, bool> FirstValueFilter;
+        public static Func<SOLNOTECSnmpValue, bool> TrapOidFilter;
         public static Func<string, ulong> ParseArc;
         public static Func<byte[], IEnumerable<byte>> ByteSequenceSelector;
         public static readonly DelegateCache Instance = new DelegateCache();
 
         // A v2 trap or inform names itself in its snmpTrapOID.0 binding.
-        public bool my(SOLNOTECSnmpValue value)
+        public bool IsTrapOid(SOLNOTECSnmpValue value)
         {
             return NormalizeOid(value.Oid) == "1.3.6.1.6.3.1.1.4.1.0";
         }
 
-        public ulong my(string arc)
+        public ulong ParseArcValue(string arc)
         {
             return ulong.Parse(arc, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public IEnumerable<byte> my(byte[] bytes)
+        public IEnumerable<byte> SelectBytes(byte[] bytes)
         {
             return bytes;
         }
