@@ -30,7 +30,7 @@ namespace SOLNOTEC.Support
         private static readonly List<SOLNOTECSnmpTrapListener> listeners = new List<SOLNOTECSnmpTrapListener>();
         #endregion
 
-        public SOLNOTECSnmpTrapListener(int port = 162)
+        public SOLNOTECSnmpTrapListener(int port = SnmpClient.trapPort)
         {
             listenPort = port;
         }

@@ -57,7 +57,7 @@ namespace SOLNOTEC.Support
             disposed = true;
         }
 
-        public Dictionary<string, SOLNOTECSnmpValue> Get(string host, string community, IEnumerable<string> oids, SOLNOTECSnmpVersion version = SOLNOTECSnmpVersion.V2c, int agentPort = 161)
+        public Dictionary<string, SOLNOTECSnmpValue> Get(string host, string community, IEnumerable<string> oids, SOLNOTECSnmpVersion version = SOLNOTECSnmpVersion.V2c, int agentPort = port)
         {
             onConsole?.Invoke(string.Format(StringTable.oc(1433938964), host, agentPort, version));
             Dictionary<string, SOLNOTECSnmpValue> result = new Dictionary<string, SOLNOTECSnmpValue>();
@@ -126,7 +126,7 @@ namespace SOLNOTEC.Support
             return result;
         }
 
-        public SOLNOTECSnmpValue GetOne(string host, string community, string oid, SOLNOTECSnmpVersion version = SOLNOTECSnmpVersion.V2c, int agentPort = 161)
+        public SOLNOTECSnmpValue GetOne(string host, string community, string oid, SOLNOTECSnmpVersion version = SOLNOTECSnmpVersion.V2c, int agentPort = port)
         {
             onConsole?.Invoke(StringTable.oc(1433939841) + host + StringTable.oc(1434051736) + oid);
             Dictionary<string, SOLNOTECSnmpValue> values = Get(host, community, new string[] { oid }, version, agentPort);
