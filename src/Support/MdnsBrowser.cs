@@ -116,9 +116,9 @@ namespace SOLNOTEC.Support
 						}
 						if(rx.Count == 0) onConsole?.Invoke("SOLNOTECMdns.Browse() no multicast capable interfaces");
 						udp.traceRx = false;
-						// Errors from the shared socket go to Exception, which only logs them to
+						// Errors from the shared socket go to LogException, which only logs them to
 						// onConsole and does not pass them to onException.
-						udp.onException = Exception;
+						udp.onException = LogException;
 						udp.onDataBytes = RxUdp;
 						udp.multicastTtl = 255;
 						udp.Start();
@@ -154,7 +154,7 @@ namespace SOLNOTEC.Support
 				}
 				finally
 				{
-					((IDisposable)udp).Dispose();
+					udp.Dispose();
 				}
 				// service instances without a complete record set (SRV+TXT+A) are reported best effort
 				lock(loc)
@@ -241,12 +241,12 @@ namespace SOLNOTEC.Support
 				if((bytes[2] & 0x80) == 0) return;
 				// Header bytes 4 and 5 hold the question count; each question entry (a name plus
 				// type and class) is skipped before the record sections.
-				int answers = (bytes[4] << 8) | bytes[5];
+				int questions = (bytes[4] << 8) | bytes[5];
 				// Answer, authority and additional records are all parsed the same way, so records
 				// in the additional section are used too.
 				int records = ((bytes[6] << 8) | bytes[7]) + ((bytes[8] << 8) | bytes[9]) + ((bytes[10] << 8) | bytes[11]);
 				int at = 12;
-				for(int i = 0;i < answers;i++)
+				for(int i = 0;i < questions;i++)
 				{
 					Name(bytes,ref at);
 					at += 4;
@@ -276,8 +276,8 @@ namespace SOLNOTEC.Support
 								// name is read with a copy of the position.
 								if(name.Equals(service,StringComparison.OrdinalIgnoreCase))
 								{
-									int tpl = data;
-									string instance = Name(bytes,ref tpl);
+									int nameAt = data;
+									string instance = Name(bytes,ref nameAt);
 									foundPTR.Add(instance);
 									// The sender address is kept as a fallback in case no A record
 									// for the host arrives; a later PTR from another sender
@@ -291,26 +291,26 @@ namespace SOLNOTEC.Support
 								// by the target host name at offset 6.
 								if(len >= 6)
 								{
-									int tpl = data + 6;
+									int nameAt = data + 6;
 									foundPort[name] = (bytes[data + 4] << 8) | bytes[data + 5];
-									foundHost[name] = Name(bytes,ref tpl);
+									foundHost[name] = Name(bytes,ref nameAt);
 								}
 								break;
 							}
 							case 16: { // TXT
 								Dictionary<string,string> dict = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-								int data2 = data;
+								int txtAt = data;
 								// TXT data is a run of length prefixed strings, each split at its
 								// first '='. "key=value" gives key and value, a string without '='
 								// gets an empty value, empty strings are skipped and a repeated
 								// key keeps its last value. A length running past the record is
 								// clipped to its end.
-								while(data2 < data + len)
+								while(txtAt < data + len)
 								{
-									byte count = bytes[data2++];
-									string text = Encoding.UTF8.GetString(bytes,data2,Math.Min((int)count,data + len - data2));
+									byte count = bytes[txtAt++];
+									string text = Encoding.UTF8.GetString(bytes,txtAt,Math.Min(count,data + len - txtAt));
 									int pair = text.IndexOf('=');
-									data2 += count;
+									txtAt += count;
 									if(text.Length == 0) continue;
 									dict[pair < 0 ? text : text.Substring(0,pair)] = pair < 0 ? string.Empty : text.Substring(pair + 1);
 								}
@@ -378,42 +378,42 @@ namespace SOLNOTEC.Support
 		/// leaves the location after the first reference, loops, references
 		/// and malformed data are terminated
 		/// </summary>
-		private static string Name(byte[] r,ref int location)
+		private static string Name(byte[] bytes,ref int location)
 		{
 			List<string> labels = new List<string>();
 			int at = location,j;
-			bool com = false;
+			bool compressed = false;
 			// At most 64 labels or jumps are followed, which ends compression loops; running past
 			// the buffer also stops the loop, returning the labels read so far.
-			for(j = 0;j < 64 && at < r.Length;j++)
+			for(j = 0;j < 64 && at < bytes.Length;j++)
 			{
-				byte len = r[at];
+				byte len = bytes[at];
 				if(len == 0) { at++; break; }
 				// Both top bits set marks a pointer whose low 14 bits are an offset from the
 				// packet start; for C0 0C, reading continues at offset 12.
 				if((len & 0xC0) == 0xC0)
 				{
-					if(at + 1 >= r.Length) break;
+					if(at + 1 >= bytes.Length) break;
 					// Only the first pointer moves the caller's position, to just past its two
 					// bytes; later jumps stay inside the referenced data.
-					if(!com) location = at + 2;
-					com = true;
-					at = ((len & 0x3F) << 8) | r[at + 1];
+					if(!compressed) location = at + 2;
+					compressed = true;
+					at = ((len & 0x3F) << 8) | bytes[at + 1];
 				}
 				else
 				{
-					if(at + 1 + len > r.Length) break;
-					labels.Add(Encoding.UTF8.GetString(r,at + 1,(int)len));
+					if(at + 1 + len > bytes.Length) break;
+					labels.Add(Encoding.UTF8.GetString(bytes,at + 1,len));
 					at += len + 1;
 				}
 			}
 			// Without compression the caller resumes after the terminating zero, or where reading
 			// stopped on malformed data.
-			if(!com) location = at;
+			if(!compressed) location = at;
 			return string.Join(".",labels);
 		}
 
-		private void Exception(string description,Exception e)
+		private void LogException(string description,Exception e)
 		{
 			onConsole?.Invoke("SOLNOTECMdns.Exception() " + e.Message);
 		}
@@ -422,17 +422,17 @@ namespace SOLNOTEC.Support
 		private sealed partial class SocketListener : IDisposable
 		{
 			private readonly Socket socket;
-			private readonly MdnsBrowser sd;
+			private readonly MdnsBrowser browser;
 			private readonly IPAddress local;
 			/// <summary>
 			/// Volatile because Dispose runs on a different thread from the receive thread started
 			/// in the constructor.
 			/// </summary>
 			private volatile bool alive = true;
-			private SocketListener(Socket s,IPAddress a,MdnsBrowser p)
+			private SocketListener(Socket s,IPAddress a,MdnsBrowser browser)
 			{
 				socket = s;
-				sd = p;
+				this.browser = browser;
 				local = a;
 				// Receiving starts as soon as the listener is built; as a background thread it
 				// does not keep the process alive.
@@ -449,7 +449,7 @@ namespace SOLNOTEC.Support
 			/// A socket bound to an ephemeral port on the address, sending its multicast there and
 			/// hearing the replies sent back to it; null when the address cannot be used.
 			/// </summary>
-			public static SocketListener Create(IPAddress local,MdnsBrowser p)
+			public static SocketListener Create(IPAddress local,MdnsBrowser browser)
 			{
 				Socket s = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
 				try
@@ -457,12 +457,12 @@ namespace SOLNOTEC.Support
 					s.Bind(new IPEndPoint(local,0));
 					if(!local.Equals(IPAddress.Any)) s.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.MulticastInterface,BitConverter.ToInt32(local.GetAddressBytes(),0));
 					s.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.MulticastTimeToLive,255);
-					return new SocketListener(s,local,p);
+					return new SocketListener(s,local,browser);
 				}
 				catch(Exception e)
 				{
 					s.Close();
-					p.onException?.Invoke(string.Format("SOLNOTECMdns.SocketListener({0})",local),e);
+					browser.onException?.Invoke(string.Format("SOLNOTECMdns.SocketListener({0})",local),e);
 					return null;
 				}
 			}
@@ -470,7 +470,7 @@ namespace SOLNOTEC.Support
 			public void Send(byte[] packet,IPEndPoint group)
 			{
 				try { socket.SendTo(packet,group); }
-				catch(Exception e) { sd.onConsole?.Invoke(string.Format("SOLNOTECMdns.Send({0}) {1}",local,e.Message)); }
+				catch(Exception e) { browser.onConsole?.Invoke(string.Format("SOLNOTECMdns.Send({0}) {1}",local,e.Message)); }
 			}
 
 			private void Receive()
@@ -482,7 +482,7 @@ namespace SOLNOTEC.Support
 					{
 						EndPoint from = new IPEndPoint(IPAddress.Any,0);
 						int n = socket.ReceiveFrom(buffer,ref from);
-						sd.RxUdp((IPEndPoint)from,buffer.Take(n).ToArray());
+						browser.RxUdp((IPEndPoint)from,buffer.Take(n).ToArray());
 					}
 					catch(Exception e)
 					{
