@@ -82,7 +82,7 @@ namespace SOLNOTEC.Support
 		{ get { return tcp != null && tcp.isConnected; } }
 
 		/// <summary>
-		/// Swapped only under lockA; Transact and Disconnect work on a local copy.
+		/// Swapped only under lockLink; Transact and Disconnect work on a local copy.
 		/// </summary>
 		private SOLNOTECTcp tcp;
 		private readonly object lockSnd = new object(); // one transaction at a time
@@ -91,7 +91,7 @@ namespace SOLNOTEC.Support
 		/// reads them.
 		/// </summary>
 		private readonly object lockRx = new object();
-		private readonly object lockA = new object(); // one connect or disconnect at a time
+		private readonly object lockLink = new object(); // one connect or disconnect at a time
 		/// <summary>
 		/// Signalled by RxBy when the awaited frame arrives, and by Disconnect to release a waiting
 		/// Transact early.
@@ -128,9 +128,9 @@ namespace SOLNOTEC.Support
 		public void Dispose()
 		{
 			onConsole?.Invoke("SOLNOTECModbus.Dispose()");
-			// Set under lockA, so a Connect already inside lockA finishes first and any later one
+			// Set under lockLink, so a Connect already inside lockLink finishes first and any later one
 			// returns false.
-			lock(lockA) { disposed = true; }
+			lock(lockLink) { disposed = true; }
 			Disconnect();
 			// Taking lockSnd waits for a running Transact, just woken by Disconnect, before the
 			// event it waits on is closed.
@@ -148,7 +148,7 @@ namespace SOLNOTEC.Support
 			// Any previous client is dropped before the new one is created.
 			Disconnect();
 			SOLNOTECTcp client;
-			lock(lockA)
+			lock(lockLink)
 			{
 				if(disposed) return false;
 				// Leftover bytes from the old connection are discarded so framing starts fresh.
@@ -181,9 +181,9 @@ namespace SOLNOTEC.Support
 		{
 			onConsole?.Invoke("SOLNOTECModbus.Disconnect()");
 			SOLNOTECTcp client;
-			lock(lockA)
+			lock(lockLink)
 			{
-				// The client is detached under lockA and closed outside it, so lockA is not held
+				// The client is detached under lockLink and closed outside it, so lockLink is not held
 				// while the client shuts down.
 				client = tcp;
 				tcp = null;
@@ -318,7 +318,7 @@ namespace SOLNOTEC.Support
 					rxData = null;
 					rxTrans = trans;
 				}
-				byte[] the = null;
+				byte[] response = null;
 				try
 				{
 					// Clears a signal left over from an earlier Set before this request goes out.
@@ -331,7 +331,7 @@ namespace SOLNOTEC.Support
 					}
 					// Waits at least 100 ms, whatever timeoutMs holds.
 					if(rxEvt.WaitOne(Math.Max(100,timeoutMs)))
-						lock(lockRx) the = rxData;
+						lock(lockRx) response = rxData;
 				}
 				catch(ObjectDisposedException)
 				{
@@ -342,12 +342,12 @@ namespace SOLNOTEC.Support
 					// Later frames for this id now count as unsolicited. After a failure the
 					// buffer is cleared, so a partial reply cannot corrupt the next frame.
 					rxTrans = -1;
-					if(the == null) rx = new byte[0];
+					if(response == null) rx = new byte[0];
 				}
 				lastTrans = DateTime.UtcNow;
 				// tcp differs when Disconnect or Connect replaced the client during the wait.
-				if(the == null && tcp != client) SetLastError("SOLNOTEC Modbus connection closed while waiting");
-				if(the == null)
+				if(response == null && tcp != client) SetLastError("SOLNOTEC Modbus connection closed while waiting");
+				if(response == null)
 				{
 					if(lastError == string.Empty) SetLastError(string.Format("SOLNOTEC Modbus response timeout {0}ms",timeoutMs));
 					onConsole?.Invoke("SOLNOTECModbus.Transact() " + lastError);
@@ -356,21 +356,21 @@ namespace SOLNOTEC.Support
 				// An exception reply carries the function code with its top bit set and the code
 				// in byte 1; reading function 3 at a bad address gives 0x83, 2, so lastException
 				// is 2 and lastError reads illegal data address.
-				if((the[0] & 0x80) != 0)
+				if((response[0] & 0x80) != 0)
 				{
-					SetLastException(the.Length > 1 ? the[1] : 0);
+					SetLastException(response.Length > 1 ? response[1] : 0);
 					SetLastError(string.Format("SOLNOTEC Modbus function {0} exception {1}",pdu[0],exceptionText(lastException)));
 					onConsole?.Invoke("SOLNOTECModbus.Transact() " + lastError);
 					return null;
 				}
-				if(the[0] != pdu[0])
+				if(response[0] != pdu[0])
 				{
-					SetLastError(string.Format("SOLNOTEC Modbus answered function {0} expected {1}",the[0],pdu[0]));
+					SetLastError(string.Format("SOLNOTEC Modbus answered function {0} expected {1}",response[0],pdu[0]));
 					onConsole?.Invoke("SOLNOTECModbus.Transact() " + lastError);
 					return null;
 				}
 				// The returned PDU starts with the function code, as ReadRegs expects.
-				return the;
+				return response;
 			}
 		}
 
@@ -382,10 +382,10 @@ namespace SOLNOTEC.Support
 			lock(lockRx)
 			{
 				// New bytes are appended to the carried-over rest before framing.
-				byte[] nax = new byte[rx.Length + data.Length];
-				Array.Copy(rx,nax,rx.Length);
-				Array.Copy(data,0,nax,rx.Length,data.Length);
-				rx = nax;
+				byte[] joined = new byte[rx.Length + data.Length];
+				Array.Copy(rx,joined,rx.Length);
+				Array.Copy(data,0,joined,rx.Length,data.Length);
+				rx = joined;
 				while(rx.Length >= 7)
 				{
 					// The MBAP length counts unit id plus PDU, so 2 to 254 spans a one byte
