@@ -40,7 +40,7 @@ namespace SOLNOTEC.Support
         public static byte[] encrypt(byte[] key, byte[] iv, byte[] plain, byte[] aad = null) {
             // One ECB encryptor serves every block: the subkey, the counter blocks and the tag
             // mask.
-            using (Aes aes = _createAesManaged(key)) {
+            using (Aes aes = _createAes(key)) {
                 using (ICryptoTransform encryptor = aes.CreateEncryptor()) {
                     var H = encryptBlock(encryptor, new byte[tagLength]);       // Generate hash subkey
                     var y = _checkIv(iv);                                       // Generate counter (Y)
@@ -53,15 +53,15 @@ namespace SOLNOTEC.Support
                     var t2 = _ghash(H, aad ?? new byte[0], cipher);             // Hash AAD and ciphertext (to XOR with t1 later)
                     // The output is the ciphertext length plus 16. For example, 20 bytes of
                     // plaintext give 36 bytes, with the tag starting at offset 20.
-                    var tag = new byte[cipher.Length + tagLength];              // Ciphertext followed by tag
+                    var result = new byte[cipher.Length + tagLength];           // Ciphertext followed by tag
                     // Tag[i] = t1[i] ^ t2[i]
                     for (int i = 0; i < tagLength; i++) {
                         t1[i] ^= t2[i];
                     }
                     // Create single return array
-                    Buffer.BlockCopy(cipher, 0, tag, 0, cipher.Length);
-                    Buffer.BlockCopy(t1, 0, tag, cipher.Length, tagLength);
-                    return tag;
+                    Buffer.BlockCopy(cipher, 0, result, 0, cipher.Length);
+                    Buffer.BlockCopy(t1, 0, result, cipher.Length, tagLength);
+                    return result;
                 }
             }
         }
@@ -81,7 +81,7 @@ namespace SOLNOTEC.Support
             if (cipherAndTag == null || cipherAndTag.Length < tagLength) {
                 return null;    // Does not have authentication tag
             }
-            using (Aes aes = _createAesManaged(key)) {
+            using (Aes aes = _createAes(key)) {
                 using (ICryptoTransform encryptor = aes.CreateEncryptor()) {
                     var H = encryptBlock(encryptor, new byte[tagLength]);               // Generate hash subkey
                     var y = _checkIv(iv);                                               // Generate counter (Y)
@@ -112,7 +112,7 @@ namespace SOLNOTEC.Support
         /// </summary>
         /// <param name="key"></param>
         /// <returns></returns>
-        private static Aes _createAesManaged(byte[] key) {
+        private static Aes _createAes(byte[] key) {
             // The key length is not checked here. Aes rejects lengths other than 16, 24 or 32
             // bytes when the key is set.
             if (key == null) {
@@ -229,34 +229,34 @@ namespace SOLNOTEC.Support
         /// and low 64-bit halves. The product overwrites xx and yy.
         /// </summary>
         private static void _gmul(ref ulong xx, ref ulong yy, ulong hh, ulong ll) {
-            ulong zz, zOut, vv;
+            ulong zHigh, zLow, vLow;
             int i;
-            ulong vOut;
+            ulong vHigh;
             ulong carry;
-            zz = 0;
-            zOut = 0;
-            vOut = hh;
-            vv = ll;
+            zHigh = 0;
+            zLow = 0;
+            vHigh = hh;
+            vLow = ll;
             for (i = 0; i < 128; i++) {
                 // X is read from its most significant bit down: bits of xx while i is below 64,
                 // then bits of yy.
                 byte x_n = (byte)((i < 64 ? xx >> 63 - i : yy >> 127 - i) & 1);
                 // For each set bit of X, the current V is added into Z by XOR.
                 if (x_n == 1) {
-                    zz ^= vOut;
-                    zOut ^= vv;
+                    zHigh ^= vHigh;
+                    zLow ^= vLow;
                 }
-                carry = vv & 1;
+                carry = vLow & 1;
                 // V shifts right by one bit across both halves, and the bit that leaves the high
                 // half enters the top of the low half.
-                vv = (vv >> 1) | (vOut << 63);
-                vOut >>= 1;
+                vLow = (vLow >> 1) | (vHigh << 63);
+                vHigh >>= 1;
                 if(carry == 1) {    // Apply R, only where a 1-bit was shifted out from the lower half
-                    vOut ^= 0xE100000000000000;
+                    vHigh ^= 0xE100000000000000;
                 }
             }
-            xx = zz;
-            yy = zOut;
+            xx = zHigh;
+            yy = zLow;
         }
 
         /// <summary>
