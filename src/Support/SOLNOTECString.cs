@@ -45,7 +45,7 @@ namespace SOLNOTEC.Support
                     // Example: a "\x4" at the end fails here, while "\x0D" yields the char with
                     // code 13.
                     if (i + 3 >= input.Length) return null;                               // truncated escape
-                    var hi = _h(input[i + 2]); var lo = _h(input[i + 3]);
+                    var hi = _hexDigit(input[i + 2]); var lo = _hexDigit(input[i + 3]);
                     if (hi < 0 || lo < 0) return null;                                    // not 2 hex digits
                     // Two hex digits give a code from 0 to 255, stored as one char; i += 3 plus
                     // the loop's ++ steps over all four escape chars.
@@ -56,7 +56,7 @@ namespace SOLNOTEC.Support
             }
             return sb.ToString();
         }
-        static int _h(char c)
+        static int _hexDigit(char c)
         {
             if (c >= '0' && c <= '9') return c - '0';
             if (c >= 'a' && c <= 'f') return c - 'a' + 10;
