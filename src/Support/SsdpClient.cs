@@ -54,7 +54,7 @@ namespace SOLNOTEC.Support
                 var local = new Random().Next(49152, 65000);                         // the ephemeral range - no fixed port for the own sockets
                 // MX: 1 asks devices to answer within one second, which the listening window of at
                 // least one second covers.
-                var sendto = string.Format("M-SEARCH * HTTP/1.1\r\nHOST: {0}:{1}\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: {2}\r\nUSER-AGENT: Crestron/SOLNOTEC, UPnP/1.1\r\n\r\n", group, port, st);
+                var query = string.Format("M-SEARCH * HTTP/1.1\r\nHOST: {0}:{1}\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: {2}\r\nUSER-AGENT: Crestron/SOLNOTEC, UPnP/1.1\r\n\r\n", group, port, st);
 
                 var targets = new List<IPEndPoint>() { new IPEndPoint(IPAddress.Parse(group), port) };    // always the UPnP multicast group, then each given address
                 foreach (var a in addresses ?? new string[] { })
@@ -70,11 +70,11 @@ namespace SOLNOTEC.Support
                     udp.traceRx = false;
                     udp.onConsole = m => { if (this.onConsole != null) this.onConsole("Ssdp " + m); };
                     udp.onException = (where, e) => { if (this.onException != null) this.onException("Ssdp " + where, e); };
-                    udp.onDataString = (ep, d) =>
+                    udp.onDataString = (ep, reply) =>
                     {
                         // found is locked here and at the copy below, so the reply handler and the
                         // caller never touch it unguarded.
-                        var device = new SOLNOTECSsdpDevice(ep.Address.ToString(), d);
+                        var device = new SOLNOTECSsdpDevice(ep.Address.ToString(), reply);
                         lock (found)
                         {
                             // Replies with no USN header all share the empty name, so only the
@@ -88,9 +88,9 @@ namespace SOLNOTEC.Support
                         try { if (this.onFound != null) this.onFound(device); } catch (Exception e) { if (this.onException != null) this.onException("onFound", e); }
                     };
                     udp.Start();
-                    foreach (var t in targets) udp.Send(sendto, t);
+                    foreach (var t in targets) udp.Send(query, t);
                     Thread.Sleep(500);
-                    foreach (var t in targets) udp.Send(sendto, t);      // a repeat, a moment later - the replies collected over the window below
+                    foreach (var t in targets) udp.Send(query, t);       // a repeat, a moment later - the replies collected over the window below
                     // The caller blocks for about half a second plus the window: seconds = 3 gives
                     // roughly 3.5 s, and 0 or less is raised to 1 s.
                     Thread.Sleep(Math.Max(1, seconds) * 1000);
