@@ -523,7 +523,7 @@ namespace SOLNOTEC.SDK.Platform
 			}
 			catch (Exception e)
 			{
-				this.onException($"{nameof(CPLLCSDKPlatform)}.{nameof(onUpdate)}", e);
+				this.onException($"f24", e);
 			}
 		}
 
